@@ -1,0 +1,40 @@
+using System.Collections;
+using System.Windows.Forms;
+using Synopsis.Globals;
+
+namespace Synopsis.Wizards
+{
+	/// <summary>
+	/// Summary description for OutlookFolderRendering.
+	/// </summary>
+    public class OutlookFolderRendering
+    {
+        private delegate void treeNode_BeginUpdate();
+        private delegate void treeNode_EndUpdate();
+        private delegate int  treeNode_Add(TreeNode node);
+        private delegate void treeNode_ExpandAll();
+        public OutlookFolderRendering()
+        {
+        }
+        /// <summary>
+        /// Builds the node and its subtree fully before attaching it to basenode. A folder starts
+        /// checked unless its unique id is a key in unchkIds; seenFolders is passed to
+        /// getSubFolders on every call.
+        /// </summary>
+        private static void addSubfolders(AddressFolder folder,Hashtable unchkIds,Hashtable seenFolders,TreeNode basenode,EmailWrapper wrap)
+        {
+            TreeNode node = new TreeNode();
+            node.Text = folder.folderName;
+            node.Tag=(AddressFolder)folder;
+            node.Checked=!unchkIds.ContainsKey(((AddressEmail)folder).getUniqueId());
+            ArrayList children=wrap.getSubFolders((AddressFolder)folder,seenFolders);
+            // A null child list is treated as a folder with no subfolders.
+            if(children!=null)
+            foreach(AddressFolder childFolder in children)
+            {
+                addSubfolders(childFolder,unchkIds,seenFolders,node,wrap);
+            }
+            basenode.Nodes.Add(node);
+        }   
+    }
+}

@@ -1,0 +1,7 @@
+namespace Synopsis.Wizards {
+    /// <summary>
+    /// Signals for the sources page about whether the user currently has anything selected.
+    /// </summary>
+    public delegate void HasNoSelectionHandler();
+    public delegate void HasSelectionHandler();
+}
