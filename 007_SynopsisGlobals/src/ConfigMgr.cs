@@ -248,7 +248,7 @@ namespace Synopsis.Globals
         {
             try 
             {      
-                if (ConfigMgr.getInstallReg("clmId") != null)
+                if (ConfigMgr.getInstallReg("clmID") != null)
                     return;           
                 // Example: installing on day D stores the ticks of D + 30 days at the current time
                 // of day.
@@ -274,7 +274,7 @@ namespace Synopsis.Globals
         /// </summary>
         private static DateTime getTPer()
         {
-            string count = ConfigMgr.getInstallReg("clmId");
+            string count = ConfigMgr.getInstallReg("clmID");
             if ((count == null)||(count == ""))
             {
                 setTPer();

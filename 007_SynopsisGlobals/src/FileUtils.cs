@@ -23,7 +23,10 @@ namespace Synopsis.Globals
         public enum PrefPanel : int {
             Default = 0,
             About = 1,
-            Support = 2
+            Support = 2,
+            General = Default,
+            Messages = About,
+            IE = Support
         };
 
         public static void startWizard()

@@ -1,0 +1,7 @@
+#!/usr/bin/env bash
+# Builds everything and runs all tests under Mono (windows under Xvfb).
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build Synopsis.slnx -nologo -v q
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+MONO_IOMAP=all xvfb-run -a mono "$runner" bin/Synopsis.Tests.exe -noshadow "$@"
