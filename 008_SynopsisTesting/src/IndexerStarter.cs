@@ -33,7 +33,7 @@ namespace Synopsis.Testing
             // and closes the semaphore.
             try
             {
-                procCoordinator = new Semaphore("calrarex_es");
+                procCoordinator = new Synopsis.Globals.Semaphore("calrarex_es");
                 try
                 {
                     // This waits at most 30000 ms. Any exception from take ends the run before the
@@ -213,7 +213,7 @@ namespace Synopsis.Testing
                         {
                             bool success = false;
 
-                            if (sli.init(etCheckAction.no, locType))
+                            if (sli.init(locType))
                             {
                                 if (isFull) // delete then recreate
                                 {

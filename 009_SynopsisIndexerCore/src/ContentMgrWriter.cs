@@ -184,18 +184,18 @@ namespace Synopsis.IndexerCore
             if (contentType == 0)
             {
                 // Each location takes 4 bytes. Filenames (type 0) carry only locations. Types with
-                // the 8 bit set, types 4, 7 and 1 carry two more bytes after the locations, which
-                // are the file size bytes written by insertFileGeneric or the last two bytes
-                // written by insertEmail. Any other type gets 0.
+                // the 8 bit set, types 4, 6, 7, 1 and 3 carry two more bytes after the locations,
+                // which are the file size bytes written by insertFileGeneric or the last two bytes
+                // written by insertEmail. E-mail addresses (type 2) get 0.
                 return numLocs * 4;
             }
             else if (((contentType & 8) != 0) ||
                 (contentType == 4) ||
-                (contentType == 7))
+                (contentType == 6) || (contentType == 7))
             {
                 return numLocs * 4 + 2;
             }
-            else if (contentType == 1)
+            else if (contentType == 1 || contentType == 3)
             {
                 return numLocs * 4 + 2;
             }

@@ -352,6 +352,17 @@ namespace Synopsis.IndexerCore
 
 		private void writeHashBlock(byte[] block, int blocknum)
 		{
+			// The first write to a block that existed at load time logs [blockNo BE4][old block]
+			// to the rollback file, before the block is changed.
+			if (rollbackFile != null && blocknum < originalNumBlocks && (blockWrittenRollback[blocknum / 8] & (1 << (blocknum % 8))) == 0)
+			{
+				byte[] oldBlock = new byte[blockSizeHD];
+				cache.readBlock(oldBlock, blocknum);
+				rollbackFile.Write(new byte[] { (byte)(blocknum >> 24), (byte)(blocknum >> 16), (byte)(blocknum >> 8), (byte)blocknum }, 0, 4);
+				rollbackFile.Write(oldBlock, 0, blockSizeHD);
+				rollbackFile.Flush();
+				blockWrittenRollback[blocknum / 8] |= (byte)(1 << (blocknum % 8));
+			}
 			cache.writeBlock(block, blocknum);
 		}
 
@@ -445,6 +456,43 @@ namespace Synopsis.IndexerCore
 			writeHashBlock(block1,blockNum);
 		}
 
+
+		/// <summary>
+		/// Inserts a key that is not in the table yet (update runs). A full block is split on the
+		/// next key bit into itself and a new block at the end of the file, doubling the address
+		/// table when its local depth equals the global depth, until the key's block has room.
+		/// </summary>
+		public void insertEntry(byte[] id, byte[] content)
+		{
+			int addressNum = addressNumFromId(id);
+			int blockNum = blockNumFromAddressNum(addressNum);
+			readHashBlock(block1, blockNum);
+			while (!hasInsertSpace(block1))
+			{
+				int locDepth = (block1[0] << 8) + block1[1];
+				if (locDepth == globalDepth)
+				{
+					doubleAddress();
+				}
+				splitBlock(block1, block2, block3, locDepth);
+				int newBlock = cache.blocksAllocated();
+				writeHashBlock(block2, blockNum);
+				writeHashBlock(block3, newBlock);
+				//addresses of the old block with the split bit set now point to the new block
+				int low = addressNum & ((1 << locDepth) - 1);
+				for (int a = low | (1 << locDepth); a < (1 << globalDepth); a += 1 << (locDepth + 1))
+				{
+					addressTable[a * 3] = (byte)(newBlock >> 16);
+					addressTable[a * 3 + 1] = (byte)(newBlock >> 8);
+					addressTable[a * 3 + 2] = (byte)newBlock;
+				}
+				addressNum = addressNumFromId(id);
+				blockNum = blockNumFromAddressNum(addressNum);
+				readHashBlock(block1, blockNum);
+			}
+			insertContent(block1, id, content);
+			writeHashBlock(block1, blockNum);
+		}
 
 		public void insertEntryAsync(byte[] content, int fromPos,  int pointer)
 		{

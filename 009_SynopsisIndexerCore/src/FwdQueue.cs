@@ -189,6 +189,34 @@ namespace Synopsis.IndexerCore
 			}
 		}
 
+		/// <summary>
+		/// Queues one forward record into barrel key[4] &amp; mask (the reverse file takes the same
+		/// bits): [key 5][docID BE4][number of hits 1][hits 2 each], the hits being
+		/// buf[first..lastInclusive]. N-gram keys come with no hits.
+		/// </summary>
+		public void addHits(byte[] key, uint docID, byte[] buf, int first, int lastInclusive)
+		{
+			int barrel = key[4] & fwdBarrelMask;
+			int len = lastInclusive - first + 1;
+			if (capacityUsed[barrel] + 10 + len > bufferLength)
+			{
+				writeToHd(barrel);
+			}
+			byte[] b = buffers[barrel];
+			int p = capacityUsed[barrel];
+			Array.Copy(key, 0, b, p, 5);
+			b[p + 5] = (byte)(docID >> 24);
+			b[p + 6] = (byte)(docID >> 16);
+			b[p + 7] = (byte)(docID >> 8);
+			b[p + 8] = (byte)docID;
+			b[p + 9] = (byte)(len / 2);
+			Array.Copy(buf, first, b, p + 10, len);
+			capacityUsed[barrel] = p + 10 + len;
+			//records per key[4] (fwd_info.bin) and per barrel (trailer of the barrel file)
+			numhits[key[4]]++;
+			numhitsFwd[barrel]++;
+		}
+
 		private String filePathFromBarrelNum(int barrelNum)
 		{
 			return Path.Combine(writeToPath, "fwd_" + barrelNum.ToString() + ".bin");

@@ -298,6 +298,17 @@ namespace Synopsis.IndexerCore
             }
         }
 
+        /// <summary>
+        /// Releases the library lock if a failed run still holds it.
+        /// </summary>
+        public void Dispose()
+        {
+            if (indexLocker != null && indexLocker.isLocked())
+            {
+                indexLocker.releaseLock();
+            }
+        }
+
         public void releaseLockForced()
         {
             try
