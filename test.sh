@@ -3,5 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build Synopsis.slnx -nologo -v q
+export XDG_CONFIG_HOME="${XDG_CONFIG_HOME_TESTS:-$(mktemp -d)}"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 MONO_IOMAP=all xvfb-run -a mono "$runner" bin/Synopsis.Tests.exe -noshadow "$@"

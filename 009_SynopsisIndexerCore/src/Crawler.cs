@@ -254,8 +254,13 @@ namespace Synopsis.IndexerCore {
 				ProgressMonitor.setLastArea(path);
 				foreach(FileInfo f in di.GetFiles()) {
 					try {
-						uint contentID = indexFile(f, loc);
-						uint filenameID = indexName(f.Name, f.LastWriteTime, loc);
+						uint filenameID = indexName(f.Name, f.LastWriteTime, loc), contentID = 0;
+						try {
+							contentID = indexFile(f, loc);
+						}
+						catch(Exception e) {
+							Logging.errMsg("could not index content of " + f.FullName, e);
+						}
 						now[contentID] = now[filenameID] = null;
 						entries.Write(toBytes(filenameID), 0, 4);
 						entries.Write(toBytes(contentID), 0, 4);

@@ -142,7 +142,7 @@ namespace Synopsis.IndexerCore
 
 				// The stored length counts its own 4 bytes, so a reader can skip a whole record
 				// with it.
-				int bytesReq=4 + 4+lenMsgId+1; //  4(:=length)  4(synMsgId)+ lenMsgId(msgIds) + 1(numAttm)
+				int bytesReq=4 + 4+1+lenMsgId+1; //  4(:=length)  4(synMsgId)+ 1(idLen) + lenMsgId(msgIds) + 1(numAttm)
 				int numAttmsc;
 				if (attachments==null)
 				{

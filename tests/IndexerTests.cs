@@ -1,0 +1,81 @@
+using System;
+using System.Collections;
+using System.IO;
+using Synopsis.Globals;
+using Xunit;
+
+namespace Synopsis.Tests
+{
+    public class IndexerTests
+    {
+        [Fact]
+        public void Full_index_of_files_finds_every_kind_by_its_text_and_name()
+        {
+            var lib = TestLibrary.WithAllKinds();
+            string log = lib.Index("-fullindex", "-files");
+            Assert.DoesNotContain("ERR:", log);
+            Assert.True(File.Exists(FileNames.getVersionApath(lib.Lib)));
+            Assert.Equal(new[] { "notes.txt" }, lib.Find("alpha"));
+            Assert.Equal(new[] { "page.html" }, lib.Find("charlie"));
+            Assert.Equal(new[] { "paper.pdf" }, lib.Find("zebra"));
+            Assert.Equal(new[] { "slides.ppt" }, lib.Find("papaya"));
+            Assert.Equal(new[] { "sheet.xls" }, lib.Find("quebec"));
+            Assert.Equal(new[] { "music.mp3" }, lib.Find("romeo"));
+            Assert.Equal(new[] { "picasa.ini" }, lib.Find("sierra"));
+            Assert.Equal(new[] { "link.url" }, lib.Find("example"));
+            Assert.Contains("photo.jpg", lib.Find("photo"));
+            Assert.Empty(lib.Find("nowhere"));
+        }
+
+        [Fact]
+        public void Partial_index_finds_added_and_changed_files_and_drops_deleted_ones()
+        {
+            var lib = new TestLibrary();
+            lib.Write("keep.txt", "steady words");
+            lib.Write("change.txt", "old walnut");
+            lib.Write("gone.txt", "vanishing yankee");
+            Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-files"));
+            lib.Write("new.txt", "fresh xray");
+            lib.Write("change.txt", "new hazel");
+            File.Delete(Path.Combine(lib.Seed, "gone.txt"));
+            Directory.SetLastWriteTime(lib.Seed, DateTime.Now);
+            Assert.DoesNotContain("ERR:", lib.Index("-partialindex", "-files"));
+            Assert.Equal(new[] { "new.txt" }, lib.Find("xray"));
+            Assert.Equal(new[] { "change.txt" }, lib.Find("hazel"));
+            Assert.Empty(lib.Find("walnut"));
+            Assert.Empty(lib.Find("yankee"));
+            Assert.Equal(new[] { "keep.txt" }, lib.Find("steady"));
+        }
+
+        [Fact]
+        public void Full_index_of_the_ie_cache_ends_without_error()
+        {
+            var lib = new TestLibrary(indexFiles: false, indexIeCache: true);
+            string log = lib.Index("-fullindex", "-iecache");
+            // the cache reads as empty here: only its access logs that wininet is missing
+            Assert.DoesNotContain("not successful", log);
+            Assert.False(File.Exists(FileNames.getLibErrLog(lib.Lib)));
+            Assert.True(File.Exists(FileNames.getVersionApath(lib.Lib)));
+        }
+
+        [Theory]
+        [InlineData("not exactly one type", "-fullindex")]
+        [InlineData("not exactly one type", "-fullindex", "-files", "-emails")]
+        [InlineData("full or partial", "-files")]
+        [InlineData("full or partial", "-fullindex", "-partialindex", "-files")]
+        [InlineData("can't crawl emails partially", "-partialindex", "-emails")]
+        [InlineData("can't crawl ieCache partially", "-partialindex", "-iecache")]
+        public void Wrong_command_lines_log_their_error_and_touch_no_index(string error, params string[] args)
+        {
+            var lib = TestLibrary.WithAllKinds();
+            Assert.Contains(error, lib.Index(args));
+            Assert.Empty(Directory.GetFiles(lib.Lib, "*.bin"));
+        }
+
+        [Fact]
+        public void Missing_tasklist_logs_its_error()
+        {
+            Assert.Contains("need path of Indexer Tasklist", TestLibrary.Run("IndexerConsole.exe", "-fullindex", "-files"));
+        }
+    }
+}
