@@ -47,6 +47,23 @@ namespace Synopsis.SearchCore
         }
 
         /// <summary>
+        /// Fills numEntryInPrio and startPosPrio for the entry the list stands on, in one scan of
+        /// its hits. The hits are sorted as 16-bit numbers, so the hits of one prio lie together
+        /// (both prio 0 forms first), positions ascending.
+        /// </summary>
+        public void readPrios() {
+            int hit = checkPos + ( myContent[checkPos + 4] == 0 ? 9 : 5 );
+            int end = hit + thisEntryNumHits() * 2;
+            Array.Clear( numEntryInPrio, 0, numEntryInPrio.Length );
+            lastCheckedPrioEntry = 0;
+            for( ; hit < end; hit += 2 ) {
+                int prio = ( myContent[hit] & 0x80 ) != 0 ? ( myContent[hit] & 0x70 ) >> 4 : 0;
+                if( numEntryInPrio[prio]++ == 0 )
+                    startPosPrio[prio] = hit;
+            }
+        }
+
+        /// <summary>
         /// Adapts the number of checked terms for ranking for the given priority to zero
         /// </summary>
         public void resetCheckedPrio() {

@@ -163,6 +163,49 @@ namespace Synopsis.SearchCore
         }
 
         /// <summary>
+        /// Searches every loaded library: n-gram keys (bit 7 of the first key byte set) through the
+        /// n-gram search, whole-word keys through the word search. results gets the packed items
+        /// sorted ascending by content type, then (word search) rank, then date, as RenderEngine
+        /// walks each type block downward from its top; searchStats[type] counts the items of each
+        /// of the 16 content types. An empty query or no library gives no results.
+        /// </summary>
+        public int search(byte[] seeds, SearchFilter filter, bool isPhrase, ref ulong[] results, ref int[] searchStats)
+        {
+            SearchMgr[] mgrs = searchMgrs;
+            ulong[] res = new ulong[defaultSearchResBufferSize];
+            int[] ranks = new int[defaultSearchResBufferSize];
+            int num = 0;
+            bool isWord = seeds != null && (seeds[0] & 0x80) == 0;
+
+            for (int i = 0; seeds != null && seeds.Length >= 5 && mgrs != null && i < curMaxSearchMgr; ++i)
+            {
+                SearchMgr mgr = mgrs[i];
+                if (mgr == null)
+                    continue;
+                if (isWord)
+                    mgr.searchWord(seeds, isPhrase, ref res, ref ranks, ref num, filter);
+                else
+                    mgr.searchNgram(seeds, ref res, ref num, filter);
+            }
+
+            results = new ulong[num];
+            searchStats = new int[16];
+            ulong[] keys = new ulong[num];
+            for (int i = 0; i < num; ++i)
+            {
+                results[i] = res[i];
+                searchStats[res[i] >> 60]++;
+                if (isWord) // type, rank, 20-bit date
+                    keys[i] = (res[i] & mCtype) | ((ulong)ranks[i] << 20) | ((res[i] >> 40) & 0xfffff);
+            }
+            if (isWord)
+                Array.Sort(keys, results);
+            else
+                Array.Sort(results);
+            return num;
+        }
+
+        /// <summary>
         /// Reads a thumbnail from the disk, returns the name in string path and stores the content of the file in content
         /// </summary>
         public bool readThumbnailPath(uint baseID, ref byte[] content, out string path, bool isSmall, byte searchMgrNum, byte[] key)

@@ -632,21 +632,7 @@ namespace Synopsis.SearchCore
 								}
 
 
-								// Packing: content type in bits 60-63, item ID from bit 28, three
-								// date bytes in bits 8-31, server ID in the low byte and bit 7 set
-								// for several locations. The ID and date fields overlap when the
-								// ID is large.
-								ulong resToAdd = ((ulong)highestStart<<28);
-
-								resToAdd += ((ulong)contentType<<60); // content
-								resToAdd += ((ulong)date0 << 24) + ((ulong)date1<<16) + ((ulong)date2<<8); // date
-								resToAdd += myServerID; // server
-								if(ContentUtils.hasLocation(contentType) && numLoc >1)
-									resToAdd += 128; // has several locations
-
-
-				
-								res[addFrom] = resToAdd;
+								res[addFrom] = pack(highestStart, contentType, date0, date1, date2, numLoc);
 								addFrom++;
 							}
 
@@ -690,6 +676,134 @@ namespace Synopsis.SearchCore
 				addFrom = old;
 			}
 
+		}
+
+		/// <summary>
+		/// Packs an item as RenderEngine reads it: content type in bits 60-63, the 20-bit date in
+		/// bits 40-59, the item ID in bits 8-39, bit 7 set for several locations and the server ID
+		/// in bits 0-5. The fields do not overlap, and sorting orders by type, then date.
+		/// </summary>
+		private ulong pack(uint id, byte contentType, byte date0, byte date1, byte date2, byte numLoc)
+		{
+			ulong res = ((ulong)contentType<<60) | ((ulong)date0<<56) | ((ulong)date1<<48) | ((ulong)date2<<40) | ((ulong)id<<8) | myServerID;
+			if(ContentUtils.hasLocation(contentType) && numLoc >1)
+				res |= 128; // has several locations
+			return res;
+		}
+
+		/// <summary>
+		/// Whole-word search: intersects the word lists of all 5-byte fingerprints in words and
+		/// appends one packed ulong per matching item at res[addFrom], its rank at ranks[addFrom],
+		/// advancing addFrom. Every word must occur; with isPhrase the words must also stand next
+		/// to each other in order. A missing word ends with no hits; on an exception addFrom is
+		/// reset so partial results are dropped.
+		/// </summary>
+		public void searchWord(byte[] words, bool isPhrase, ref ulong[] res, ref int[] ranks, ref int addFrom, SearchFilter filter)
+		{
+			if(!isInitialized || words == null || words.Length < 5)
+				return;
+
+			int old = addFrom;
+			try
+			{
+				int numWords = words.Length / 5;
+				RevFwderWord[] revFwder = new RevFwderWord[numWords];
+				byte[] word = new byte[5];
+				byte[] address = new byte[4];
+				for(int i=0;i<numWords;i++)
+				{
+					Array.Copy(words,i*5,word,0,5);
+					if(!pointer.getEntry(word,address))
+						return; // not all words exist, sure no result
+
+					byte[] rev = null;
+					int size = readRev(ref rev, word[4] & (numRevFiles-1), (address[0] << 24) + (address[1] << 16) + (address[2] << 8) + address[3]);
+					if(size <= 4)
+						return;
+					revFwder[i] = new RevFwderWord(rev,size);
+				}
+
+				uint id = 0, found = 0;
+				byte date0=0,date1=0,date2=0,contentType=0,numLoc=0,typeMSB=0;
+				bool hasAdditional = false;
+				int pointerAdditional = 0;
+
+				while(true)
+				{
+					// Moves every list to at least id; a larger id becomes the new target and the
+					// pass is repeated until all lists stand on the same item.
+					bool same = true;
+					for(int i=0;i<numWords;i++)
+					{
+						if(!revFwder[i].advanceToId(id,ref found))
+							return;
+						if(found != id)
+						{
+							id = found;
+							same = false;
+						}
+					}
+					if(!same)
+						continue;
+
+					int rank = rankItem(revFwder, isPhrase);
+					if(rank >= 0 && contentMgr.getEntry(id, ref date0,ref date1,ref date2, ref contentType, ref numLoc, ref hasAdditional, ref pointerAdditional, ref typeMSB)
+						&& isFilterOk(filter,date0,date1,date2, contentType, numLoc, hasAdditional, pointerAdditional, typeMSB) && (!ContentUtils.hasLocation(contentType) || numLoc != 0))
+					{
+						if(addFrom >= res.Length)
+							Array.Resize(ref res, res.Length*2);
+						if(addFrom >= ranks.Length)
+							Array.Resize(ref ranks, res.Length);
+						res[addFrom] = pack(id, contentType, date0, date1, date2, numLoc);
+						ranks[addFrom] = rank;
+						addFrom++;
+					}
+
+					if(!revFwder[0].advanceToNext(ref id))
+						return;
+				}
+			}
+			catch(Exception e)
+			{
+				Logging.errMsg("severe error in word search in searchmgr",e);
+				addFrom = old;
+			}
+		}
+
+		/// <summary>
+		/// Ranks the item all lists stand on. Per prio, each hit of the first word is set against
+		/// the closest hit of every other word i in that prio, expected i places later: a pair at
+		/// most maxHitDistanceToCount apart adds termDistWeight[prio, distance bucket]. With one
+		/// word each hit adds termDistWeight[prio, 0]. Returns -1 when isPhrase and no hit of the
+		/// first word has all the other words right after it in order.
+		/// </summary>
+		private static int rankItem(RevFwderWord[] revFwder, bool isPhrase)
+		{
+			int rank = 0, pos = 0;
+			bool phraseFound = false;
+			foreach(RevFwderWord r in revFwder)
+				r.readPrios();
+
+			for(int prio=0;prio<Consts.numPrios;prio++)
+			{
+				foreach(RevFwderWord r in revFwder)
+					r.resetCheckedPrio();
+				for(int n=0;n<revFwder[0].getEntriesInPrio(prio) && revFwder[0].getNthPosInPrio(prio,n,ref pos);n++)
+				{
+					bool inPhrase = true;
+					if(revFwder.Length == 1)
+						rank += termDistWeight[prio,0];
+					for(int i=1;i<revFwder.Length;i++)
+					{
+						int delta = revFwder[i].getPosClosestPosDelta(prio,pos+i);
+						if(delta <= maxHitDistanceToCount)
+							rank += termDistWeight[prio,RevFwderWord.getBucketFromPos(delta)];
+						inPhrase &= delta == 0;
+					}
+					phraseFound |= inPhrase;
+				}
+			}
+			return isPhrase && !phraseFound ? -1 : rank;
 		}
 
 		/// <summary>
