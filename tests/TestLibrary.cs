@@ -28,11 +28,22 @@ namespace Synopsis.Tests
         static TestLibrary()
         {
             ConfigMgr.copyUserFiles();
+            ConfigMgr.init();
+        }
+
+        /// <summary>
+        /// A temp folder, with the user's files set up as the wizard leaves them.
+        /// </summary>
+        public static string NewRoot()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "synopsis" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            return root;
         }
 
         public TestLibrary(bool indexFiles = true, bool indexEmails = false, ArrayList excludeFolders = null, bool indexIeCache = false)
         {
-            Root = Path.Combine(Path.GetTempPath(), "synopsis" + Guid.NewGuid().ToString("N"));
+            Root = NewRoot();
             Seed = Path.Combine(Root, "docs");
             Lib = Path.Combine(Root, "lib");
             Directory.CreateDirectory(Seed);
@@ -119,6 +130,16 @@ namespace Synopsis.Tests
             return ids;
         }
 
+        /// <summary>
+        /// A file by its name, an attachment by its file name, a message by its path in the store.
+        /// </summary>
+        public static string Name(GenericAddress adr)
+        {
+            if (adr is AddressFileSystem) return Path.GetFileName(((AddressFileSystem)adr).filename);
+            if (adr is AddressEmailAttachment) return ((AddressEmailAttachment)adr).filename;
+            return Encoding.UTF8.GetString(((AddressEmail)adr).itemId);
+        }
+
         void Read(string word, List<string> found, List<uint> ids)
         {
             bool isA = File.Exists(FileNames.getVersionApath(Lib)) && (!File.Exists(FileNames.getVersionBpath(Lib)) ||
@@ -151,12 +172,14 @@ namespace Synopsis.Tests
                     int addtl = 0;
                     if (!content.getEntry(id, ref d0, ref d1, ref d2, ref type, ref numLocs, ref hasData, ref addtl, ref msb))
                         continue;
+                    if (type == (byte)ContentType.EMAIL_ADR)
+                        found.Add("address");
                     for (int i = 0; i < numLocs; i++)
                     {
                         GenericAddress adr, container;
                         byte[] fileKey;
                         if (locations.readContentInfo(content.getAddtlLocationID(addtl, i), id, type == 0, false, out adr, out container, out fileKey))
-                            found.Add(Path.GetFileName(((AddressFileSystem)adr).filename));
+                            found.Add(Name(adr));
                     }
                 }
             }

@@ -191,7 +191,7 @@ namespace Synopsis.Email
             try
             {
                 Type myType = aItem.GetType();
-                return (OlObjectClass)myType.InvokeMember("Class", BindingFlags.GetProperty | BindingFlags.GetField | BindingFlags.Public, null, aItem, new object[] { });
+                return (OlObjectClass)myType.InvokeMember("Class", BindingFlags.GetProperty | BindingFlags.GetField | BindingFlags.Public | BindingFlags.Instance, null, aItem, new object[] { });
             }
             catch (Exception e)
             {
