@@ -1,5 +1,8 @@
 using System;
 
+// the programs the tests start share one user folder and its logs
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Synopsis.Tests
 {
     /// <summary>
