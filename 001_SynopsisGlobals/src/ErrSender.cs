@@ -19,7 +19,7 @@ namespace Synopsis.Globals
                 if (data == null) data = string.Empty;
                 if (from == null) from = string.Empty;
 
-                var f = new FogbugzSender("http://support.vendor.example/FogBUGZ/scoutSubmit.asp")
+                var f = new FogbugzSender(System.Environment.GetEnvironmentVariable("ERROR_REPORT_URL") ?? "http://support.vendor.example/FogBUGZ/scoutSubmit.asp")
                 {
                     AlwaysCreateNew = FogbugzSender.CreateStatus.AppendToBug,
                     Area = "Misc",
@@ -39,7 +39,7 @@ namespace Synopsis.Globals
                 }
 
                 f.ExtraInfo = data;
-                f.FriendlyResponse = FogbugzSender.ResponseStatus.Html;
+                f.FriendlyResponse = FogbugzSender.ResponseStatus.Xml;
                 f.UserName = "Administrator";
 
                 f.Post(webProxy);

@@ -143,7 +143,7 @@ namespace Synopsis.Globals
         public ErrorCode Status
         {
             get { return status; }
-            set { }
+            set { status = value; }
         }
 
         public string Post(WebProxy proxy)
@@ -188,8 +188,6 @@ namespace Synopsis.Globals
                         sb.Append(HttpUtility.UrlEncode("0", Encoding.UTF8));
                         break;
                 }
-                sb.Append(HttpUtility.UrlEncode(FriendlyResponse.ToString(),
-                    Encoding.UTF8));
 
                 sb.Append("&ForceNewBug=");
                 switch (AlwaysCreateNew)
