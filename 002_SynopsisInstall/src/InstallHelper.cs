@@ -157,8 +157,8 @@ namespace Synopsis.Install
                 deleteDirNoErr(System.IO.Path.Combine(path, "display\\"));
                 deleteDirNoErr(System.IO.Path.Combine(path, "config\\"));
                 deleteDirNoErr(System.IO.Path.Combine(path, "temp\\"));
-                deleteDirNoErr(System.IO.Path.Combine(path, "logging\\"));
-                deleteDirNoErr(System.IO.Path.Combine(path, "launch\\"));
+                deleteDirNoErr(System.IO.Path.Combine(path, "Logging\\"));
+                deleteDirNoErr(System.IO.Path.Combine(path, "Launch\\"));
                 // The machine config folder is removed as a whole; the file delete below still
                 // runs if this fails or only partly succeeds.
                 deleteDirNoErr(pathMachineConfg());
@@ -219,6 +219,11 @@ namespace Synopsis.Install
                 try
                 {
                     scheduler.deleteTask(false, Synopsis.Globals.LocationType.WEB);
+                }
+                catch (Exception) { }
+                try
+                {
+                    scheduler.deleteTask(false, Synopsis.Globals.LocationType.Email);
                 }
                 catch (Exception) { }
                 scheduler = null;
