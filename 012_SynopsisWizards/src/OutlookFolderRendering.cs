@@ -17,6 +17,33 @@ namespace Synopsis.Wizards
         {
         }
         /// <summary>
+        /// Fills tree with the folders of the mail store, each store's top folder at the top; a
+        /// folder starts unchecked when its unique id is one of excludeFolders'.
+        /// </summary>
+        public static void render(TreeView tree, EmailWrapper wrap, ArrayList excludeFolders)
+        {
+            Hashtable unchkIds = new Hashtable();
+            if (excludeFolders != null)
+                foreach (AddressFolder folder in excludeFolders)
+                    unchkIds[folder.getUniqueId()] = folder;
+            Hashtable seenFolders = new Hashtable();
+            TreeNode top = new TreeNode();
+            ArrayList roots = wrap.getRootFolders(seenFolders);
+            if (roots != null)
+                foreach (AddressFolder root in roots)
+                    addSubfolders(root, unchkIds, seenFolders, top, wrap);
+            tree.BeginUpdate();
+            tree.Nodes.Clear();
+            while (top.Nodes.Count > 0)
+            {
+                TreeNode node = top.Nodes[0];
+                node.Remove();
+                tree.Nodes.Add(node);
+            }
+            tree.ExpandAll();
+            tree.EndUpdate();
+        }
+        /// <summary>
         /// Builds the node and its subtree fully before attaching it to basenode. A folder starts
         /// checked unless its unique id is a key in unchkIds; seenFolders is passed to
         /// getSubFolders on every call.

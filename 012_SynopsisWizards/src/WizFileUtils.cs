@@ -536,6 +536,12 @@ namespace Synopsis.Wizards {
                     changed = (sc.Count == 0);
                 }
 
+                // With no e-mail library yet there is nothing to keep, so one is created even when
+                // both exclude sets are empty.
+                if (srcEmails.emailLibPaths == null || srcEmails.emailLibPaths.Count == 0) {
+                    changed = false;
+                }
+
 
                 //--- create new lib at destPath
                 if (!changed) {

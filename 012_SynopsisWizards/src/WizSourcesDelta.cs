@@ -4,4 +4,8 @@ namespace Synopsis.Wizards {
     /// </summary>
     public delegate void HasNoSelectionHandler();
     public delegate void HasSelectionHandler();
+    /// <summary>
+    /// Raised by InformationSources when a source is checked or unchecked.
+    /// </summary>
+    public delegate void SelectionChangedHandler();
 }

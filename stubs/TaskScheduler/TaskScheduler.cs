@@ -19,10 +19,10 @@ namespace Synopsis.Config.TaskScheduler
 {
    public abstract class IndexSchedule
    {
-      public LocationType locType;
-      public abstract bool IsAll { get; }
-      public abstract bool IsPartial { get; }
-      public abstract string describe();
+      internal LocationType locType;
+      internal abstract bool IsAll { get; }
+      internal abstract bool IsPartial { get; }
+      internal abstract string describe();
    }
 
    /// <summary>
@@ -40,9 +40,9 @@ namespace Synopsis.Config.TaskScheduler
          this.partial=partial;
          this.locType=locType;
       }
-      public override bool IsAll { get { return false; } }
-      public override bool IsPartial { get { return partial; } }
-      public override string describe()
+      internal override bool IsAll { get { return false; } }
+      internal override bool IsPartial { get { return partial; } }
+      internal override string describe()
       {
          return "frequent atlogon="+atLogon+" whenidle="+whenIdle;
       }
@@ -64,9 +64,9 @@ namespace Synopsis.Config.TaskScheduler
          this.everyWeeks=everyWeeks;
          this.locType=locType;
       }
-      public override bool IsAll { get { return true; } }
-      public override bool IsPartial { get { return false; } }
-      public override string describe()
+      internal override bool IsAll { get { return true; } }
+      internal override bool IsPartial { get { return false; } }
+      internal override string describe()
       {
          return string.Format("weekly {0} {1:00}:{2:00} every {3} week(s)",day,hour,minute,everyWeeks);
       }
