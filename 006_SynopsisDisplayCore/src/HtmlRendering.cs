@@ -418,9 +418,9 @@ namespace Synopsis.DisplayCore
 
 					aWriter.WriteLine("<span class = \"synSubtitle\">");
 					aWriter.WriteLine(getCmdStart(guid, "synSubtitle"));
-					// The file name is encoded before highlighting, so the highlight spans that
-					// get inserted are not escaped.
-					aWriter.WriteLine(RenderUtils.highlightWordsWithin(WebUtility.HtmlEncode(fileName), wordList));
+					// highlightWordsWithin encodes the name itself, after tagging, so the
+					// highlight spans that get inserted are not escaped.
+					aWriter.WriteLine(RenderUtils.highlightWordsWithin(fileName, wordList));
 					aWriter.WriteLine(html_highlightEndYellow);
 					aWriter.WriteLine(getLinkLaunchEnd());
 				
@@ -509,7 +509,7 @@ namespace Synopsis.DisplayCore
 
 				aWriter.WriteLine("<span class = \"synTop\">");
 				aWriter.WriteLine(getCmdStart(guid, "synTop", ContentAccess.getString("click_for_new_mail")));
-				aWriter.WriteLine(RenderUtils.highlightWordsWithin(WebUtility.HtmlEncode(headline), wordList));
+				aWriter.WriteLine(RenderUtils.highlightWordsWithin(headline, wordList));
 				aWriter.WriteLine(getLinkLaunchEnd());
 				aWriter.WriteLine(html_highlightEndYellow);
 
@@ -666,7 +666,7 @@ namespace Synopsis.DisplayCore
 
 				aWriter.WriteLine("<span class = \"synTop\">");
 				aWriter.WriteLine(getCmdStart(guid, "synTop", folderName + " " + fileName));
-				aWriter.WriteLine(RenderUtils.highlightWordsWithin(WebUtility.HtmlEncode(fileName), wordList));
+				aWriter.WriteLine(RenderUtils.highlightWordsWithin(fileName, wordList));
 				aWriter.WriteLine(html_highlightEndYellow);
 				aWriter.WriteLine(getLinkLaunchEnd());
 				aWriter.WriteLine("</td>");
@@ -738,7 +738,7 @@ namespace Synopsis.DisplayCore
 				aWriter.WriteLine(html_head_col2);
 
 				aWriter.WriteLine("<span class = \"synTop\">");
-				aWriter.WriteLine(RenderUtils.highlightWordsWithin(WebUtility.HtmlEncode(head), wordList));
+				aWriter.WriteLine(RenderUtils.highlightWordsWithin(head, wordList));
 				aWriter.WriteLine(getCmdStart(guid3, "synPath"));
 		
 				if(container != null)
@@ -787,9 +787,7 @@ namespace Synopsis.DisplayCore
 
 				RenderUtils.extractLocationString(adr);
 				string dir  = RenderUtils.extractLocationString(container);
-				// Encoded here, ahead of the snippet step below. It must not be encoded again when
-				// written out.
-				subtitle = WebUtility.HtmlEncode(subtitle);
+				// Not encoded here: getSnipplet encodes the text it cuts and highlights.
 
 				// Fallback sender labels. Notes get one only when not in Min, tasks always. Plain
 				// messages with no sender get "no_sender", and null is treated the same as empty.
@@ -858,7 +856,7 @@ namespace Synopsis.DisplayCore
 					if((headline == string.Empty || headline == null) && emailType == EmailObjectType.Msg)
 						aWriter.WriteLine(ContentAccess.getString("no_title"));
 					else
-						aWriter.WriteLine(RenderUtils.highlightWords(HtmlRendering.breakLine(headline), wordList, isNgram));
+						aWriter.WriteLine(RenderUtils.highlightWords(HtmlRendering.breakLines(headline, maxCharCenterInLineUntilBreak), wordList, isNgram));
                     
 					if(emailType == EmailObjectType.Note)
 						aWriter.WriteLine(getLinkLaunchEnd());
@@ -884,7 +882,7 @@ namespace Synopsis.DisplayCore
 					aWriter.WriteLine("</td>");
 					aWriter.WriteLine(html_head_col2);
 					aWriter.WriteLine("<span class = \"synHeadline\">");
-					aWriter.WriteLine(RenderUtils.highlightWords(HtmlRendering.breakLine(headline), wordList, isNgram));
+					aWriter.WriteLine(RenderUtils.highlightWords(HtmlRendering.breakLines(headline, maxCharCenterInLineUntilBreak), wordList, isNgram));
 					aWriter.WriteLine(html_highlightEndYellow);
 					aWriter.WriteLine("</td>");
 					aWriter.WriteLine("</tr>");
@@ -990,7 +988,7 @@ namespace Synopsis.DisplayCore
 					aWriter.WriteLine("<span class = \"synSubtitle\">");
 				else
 					aWriter.WriteLine("<span class = \"synHeadline\">");
-				aWriter.WriteLine(RenderUtils.highlightWords(HtmlRendering.breakLine(headline), 
+				aWriter.WriteLine(RenderUtils.highlightWords(HtmlRendering.breakLines(headline, maxCharCenterInLineUntilBreak), 
 					wordList, isNgram));
 				aWriter.WriteLine(html_highlightEndYellow);
 				
@@ -1055,10 +1053,8 @@ namespace Synopsis.DisplayCore
 			if(detailLevel != DetailLevel.Min)
 			{
 				string subTitle;
-				// The subtitle is encoded before getSnipplet cuts and highlights it, so snippet
-				// markup is not escaped. The same order is used in renderContentEmail and
-				// renderContentFile.
-				subtitle = WebUtility.HtmlEncode(subtitle);
+				// getSnipplet encodes the text as it cuts and highlights it, so the subtitle is
+				// passed in plain, as in renderContentEmail and renderContentFile.
 				
 				if(detailLevel == DetailLevel.Normal)
 					subTitle = RenderUtils.getSnipplet(subtitle, num_chr_subtitle_normal, wordList, isNgram);
@@ -1110,7 +1106,6 @@ namespace Synopsis.DisplayCore
 
 				string name = RenderUtils.extractLocationString(adr);
 				string dir  = RenderUtils.extractLocationString(container);
-				subtitle = WebUtility.HtmlEncode(subtitle);
 
 				aWriter.WriteLine(html_tablelayout);
 				aWriter.WriteLine("<tr>");
@@ -1179,7 +1174,7 @@ namespace Synopsis.DisplayCore
 
 					aWriter.WriteLine(html_head_col2);
 					aWriter.WriteLine("<span class = \"synHeadline\">");
-					aWriter.WriteLine(RenderUtils.highlightWords(HtmlRendering.breakLine(headline), 
+					aWriter.WriteLine(RenderUtils.highlightWords(HtmlRendering.breakLines(headline, maxCharCenterInLineUntilBreak), 
 						wordList, isNgram));
 					aWriter.WriteLine(html_highlightEndYellow);
 					aWriter.WriteLine("</td>");
@@ -1412,7 +1407,7 @@ namespace Synopsis.DisplayCore
 		{
 			switch(adrType)
 			{
-				case AddressType.FileSystem:
+				case AddressType.FileDirectory:
 					return Path.Combine(ConfigMgr.pathIcons(), iconRelatedFolderLight);
 				case AddressType.OutlookFolder:
 					return Path.Combine(ConfigMgr.pathIcons(), iconRelatedEmailLight);
@@ -1476,7 +1471,7 @@ namespace Synopsis.DisplayCore
 		{
 			switch(adrType)
 			{
-				case AddressType.FileSystem:
+				case AddressType.FileDirectory:
 					return Path.Combine(ConfigMgr.pathIcons(), iconFolderLight);
 				case AddressType.Outlook:
 					return Path.Combine(ConfigMgr.pathIcons(), iconEmailLight);

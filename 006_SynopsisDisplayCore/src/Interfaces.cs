@@ -26,6 +26,17 @@ namespace Synopsis.DisplayCore
         UNKNOWN=255,
     }
 
+    /// <summary>
+    /// Three levels, least detail first; the files name them in several ways, so the other names
+    /// are aliases.
+    /// </summary>
+    public enum DetailLevel
+    {
+        Min=0, COMPRESSED=Min, NORMAL_DETAIL=Min,
+        Normal=1, NORMAL=Normal, MAX_DETAIL=Normal, STANDARD=Normal,
+        Detail=2, DETAIL=Detail, SUPER_DETAIL=Detail,
+    }
+
 
 	/// <summary>
 	/// Interface for showing breadcrumbs

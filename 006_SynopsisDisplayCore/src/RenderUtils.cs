@@ -93,8 +93,9 @@ namespace Synopsis.DisplayCore
 				baseText = StringUtils.tagText(baseText, word, surrStartTag.ToString(), surrEndTag.ToString(), false);
 
 			// Encoding runs after tagging, so tags are matched against raw text and only the final
-			// markers become HTML.
-			return(WebUtility.HtmlEncode(baseText).Replace(surrStartTag.ToString(),"<span style=\"color:black;background-color:#ffff80\">").Replace(surrEndTag.ToString(),"</span>"));
+			// markers become HTML. The markers are looked up encoded, as Mono writes them as
+			// numeric entities.
+			return(WebUtility.HtmlEncode(baseText).Replace(WebUtility.HtmlEncode(surrStartTag.ToString()),"<span style=\"color:black;background-color:#ffff80\">").Replace(WebUtility.HtmlEncode(surrEndTag.ToString()),"</span>"));
 		}
         
 

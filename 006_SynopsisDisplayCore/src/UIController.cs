@@ -469,8 +469,9 @@ namespace Synopsis.DisplayCore
             this.curModel.filterByDate = restrictDate;
             this.curModel.filterFromDate = from;
             this.curModel.filterToDate = to;
-            // Breadcrumbs start fresh with one entry describing this search.
-            this.curModel.breadcrumbs = new Breadcrumbs();
+            // A new search starts a fresh trail; a drill, paging or detail switch (restricted to
+            // one content type) adds its entry to the trail of the page it came from.
+            this.curModel.breadcrumbs = restrictContentType ? this.curModel.breadcrumbs.getClone() : new Breadcrumbs();
 
             if (isngram) this.curModel.breadcrumbs.Add(BreadcrumbEntry.getNgramSearchCrumb(this.curModel.modelID, operationList, filter));
             else this.curModel.breadcrumbs.Add(BreadcrumbEntry.getWordSearchCrumb(this.curModel.modelID, operationList, isNegation, filter));
@@ -542,7 +543,8 @@ namespace Synopsis.DisplayCore
             // current model becomes intermediate model (should not switch back and forth only for increasing model depth)
             if (!this.curModel.isIntermediate) this.modelStack.addItem(this.curModel, this.curModel.modelID);
             // Callers must fill the new model before render, which reads its layout and results.
-            this.curModel = new UIModel();
+            // The trail is handed on for searchText to extend.
+            this.curModel = new UIModel() { breadcrumbs = this.curModel.breadcrumbs };
         }
 
         /// <summary>
@@ -845,6 +847,18 @@ namespace Synopsis.DisplayCore
                         // DrillDate pushes history and searches again under the lock already held
                         // here.
                         this.DrillDate(((CmdDrillByDate)cmd).FromDate, ((CmdDrillByDate)cmd).ToDate, ((CmdDrillByDate)cmd).ContentType);
+                        break;
+                    case CommandID.POP_MODEL:
+                        // Steps back through the history, as goBack does, until the crumb's page
+                        // is current; the crumb of the current page shows it again.
+                        string popID = ((CmdPopStackModel)cmd).getModelID();
+                        while (this.curModel.modelID != popID && this.modelStack.hasItem(popID) && this.modelStack.hasPreviousItem())
+                        {
+                            this.curModel.isIntermediate = false;
+                            pushLastModel(false);
+                            this.curModel = (UIModel)modelStack.prePreviousItem();
+                        }
+                        render(true, curModel.isNgramSearch);
                         break;
                 }
             }

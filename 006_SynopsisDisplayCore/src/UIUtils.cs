@@ -17,17 +17,17 @@ namespace Synopsis.DisplayCore
 			// All these tables have 16 slots, one per content-type index.
 			byte[] renderOrder = new byte[16];
 
-			renderOrder[0] = (byte) ContentType.FOLDER;
-			renderOrder[1] = (byte) ContentType.EMAIL;
-			renderOrder[2] = (byte) ContentType.FILES;
-			renderOrder[3] = (byte) ContentType.FILES_OR_EMAIL_ATTACHMENTS;
-			renderOrder[4] = (byte) ContentType.ARTICLE;
-			renderOrder[5] = (byte) ContentType.APPLICATION;
-			renderOrder[6] = (byte) ContentType.HTML;
-			renderOrder[7] = (byte) ContentType.AUDIO;
-			//filler
+			renderOrder[0] = (byte) ContentType.REGULAR_FILE;
+			renderOrder[1] = (byte) ContentType.EMAIL_MESSAGE;
+			renderOrder[2] = (byte) ContentType.EMAIL_FILE;
+			renderOrder[3] = (byte) ContentType.PIC_FILE;
+			renderOrder[4] = (byte) ContentType.PICASA_FILE;
+			renderOrder[5] = (byte) ContentType.FIREFOXHISTORY;
+			renderOrder[6] = (byte) ContentType.EMAIL_ADR;
+			renderOrder[7] = (byte) ContentType.FILENAME_ONLY;
+			//filler: the unused types 5 and 9..15, each once, so no section is drawn twice
 			for (int i = 8; i <=15; i ++)
-				renderOrder[i] = (byte) ContentType.ALL;
+				renderOrder[i] = (byte) (i == 8 ? 5 : i);
 			return renderOrder;
 		}
 
