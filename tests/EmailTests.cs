@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Synopsis.Email;
 using Synopsis.Globals;
 using Xunit;
@@ -32,48 +31,30 @@ namespace Synopsis.Tests
             return store;
         }
 
-        [Fact]
-        public void Full_index_of_emails_finds_messages_attachments_and_addresses_but_not_excluded_folders()
+        /// <summary>
+        /// An e-mail library over a new store, its Private folder excluded as the wizard lists it, fully indexed.
+        /// </summary>
+        public static TestLibrary MailLibrary(out string store)
         {
-            string root = TestLibrary.NewRoot();
-            string store = MakeStore(root);
+            store = MakeStore(TestLibrary.NewRoot());
             EmailWrapper wrapper = new OutlookWrapper();
             Assert.True(wrapper.logon(wrapper.getDefaultProfile()));
             var exclude = new ArrayList(wrapper.getAllFolders().Cast<AddressFolder>().Where(f => f.folderName == "Private").ToList());
             Assert.Single(exclude);
             var lib = new TestLibrary(indexFiles: false, indexEmails: true, excludeFolders: exclude);
-
             Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-emails"));
+            return lib;
+        }
+
+        [Fact]
+        public void Full_index_of_emails_finds_messages_attachments_and_addresses_but_not_excluded_folders()
+        {
+            var lib = MailLibrary(out _);
             Assert.Equal(new[] { "/Inbox/a.eml" }, lib.Find("kiwi"));
             Assert.Equal(new[] { "/Archive/b.eml" }, lib.Find("lemon"));
             Assert.Equal(new[] { "plan.txt" }, lib.Find("mango"));
             Assert.Contains("address", lib.Find("carol"));
             Assert.Empty(lib.Find("nectarine"));
-        }
-
-        [Fact]
-        public void Message_actions_go_through_OutlookAccess_to_the_store()
-        {
-            string root = TestLibrary.NewRoot();
-            string store = MakeStore(root);
-            EmailWrapper wrapper = new OutlookWrapper();
-            Assert.True(wrapper.logon(wrapper.getDefaultProfile()));
-            AddressFolder inbox = wrapper.getAllFolders().Cast<AddressFolder>().Single(f => f.folderName == "Inbox");
-            var msg = new AddressEmail(inbox.profile, Encoding.UTF8.GetBytes("/Inbox/a.eml"), inbox.storeId);
-            OutlookObject obj;
-            Assert.True(wrapper.getMessage(msg, out obj, false));
-            Assert.Equal("Planning", obj.headline);
-            Assert.Equal(EmailObjectType.Msg, obj.type);
-
-            wrapper.launchObject(msg);
-            wrapper.newMailMsg("alice@example.org");
-            Assert.True(wrapper.saveAsObject(msg, Path.Combine(root, "saved.msg")));
-            Assert.Contains("kiwi meeting", File.ReadAllText(Path.Combine(root, "saved.msg")));
-            string extracted = wrapper.extractAttachment(msg.getCloneWithAttachment(0, "plan.txt"), root);
-            Assert.Equal("mango agenda", File.ReadAllText(extracted).Trim());
-            string actions = File.ReadAllText(Path.Combine(store, "outlook-actions.txt"));
-            Assert.Contains("display-item\t/Inbox/a.eml", actions);
-            Assert.Contains("new-mail\talice@example.org", actions);
         }
     }
 }

@@ -66,7 +66,15 @@ namespace Synopsis.Tests
             try
             {
                 // the report goes to the server in the code, through the proxy the dialog stores
-                Assert.True(ProxyMgr.setProxySettings(true, "127.0.0.1", port, "user", "secret"));
+                using (var dialog = new Synopsis.Products.ProxyForm())
+                {
+                    dialog.useProxy.Checked = true;
+                    dialog.host.Text = "127.0.0.1";
+                    dialog.port.Text = port.ToString();
+                    dialog.user.Text = "user";
+                    dialog.pwd.Text = "secret";
+                    Assert.True(dialog.save());
+                }
                 bool useProxy; string host, user, pwd; int savedPort;
                 ProxyMgr.getProxySettings(out useProxy, out host, out savedPort, out user, out pwd);
                 Assert.Equal(new object[] { true, "127.0.0.1", port, "user", "secret" }, new object[] { useProxy, host, savedPort, user, pwd });

@@ -23,11 +23,13 @@ namespace Synopsis.Tests
         /// <summary>
         /// The window on its own UI thread, over the user's one active library: all kinds of files,
         /// twelve that hold "kilo" (six of March 2005, four of July 2008, two of January 2010) and one
-        /// whose text has an ampersand.
+        /// whose text has an ampersand; and an e-mail library over the store of EmailTests.MakeStore.
         /// </summary>
         public class Window : IDisposable
         {
             public TestLibrary Lib = TestLibrary.WithAllKinds();
+            public TestLibrary Mail;
+            public string Store;
             public SearchGui Gui;
             public AxWebBrowser Browser;
             readonly string userEnv = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
@@ -42,10 +44,12 @@ namespace Synopsis.Tests
                 }
                 Lib.Write("mike.txt", "mike & oscar");
                 Lib.Index("-fullindex", "-files");
+                Mail = EmailTests.MailLibrary(out Store);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Lib.Root, "cfg"));
                 ConfigMgr.copyUserFiles();
                 ConfigMgr.init();
                 ConfigMgr.markNewActiveLib(Lib.Lib);
+                ConfigMgr.markNewActiveLib(Mail.Lib);
                 ConfigMgr.commitMarkedLibs();
                 var shown = new ManualResetEvent(false);
                 ui = new Thread(() =>
@@ -120,6 +124,41 @@ namespace Synopsis.Tests
             {
                 string href = Href(linkText);
                 return Act(() => Browser.Navigate(href));
+            }
+
+            /// <summary>
+            /// Follows a link that leads to no new page; the window handles the click on its next turn.
+            /// </summary>
+            public void Launch(string href)
+            {
+                Gui.Invoke(new MethodInvoker(() => Browser.Navigate(href)));
+                Gui.Invoke(new MethodInvoker(() => { }));
+            }
+
+            /// <summary>
+            /// Follows the link to the window's context menu and picks the item: the menu runs its own
+            /// loop, so the item is picked from inside it.
+            /// </summary>
+            public void Pick(string menuField, string href, string text)
+            {
+                var menu = Field<ContextMenu>(menuField);
+                var picked = new ManualResetEvent(false);
+                EventHandler pick = delegate
+                {
+                    Gui.BeginInvoke(new MethodInvoker(() =>
+                    {
+                        menu.MenuItems.Cast<MenuItem>().Single(m => m.Text.Replace("&", "") == text).PerformClick();
+                        typeof(ContextMenu).GetMethod("Hide", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(menu, null);
+                        picked.Set();
+                    }));
+                };
+                menu.Popup += pick;
+                try
+                {
+                    Launch(href);
+                    Assert.True(picked.WaitOne(20000), "no context menu");
+                }
+                finally { menu.Popup -= pick; }
             }
 
             public string Menu(string text)
@@ -271,27 +310,39 @@ namespace Synopsis.Tests
         public void Copy_path_in_the_context_menu_of_a_file_puts_its_path_on_the_clipboard()
         {
             w.Enter("mike");
-            string options = w.Href("Click for options");
-            var menu = w.Field<ContextMenu>("fileMenu");
-            var picked = new ManualResetEvent(false);
-            // the menu runs its own loop: the item is picked from inside it
-            EventHandler pick = delegate
-            {
-                w.Gui.BeginInvoke(new MethodInvoker(() =>
-                {
-                    menu.MenuItems.Cast<MenuItem>().Single(m => m.Text.Replace("&", "") == "Copy path").PerformClick();
-                    typeof(ContextMenu).GetMethod("Hide", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(menu, null);
-                    picked.Set();
-                }));
-            };
-            menu.Popup += pick;
-            try
-            {
-                w.Gui.Invoke(new MethodInvoker(() => w.Browser.Navigate(options)));
-                Assert.True(picked.WaitOne(20000), "no context menu");
-            }
-            finally { menu.Popup -= pick; }
+            w.Pick("fileMenu", w.Href("Click for options"), "Copy path");
             Assert.Equal(Path.Combine(w.Lib.Seed, "mike.txt"), w.On(() => Clipboard.GetText()));
+        }
+
+        [Fact]
+        public void Email_results_are_found_by_a_word_of_the_message_its_sender_and_the_text_of_its_attachment_but_not_in_an_excluded_folder()
+        {
+            Assert.Matches(@"E-mails \(1\)\r\nResults 1 - 1\r\nalice@example\.org > bob@example\.org\r\n.+\r\nPlanning\r\nkiwi meeting tomorrow\r\nInbox", w.Enter("kiwi"));
+            string page = w.Enter("carol@example.org");
+            Assert.Matches(@"E-mails \(1\)\r\nResults 1 - 1\r\ncarol@example\.org > bob@example\.org\r\n.+\r\nOld\r\nlemon archive\r\n", page);
+            Assert.Matches(@"E-mail addresses \(1\)\r\nResults 1 - 1\r\ncarol@example\.org\r\n", page);
+            Assert.Matches(@"Files \(1\)\r\nResults 1 - 1\r\nplan\.txt \(12 Bytes\) in e-mail\r\n.+\r\nmango agenda\r\n", w.Enter("mango"));
+            Assert.DoesNotContain("Results", w.Enter("nectarine"));
+            Assert.DoesNotContain("dave", w.Enter("bob"));
+        }
+
+        [Fact]
+        public void Email_results_open_the_message_or_its_folder_save_it_extract_its_attachment_and_write_to_or_copy_an_address()
+        {
+            string actions = Path.Combine(w.Store, "outlook-actions.txt");
+            w.Enter("kiwi");
+            w.Launch(w.Href("alice@example.org"));
+            w.Launch(w.Href("Inbox"));
+            w.Pick("fileMenu", w.Href("Click for options"), "Copy");
+            Assert.Contains("kiwi meeting tomorrow", File.ReadAllText(w.On(() => Clipboard.GetText())));
+            w.Enter("mango");
+            w.Launch(w.Href("plan.txt"));
+            Assert.Equal("mango agenda", File.ReadAllText(Path.Combine(ConfigMgr.launchDir, "plan.txt")).Trim());
+            w.Enter("bob");
+            w.Launch(w.Href("bob@example.org"));
+            Assert.Equal("display-item\t/Inbox/a.eml\ndisplay-folder\t/Inbox\nnew-mail\tbob@example.org\n", File.ReadAllText(actions));
+            w.Pick("emailAdrMenu", w.On(() => w.Browser.Links.Last(l => l.Text == "Click for options").Href), "Copy");
+            Assert.Equal("bob@example.org", w.On(() => Clipboard.GetText()));
         }
 
         [Fact]
@@ -299,7 +350,7 @@ namespace Synopsis.Tests
         {
             w.Enter("kilo");
             string html = w.On(() => w.Browser.CurrentHtml);
-            w.Gui.Invoke(new MethodInvoker(() => w.Browser.Navigate("http://example.org/")));
+            w.Launch("http://example.org/");
             Assert.Equal(html, w.On(() => w.Browser.CurrentHtml));
         }
     }
