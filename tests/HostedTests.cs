@@ -79,6 +79,10 @@ namespace Synopsis.Tests
                 ProxyMgr.getProxySettings(out useProxy, out host, out savedPort, out user, out pwd);
                 Assert.Equal(new object[] { true, "127.0.0.1", port, "user", "secret" }, new object[] { useProxy, host, savedPort, user, pwd });
                 Thread.Sleep(500);
+                Assert.True(ProxyMgr.getProxySettingsOk());
+                ProxyMgr.setProxySettings(true, "127.0.0.1", FreePort(), null, null);
+                Assert.False(ProxyMgr.getProxySettingsOk());
+                ProxyMgr.setProxySettings(true, "127.0.0.1", port, "user", "secret");
 
                 MethodInfo main = Type.GetType("Synopsis.DisplayCore.StartSynopsis, SynopsisSearch").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
                 var ui = new Thread(() => main.Invoke(null, null));

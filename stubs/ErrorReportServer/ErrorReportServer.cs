@@ -6,6 +6,8 @@
 // path, and files into <folder> (created if missing). Point ErrSender at it with the environment
 // variable ERROR_REPORT_URL=http://127.0.0.1:<port>/scoutSubmit.asp, or save it as the proxy
 // (ProxyMgr): a request sent through a proxy (absolute URL in the request line) is handled alike.
+// - A GET whose path ends in /proxytest/test.txt (the file AppMgmtUtils.CheckConnection fetches
+//   to test the proxy settings) is answered with the body "testok" and nothing is filed.
 // - Fields are read from the query string, then from the form body for those the query lacks.
 // - Answers (XML, as ParseResults reads it): <Error>User not valid: ...</Error> when ScoutUserName
 //   is missing or empty; likewise "Project not valid:" for ScoutProject and "Area not valid:" for
@@ -71,7 +73,9 @@ namespace Synopsis.Stubs
                values[key] = form[key];
 
          string answer;
-         if (string.IsNullOrEmpty(values["ScoutUserName"]))
+         if (request[0] == "GET" && url.EndsWith("/proxytest/test.txt"))
+            answer = "testok";
+         else if (string.IsNullOrEmpty(values["ScoutUserName"]))
             answer = "<Error>User not valid: ScoutUserName is missing or empty</Error>";
          else if (string.IsNullOrEmpty(values["ScoutProject"]) || values["ScoutProject"] == "-1")
             answer = "<Error>Project not valid: ScoutProject is missing or empty</Error>";
