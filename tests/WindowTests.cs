@@ -238,6 +238,8 @@ namespace Synopsis.Tests
             Assert.Contains("Pictures (1)", page);
             Assert.DoesNotContain("File names (", page);
             Assert.Contains("paper.pdf", w.Enter("zebra .pdf"));
+            Assert.Contains("paper.pdf", w.Type("zebr .pdf"));
+            Assert.DoesNotContain("paper.pdf", w.Type("zebr .txt"));
             Assert.DoesNotContain("Files (", w.Enter("kilo .pdf"));
             Assert.Contains("Files (12)", w.Enter("\"kilo lima\""));
             Assert.DoesNotContain("Files (", w.Enter("\"lima kilo\""));

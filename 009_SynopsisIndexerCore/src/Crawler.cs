@@ -394,7 +394,7 @@ namespace Synopsis.IndexerCore {
 			else if(len > 0) {
 				abstracter.writeAbstractFromText(id, text, len, key);
 			}
-			parseText(id, len, date);
+			parseText(id, len, date, ext);
 			if(type == FileType.Picture) {
 				contentMgr.insertPicture(id, date, 1, loc, size);
 			}
@@ -407,13 +407,17 @@ namespace Synopsis.IndexerCore {
 			return id;
 		}
 
-		private void parseText(uint id, int len, DateTime date) {
+		//ext: extension of the file the document stands for, null for none
+		private void parseText(uint id, int len, DateTime date, string ext) {
 			if(len <= 0) {
 				return;
 			}
 			text[len] = 0;
 			ArrayList atPositions;
 			parser.parse(text, 0, len + 1, id, false, 0, true, false, true, out atPositions);
+			if(ext != null) {
+				parser.addExtensionHit(ext);
+			}
 			TextAnalyzer.parseEmailAdr(id, text, len, atPositions, date, contentMgr, abstracter, hasher, parser);
 		}
 
@@ -428,6 +432,7 @@ namespace Synopsis.IndexerCore {
 			byte[] nameBytes = utf8.GetBytes(name + "\0");
 			ArrayList atPositions;
 			parser.parse(nameBytes, 0, nameBytes.Length, id, true, Consts.hitPrioFileName, true, true, false, out atPositions);
+			parser.addExtensionHit(Path.GetExtension(name));
 			return id;
 		}
 
@@ -485,7 +490,7 @@ namespace Synopsis.IndexerCore {
 				string title;
 				conv.getTitle(data, out title);
 				abstracter.writeAbstractFromSurfhistory(id, text, len, url, title);
-				parseText(id, len, date);
+				parseText(id, len, date, null);
 				contentMgr.insertSurfhistory(id, date, 1, toBytes(id), (uint)n);
 				ProgressMonitor.addProcessedItems(1);
 			}
@@ -543,7 +548,7 @@ namespace Synopsis.IndexerCore {
 				//subject, sender, recipients and body; the addresses in them become e-mail address documents
 				int len = Math.Min(ConverterMgr.convertEmail(obj, ref text), text.Length - 1);
 				abstracter.writeAbstractFromEmailItem(msgID, obj);
-				parseText(msgID, len, date);
+				parseText(msgID, len, date, null);
 				contentMgr.insertEmail(msgID, date, folderID, (byte)obj.type, (byte)Math.Min(obj.numAttachments, 255));
 			}
 			ArrayList attachments = new ArrayList();

@@ -26,6 +26,20 @@ namespace Synopsis.IndexerCore {
         }
 
         /// <summary>
+        /// Adds one hit to the document parsed last under the restrict id of its file's extension
+        /// (".pdf"), made as SearchFilter.setFilterExtension makes it, so that an n-gram search
+        /// with an extension filter finds the document.
+        /// </summary>
+        public void addExtensionHit(string ext) {
+            if (ext.Length > 1) {
+                byte[] id = new byte[5];
+                new HashUtils().getHashId40(ext.ToLower(), id);
+                id[0] |= 0x80;
+                coll.addHit(id, 0, 0);
+            }
+        }
+
+        /// <summary>
         /// Writes the char back as UTF-8 over the bytes it was read from, so the lowercase form
         /// must take as many bytes as the original.
         /// </summary>
