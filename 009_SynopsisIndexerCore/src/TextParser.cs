@@ -10,6 +10,7 @@ namespace Synopsis.IndexerCore {
     public class TextParser : IDisposable {
         private HitCollect coll;
         private Hasher hasher;
+        private HashUtils extensionHasher = new HashUtils();
         private const int maxWordLen = 20;
         private byte[] bytesPerChar; // number of bytes of each character of the current word
         
@@ -33,7 +34,7 @@ namespace Synopsis.IndexerCore {
         public void addExtensionHit(string ext) {
             if (ext.Length > 1) {
                 byte[] id = new byte[5];
-                new HashUtils().getHashId40(ext.ToLower(), id);
+                extensionHasher.getHashId40(ext.ToLower(), id);
                 id[0] |= 0x80;
                 coll.addHit(id, 0, 0);
             }
