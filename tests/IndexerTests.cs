@@ -48,14 +48,25 @@ namespace Synopsis.Tests
         }
 
         [Fact]
-        public void Full_index_of_the_ie_cache_ends_without_error()
+        public void Full_index_of_the_ie_cache_finds_its_pages_and_drops_those_gone()
         {
             var lib = new TestLibrary(indexFiles: false, indexIeCache: true);
-            string log = lib.Index("-fullindex", "-iecache");
-            // the cache reads as empty here: only its access logs that wininet is missing
-            Assert.DoesNotContain("not successful", log);
-            Assert.False(File.Exists(FileNames.getLibErrLog(lib.Lib)));
-            Assert.True(File.Exists(FileNames.getVersionApath(lib.Lib)));
+            string cache = Path.Combine(lib.Root, "cache");
+            Directory.CreateDirectory(cache);
+            File.WriteAllText(Path.Combine(cache, "a.htm"), "<html><head><title>Tulips</title></head><body>growing tulips</body></html>");
+            File.WriteAllText(Path.Combine(cache, "b.htm"), "<html><head><title>Orchids</title></head><body>growing orchids</body></html>");
+            File.WriteAllText(Path.Combine(cache, "p.jpg"), "<html><body>tulips picture</body></html>");
+            string[] lines = { "http://garden.example/tulips.html\ta.htm", "http://garden.example/orchids.html\tb.htm", "http://garden.example/tulip.jpg\tp.jpg" };
+            File.WriteAllLines(Path.Combine(cache, "index.txt"), lines);
+            Environment.SetEnvironmentVariable("IE_CACHE", cache);
+            Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-iecache"));
+            Assert.Equal(new[] { "http://garden.example/tulips.html" }, lib.Find("tulips"));
+            Assert.Equal(new[] { "http://garden.example/orchids.html" }, lib.Find("orchids"));
+
+            File.WriteAllLines(Path.Combine(cache, "index.txt"), new[] { lines[1], lines[2] });
+            Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-iecache"));
+            Assert.Empty(lib.Find("tulips"));
+            Assert.Equal(new[] { "http://garden.example/orchids.html" }, lib.Find("orchids"));
         }
 
         [Theory]

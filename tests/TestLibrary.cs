@@ -131,12 +131,13 @@ namespace Synopsis.Tests
         }
 
         /// <summary>
-        /// A file by its name, an attachment by its file name, a message by its path in the store.
+        /// A file by its name, an attachment by its file name, a page by its URL, a message by its path in the store.
         /// </summary>
         public static string Name(GenericAddress adr)
         {
             if (adr is AddressFileSystem) return Path.GetFileName(((AddressFileSystem)adr).filename);
             if (adr is AddressEmailAttachment) return ((AddressEmailAttachment)adr).filename;
+            if (adr is AddressUrl) return ((AddressUrl)adr).url;
             return Encoding.UTF8.GetString(((AddressEmail)adr).itemId);
         }
 
