@@ -143,6 +143,17 @@ namespace Synopsis.Tests
         }
 
         [Fact]
+        public void Encrypted_output_survives_the_next_encryption()
+        {
+            byte[] key = new byte[32], first, second, plain;
+            int firstLen, secondLen, plainLen;
+            Assert.True(Crypter.encrypt(key, Encoding.ASCII.GetBytes("first message"), 0, 13, out first, out firstLen));
+            Assert.True(Crypter.encrypt(key, Encoding.ASCII.GetBytes("second, longer message"), 0, 22, out second, out secondLen));
+            Assert.True(Crypter.decrypt(key, first, 0, firstLen, out plain, out plainLen));
+            Assert.Equal("first message", Encoding.ASCII.GetString(plain, 0, plainLen));
+        }
+
+        [Fact]
         public void Trial_date_is_read_back_after_it_is_written()
         {
             var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion");

@@ -62,6 +62,7 @@ namespace Synopsis.Tests
             Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-iecache"));
             Assert.Equal(new[] { "http://garden.example/tulips.html" }, lib.Find("tulips"));
             Assert.Equal(new[] { "http://garden.example/orchids.html" }, lib.Find("orchids"));
+            Assert.Equal(2, lib.Locations().getEntriesAll(LocationType.Url).Length);
 
             File.WriteAllLines(Path.Combine(cache, "index.txt"), new[] { lines[1], lines[2] });
             Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-iecache"));

@@ -141,16 +141,25 @@ namespace Synopsis.Tests
             return Encoding.UTF8.GetString(((AddressEmail)adr).itemId);
         }
 
+        bool IsA => File.Exists(FileNames.getVersionApath(Lib)) && (!File.Exists(FileNames.getVersionBpath(Lib)) ||
+            File.GetLastWriteTime(FileNames.getVersionApath(Lib)) >= File.GetLastWriteTime(FileNames.getVersionBpath(Lib)));
+
+        public LocationMgrBase Locations()
+        {
+            var locations = new LocationMgrBase(FileNames.getLocationFile(Lib), FileNames.getLocationAddressTable(Lib), FileNames.getLocationContentTable(Lib), null, true);
+            Assert.True(locations.openExisting(IsA));
+            return locations;
+        }
+
         void Read(string word, List<string> found, List<uint> ids)
         {
-            bool isA = File.Exists(FileNames.getVersionApath(Lib)) && (!File.Exists(FileNames.getVersionBpath(Lib)) ||
-                File.GetLastWriteTime(FileNames.getVersionApath(Lib)) >= File.GetLastWriteTime(FileNames.getVersionBpath(Lib)));
+            bool isA = IsA;
             ArrayList words;
             byte[] key = SearchUtils.parseSearchText(word, false, out words, null);
             var pointer = new FileHashTableRead(FileNames.getPointerHeader(Lib), FileNames.getPointerContent(Lib));
             var content = new ContentMgrBase(FileNames.getContentMgrAddressTable(Lib), FileNames.getContentMgrContentTable(Lib), true);
-            var locations = new LocationMgrBase(FileNames.getLocationFile(Lib), FileNames.getLocationAddressTable(Lib), FileNames.getLocationContentTable(Lib), null, true);
-            Assert.True(pointer.openExistingFileHash(isA) && content.openExisting(isA) && locations.openExisting(isA));
+            var locations = Locations();
+            Assert.True(pointer.openExistingFileHash(isA) && content.openExisting(isA));
             byte[] offset = new byte[4];
             if (!pointer.getEntry(key, offset))
                 return;

@@ -212,6 +212,7 @@ namespace Synopsis.Globals
                 webReq.ContentLength = bytes.Length;
                 System.IO.Stream reqStream = webReq.GetRequestStream();
                 reqStream.Write(bytes, 0, bytes.Length);
+                reqStream.Close();
 
                 response = webReq.GetResponse();
                 System.IO.Stream resStream = response.GetResponseStream();

@@ -29,13 +29,13 @@ namespace Synopsis.Globals
         {
             try
             {
-                if (writer == null)
-                {
-                    writer = new StreamWriter(ConfigMgr.logFile(), true);
-                }
                 if (exCollector == null)
                 {
                     exCollector = new ExceptionCollector(numErrMsgTrack);
+                }
+                if (writer == null)
+                {
+                    writer = new StreamWriter(ConfigMgr.logFile(), true);
                 }
             }
             catch (Exception)

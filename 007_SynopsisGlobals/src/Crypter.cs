@@ -139,8 +139,9 @@ namespace Synopsis.Globals
                 CryptoStream cs = new CryptoStream( msCrypt, ict, CryptoStreamMode.Write );
                 cs.Write(dataIn, from, len);
                 cs.FlushFinalBlock();
-                dataOut = msCrypt.GetBuffer();
                 dataOutLen = (int)msCrypt.Position;
+                dataOut = new byte[dataOutLen];
+                Array.Copy(msCrypt.GetBuffer(), dataOut, dataOutLen);
                 return true;
             }
             catch (Exception ex)

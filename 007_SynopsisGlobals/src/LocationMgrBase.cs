@@ -148,7 +148,7 @@ namespace Synopsis.Globals
 
 		/// <summary>
 		/// File-system locations span buckets 0 through 10 (see MathUtils.ticksToCrawlBucket); mail
-		/// uses its single bucket; other types get the empty range 0 to 0.
+		/// and web pages use their single buckets; other types get the range 0 to 0.
 		/// </summary>
 		private void getFromToMsb(Synopsis.Globals.LocationType type,out byte fromMsb,out byte toMsb)
 		{
@@ -161,6 +161,10 @@ namespace Synopsis.Globals
 				case LocationType.OutlookEmail:
 					fromMsb=LocationMgrBase.emailLocation;
 					toMsb=LocationMgrBase.emailLocation;
+					break;
+				case LocationType.Url:
+					fromMsb=LocationMgrBase.httpLocation;
+					toMsb=LocationMgrBase.httpLocation;
 					break;
 				default:
 					fromMsb=0;

@@ -85,7 +85,7 @@ namespace Synopsis.Globals
             matches=Regex.Matches(aText,aReplaceText,RegexOptions.IgnoreCase);
          foreach(Match aMatch in matches)
          {
-            if(aMatch.Index>startpos)
+            if(aMatch.Index+onewordBegin>startpos)
                sb.Append(aText.Substring(startpos,aMatch.Index-startpos+onewordBegin));
             sb.Append(beginTag);
             sb.Append(aText.Substring(aMatch.Index+onewordBegin,aMatch.Length-onewordBegin));

@@ -35,6 +35,8 @@ namespace Synopsis.Globals
 			stringRegions = graphics.MeasureCharacterRanges(text, font, rect, stringFormat);
 			
 			Rectangle measureRect = Rectangle.Round(stringRegions[0].GetBounds(graphics));
+			stringRegions[0].Dispose();
+			stringFormat.Dispose();
 			return new Size( measureRect.Width, measureRect.Height );
 		}
 	}
