@@ -318,6 +318,26 @@ namespace Synopsis.Tests
         }
 
         [Fact]
+        public void File_library_that_cannot_be_made_fails_the_change_and_leaves_the_old_one_of_its_drive()
+        {
+            var old = new TestLibrary();
+            roots.Add(old.Root);
+            // a file where the new library's folder goes
+            string blocked = FileUtils.deriveFinalLibPath("/", "calrarex_idx");
+            File.WriteAllText(blocked, "");
+            ArrayList delete, crawl, add;
+            try
+            {
+                Assert.False(WizFileUtils.createDeltaConfigFile(true, true, new StateLocalFiles { fileLibPaths = { old.Lib } },
+                    new StateLocalFiles { fileSeedPaths = { more } }, out delete, out crawl, out add));
+            }
+            finally
+            {
+                File.Delete(blocked);
+            }
+        }
+
+        [Fact]
         public void Commit_with_files_on_but_no_folder_is_refused_and_writes_nothing()
         {
             var wizard = new WizController(true);

@@ -91,9 +91,15 @@ namespace Synopsis.Wizards {
                 
             } catch (Exception e) {
                 Logging.errMsg("could not logon", e);
-                // Any exception from logon itself is reported with the same text as a missing
-                // profile.
-                message = ContentAccess.getString("err_noprofile");
+                message = ContentAccess.getString("err_nologon");
+
+                // the session may be open if reading the exclude folders failed
+                try {
+                    iFace.logoff();
+                } catch (Exception e1) {
+                    Logging.errMsg("err logoff", e1);
+                }
+
                 return false;
             }   
         }

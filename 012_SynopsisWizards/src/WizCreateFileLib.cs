@@ -37,7 +37,10 @@ namespace Synopsis.Wizards
                     StateLocalFiles changedState = dlgCreateLib.getCurrentState();
                     // Works out which paths to crawl, which to add without crawling, and which to
                     // delete, from the edited library and seed paths.
-                    WizFileUtils.changeLocalFileConfig(changedState.fileLibPaths, changedState.fileSeedPaths, out toCrawlPaths, out onlyAddPaths, out libsToDelete);
+                    if (!WizFileUtils.changeLocalFileConfig(changedState.fileLibPaths, changedState.fileSeedPaths, out toCrawlPaths, out onlyAddPaths, out libsToDelete))
+                    {
+                        return false;
+                    }
                 }
                 else
                 {

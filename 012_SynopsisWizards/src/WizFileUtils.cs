@@ -653,8 +653,10 @@ namespace Synopsis.Wizards {
                     }
 
                     // some selected
-                    changeLocalFileConfig(srcFiles.fileLibPaths, destFiles.fileSeedPaths,
-                                        out filesCrawl, out filesAdd, out libsToDelete);
+                    if (!changeLocalFileConfig(srcFiles.fileLibPaths, destFiles.fileSeedPaths,
+                                        out filesCrawl, out filesAdd, out libsToDelete)) {
+                        return false;
+                    }
                 }
 
                 return true;
@@ -734,8 +736,10 @@ namespace Synopsis.Wizards {
         /// <param name="activeLibPathsFiles"></param>
         /// <param name="selectedPaths"></param>
         /// <param name="toCrawlPaths"></param>
-        public static void changeLocalFileConfig(ArrayList activeLibPathsFiles, StringCollection selectedPaths, out ArrayList toCrawlPaths, out ArrayList onlyAddPaths, out ArrayList libsToDelete) {
+        /// <returns>false if a library could not be created</returns>
+        public static bool changeLocalFileConfig(ArrayList activeLibPathsFiles, StringCollection selectedPaths, out ArrayList toCrawlPaths, out ArrayList onlyAddPaths, out ArrayList libsToDelete) {
             toCrawlPaths = new ArrayList();
+            bool ok = true;
 
             // convert to list
             ArrayList libsToCreate = convertPathsToLibList(selectedPaths);
@@ -752,6 +756,7 @@ namespace Synopsis.Wizards {
                     // create subdir; shall not be there!
                     if (Directory.Exists(fileLibToCreate.libPath)) {
                         Logging.errMsg("try to create lib in existing dir! must delete first");
+                        ok = false;
                     } else {
                         try {
                             Directory.CreateDirectory(fileLibToCreate.libPath);
@@ -759,16 +764,19 @@ namespace Synopsis.Wizards {
                             // create lib config
                             if (!LibCreator.createLibConfig(fileLibToCreate.libPath, true, true, fileLibToCreate.seedPaths, false, null, false, isLocalPath(fileLibToCreate.libPath), true, ContentAccess.getString("description_file_lib"))) {
                                 Logging.errMsg("could not create lib in " + fileLibToCreate.libPath);
+                                ok = false;
                             } else {
                                 toCrawlPaths.Add(fileLibToCreate.libPath);
                             }
 
                         } catch (Exception e) {
                             Logging.errMsg("Could not create dir", e);
+                            ok = false;
                         }
                     }
                 }
             }
+            return ok;
         }
 
         /// <summary>
