@@ -27,9 +27,11 @@ namespace Synopsis.Install
                 // The install folder is taken from this assembly's location, so it must run from
                 // the installed directory.
                 string appPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                RegistryKey key = Registry.LocalMachine.OpenSubKey("Software", true);
-                RegistryKey mbKey = key.CreateSubKey("CALRAREX\\Enterprise Search 1.5");
-                mbKey.SetValue("installpath", appPath);
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey("Software", true))
+                using (RegistryKey mbKey = key.CreateSubKey("CALRAREX\\Enterprise Search 1.5"))
+                {
+                    mbKey.SetValue("installpath", appPath);
+                }
             }
             catch (Exception)
             {
@@ -41,10 +43,12 @@ namespace Synopsis.Install
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey("Software", true);
-                // Removes the whole CALRAREX tree, not only the installpath value written on
-                // install.
-                key.DeleteSubKeyTree("CALRAREX");
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey("Software", true))
+                {
+                    // Removes the whole CALRAREX tree, not only the installpath value written on
+                    // install.
+                    key.DeleteSubKeyTree("CALRAREX");
+                }
             }
             catch (Exception)
             {
@@ -53,8 +57,10 @@ namespace Synopsis.Install
             {
                 // The per-user tree is removed for the current user only; other users' entries
                 // stay.
-                RegistryKey key = Registry.CurrentUser.OpenSubKey("Software", true);
-                key.DeleteSubKeyTree("CALRAREX");
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software", true))
+                {
+                    key.DeleteSubKeyTree("CALRAREX");
+                }
             }
             catch (Exception)
             {
@@ -240,16 +246,21 @@ namespace Synopsis.Install
                 ConnectionOptions options = new ConnectionOptions();
                 ManagementScope scope = new ManagementScope(@"\\localhost\root\cimv2", options);
                 ObjectQuery query = new ObjectQuery("SELECT * FROM " + space);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-                ManagementObjectCollection results = searcher.Get();
-                // Only the first instance returned is read; an empty result set gives null, as
-                // does a missing property, since ToString on null throws and is caught.
-                foreach (ManagementObject result in results)
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    string ret = (result[val]).ToString();
-                    return ret;
+                    // Only the first instance returned is read; an empty result set gives null, as
+                    // does a missing property, since ToString on null throws and is caught.
+                    foreach (ManagementObject result in results)
+                    {
+                        using (result)
+                        {
+                            string ret = (result[val]).ToString();
+                            return ret;
+                        }
+                    }
+                    return null;
                 }
-                return null;
             }
             catch (Exception)
             {
