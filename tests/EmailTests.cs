@@ -49,12 +49,21 @@ namespace Synopsis.Tests
         [Fact]
         public void Full_index_of_emails_finds_messages_attachments_and_addresses_but_not_excluded_folders()
         {
-            var lib = MailLibrary(out _);
+            string store;
+            var lib = MailLibrary(out store);
             Assert.Equal(new[] { "/Inbox/a.eml" }, lib.Find("kiwi"));
             Assert.Equal(new[] { "/Archive/b.eml" }, lib.Find("lemon"));
             Assert.Equal(new[] { "plan.txt" }, lib.Find("mango"));
             Assert.Contains("address", lib.Find("carol"));
             Assert.Empty(lib.Find("nectarine"));
+
+            // a library config that records no machine serial allows any machine
+            LibConfig config = ConfigMgr.getLibConfig(lib.Lib);
+            config.osSerial = null;
+            SerializerUtils.serializeXml(config, FileNames.getLibraryConfig(lib.Lib));
+            File.WriteAllText(Path.Combine(store, "Inbox", "d.eml"), "From: erin@example.org\r\nSubject: New\r\n\r\nolive news\r\n");
+            Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-emails"));
+            Assert.Equal(new[] { "/Inbox/d.eml" }, lib.Find("olive"));
         }
     }
 }

@@ -64,10 +64,19 @@ namespace Synopsis.Tests
             Assert.Equal(new[] { "http://garden.example/orchids.html" }, lib.Find("orchids"));
             Assert.Equal(2, lib.Locations().getEntriesAll(LocationType.Url).Length);
 
-            File.WriteAllLines(Path.Combine(cache, "index.txt"), new[] { lines[1], lines[2] });
+            File.WriteAllText(Path.Combine(cache, "c.htm"), "<html><head><title>Lilies</title></head><body>growing lilies</body></html>");
+            File.WriteAllLines(Path.Combine(cache, "index.txt"), new[] { lines[1], lines[2], "http://garden.example/lilies.html\tc.htm" });
             Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-iecache"));
             Assert.Empty(lib.Find("tulips"));
             Assert.Equal(new[] { "http://garden.example/orchids.html" }, lib.Find("orchids"));
+            Assert.Equal(new[] { "http://garden.example/lilies.html" }, lib.Find("lilies"));
+
+            // a later run stopped before it persisted: its marker and location rollback log are left and rolled back
+            File.WriteAllText(FileNames.getInProcessApath(lib.Lib), "");
+            File.WriteAllText(FileNames.getLocationRollback(lib.Lib), "");
+            File.WriteAllLines(Path.Combine(cache, "index.txt"), new[] { lines[1] });
+            Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-iecache"));
+            Assert.Empty(lib.Find("lilies"));
         }
 
         [Theory]

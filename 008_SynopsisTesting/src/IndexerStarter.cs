@@ -204,9 +204,10 @@ namespace Synopsis.Testing
                 {
                     Logging.infoMsg("Attempt to index " + libPath,null);
 
+                    SingleLibIndexer sli = null;
                     try
                     {
-                        SingleLibIndexer sli = new SingleLibIndexer(libPath, ConfigMgr.tempDir());
+                        sli = new SingleLibIndexer(libPath, ConfigMgr.tempDir());
 
                         //obtain lock - will be released at program end / failure 
                         if ((sli.preCheckOk() == true) && (sli.acquireLock() == true))
@@ -253,9 +254,9 @@ namespace Synopsis.Testing
                                 success = true; // it is not really a failure of the system, thus pretend success
                             }
 
-                            // writeLog runs before Dispose so it still has a live indexer. Both
-                            // calls are skipped when an exception escapes the crawl, in which case
-                            // the catch below only logs it.
+                            // writeLog runs before Dispose so it still has a live indexer. When an
+                            // exception escapes the crawl, writeLog is skipped and the catch below
+                            // logs it; Dispose then runs in the finally.
                             sli.writeLog(success);
                             sli.Dispose();
                             sli = null;
@@ -273,6 +274,13 @@ namespace Synopsis.Testing
                     catch (Exception e0)
                     {
                         Logging.errMsg("init of idx not successful " + libPath,e0);
+                    }
+                    finally
+                    {
+                        if (sli != null)
+                        {
+                            sli.Dispose();
+                        }
                     }
                 }
             }

@@ -24,7 +24,7 @@ namespace Synopsis.IndexerCore {
         public BlockCache(FileStream baseStream) {
             this.hashFile = baseStream;
             // Block count is taken from the file length; a trailing partial block is not counted.
-            this.numBlocksAllocated = (int)hashFile.Length / BlockCache.blockSizeHD;
+            this.numBlocksAllocated = (int)(hashFile.Length / BlockCache.blockSizeHD);
         }
 
         public int blocksAllocated() {
@@ -75,7 +75,7 @@ namespace Synopsis.IndexerCore {
                 if (blocknum == this.numBlocksAllocated) {
                     this.numBlocksAllocated++;
                 }
-                this.hashFile.Seek(blocknum * BlockCache.blockSizeHD, SeekOrigin.Begin);
+                this.hashFile.Seek((long)blocknum * BlockCache.blockSizeHD, SeekOrigin.Begin);
                 this.hashFile.Write(block, 0, BlockCache.blockSizeHD);
             } else {
                 //keep counter up to date if new block is written
@@ -113,7 +113,7 @@ namespace Synopsis.IndexerCore {
         private void commitSlotToDisk(int slot) {
             if (this.blockChanged[slot]) {
                 int blockIdx = this.slots[slot];
-                int blocksAllocated = (int)this.hashFile.Length / BlockCache.blockSizeHD;
+                int blocksAllocated = (int)(this.hashFile.Length / BlockCache.blockSizeHD);
                 //check if block has been allocated - if not allocate it
                 if (blockIdx > blocksAllocated) {
                     this.hashFile.Seek(this.hashFile.Length, SeekOrigin.Begin);
@@ -122,7 +122,7 @@ namespace Synopsis.IndexerCore {
                         this.hashFile.Write(this.cache, slot * BlockCache.blockSizeHD, BlockCache.blockSizeHD);
                     }
                 } else {//write block
-                    this.hashFile.Seek(blockIdx * BlockCache.blockSizeHD, SeekOrigin.Begin);
+                    this.hashFile.Seek((long)blockIdx * BlockCache.blockSizeHD, SeekOrigin.Begin);
                     this.hashFile.Write(this.cache, slot * BlockCache.blockSizeHD, BlockCache.blockSizeHD);
                 }
                 this.blockChanged[slot] = false;
@@ -131,7 +131,7 @@ namespace Synopsis.IndexerCore {
 
         public bool readBlock(byte[] block, int blocknum) {
             if (this.directMode) {
-                this.hashFile.Seek(blocknum * BlockCache.blockSizeHD, SeekOrigin.Begin);
+                this.hashFile.Seek((long)blocknum * BlockCache.blockSizeHD, SeekOrigin.Begin);
                 this.hashFile.Read(block, 0, BlockCache.blockSizeHD);
             } else {
                 if (this.blockPositions.ContainsKey(blocknum)) {
@@ -141,7 +141,7 @@ namespace Synopsis.IndexerCore {
                         block[i] = this.cache[copyFrom + i];
                     }
                 } else {
-                    this.hashFile.Seek(blocknum * BlockCache.blockSizeHD, SeekOrigin.Begin);
+                    this.hashFile.Seek((long)blocknum * BlockCache.blockSizeHD, SeekOrigin.Begin);
                     this.hashFile.Read(block, 0, BlockCache.blockSizeHD);
                     this.slots[this.firstFree] = blocknum;
                     this.blockChanged[this.firstFree] = false;

@@ -100,7 +100,7 @@ namespace Synopsis.IndexerCore
 			
 			FileStream hashFileRollback=null;
 			int numbBlocks=0;
-			int blockLocInFile;
+			long blockLocInFile;
 			byte[] writeBytes;
 			int i;
 
@@ -110,7 +110,7 @@ namespace Synopsis.IndexerCore
 				// Each rollback record is a 4-byte big-endian block number followed by the
 				// 4096-byte block image; a trailing partial record is ignored by the integer
 				// division.
-				numbBlocks = (int)hashFileRollback.Length/(blockSizeHD+4); //write num block and block itself
+				numbBlocks = (int)(hashFileRollback.Length/(blockSizeHD+4)); //write num block and block itself
 
                 hashFileBase = new FileStream(pathHashFile, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
 
@@ -287,8 +287,8 @@ namespace Synopsis.IndexerCore
 			}
 			rollbackFile=null;
 		
-			// In async mode only the pointer file is flushed and closed; the address table is not
-			// persisted and the hash file is left alone.
+			// In async mode the pointer file is flushed and closed, and the hash file when one was
+			// opened; the address table is not persisted.
 			if (procAsync)
 			{
 				if (streamPointerBuf != null)
@@ -299,6 +299,10 @@ namespace Synopsis.IndexerCore
 				if (streamPointer != null)
 				{
 					streamPointer.Close();
+				}
+				if (cache != null)
+				{
+					closeHashTable();
 				}
 				return;
 			}
@@ -515,7 +519,7 @@ namespace Synopsis.IndexerCore
 			{
 				try
 				{
-					streamPointer = new FileStream(pathAsyncFile,FileMode.OpenOrCreate,FileAccess.Write,FileShare.None);
+					streamPointer = new FileStream(pathAsyncFile,FileMode.Create,FileAccess.Write,FileShare.None);
 					streamPointerBuf = new BufferedStream(streamPointer,bufSize);
 				}
 				catch(Exception e)

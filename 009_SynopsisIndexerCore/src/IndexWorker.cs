@@ -69,11 +69,13 @@ namespace Synopsis.IndexerCore
 
 		/// <summary>
 		/// Runs one indexing pass on the library; on any exception the lock is force-released and
-		/// failure is raised.
+		/// failure is raised, unless an outcome was raised already.
 		/// </summary>
 		public void work()
 		{
 			SingleLibIndexer lib = null;
+			// Set once the outcome is raised, so a throwing listener does not add a failure.
+			bool raised = false;
 			try 
 			{
 				// Start is raised before the lock attempt, so listeners see it even when the
@@ -122,6 +124,7 @@ namespace Synopsis.IndexerCore
 					// reclaimed before listeners run.
 					lib = null;
 					GC.Collect();
+					raised = true;
 					if (ok)
 						OnIndexingSuccess();
 					else
@@ -129,6 +132,7 @@ namespace Synopsis.IndexerCore
 				}
 				else
 				{
+					raised = true;
 					OnIndexingLocked();
 				}
 			} 
@@ -141,7 +145,8 @@ namespace Synopsis.IndexerCore
 					lib.releaseLockForced();
 				lib = null;
 				GC.Collect();
-				OnIndexingFailure();
+				if (!raised)
+					OnIndexingFailure();
 			}
 			catch (Exception e) 
 			{
@@ -150,7 +155,8 @@ namespace Synopsis.IndexerCore
 					lib.releaseLockForced();
 				lib = null;
 				GC.Collect();
-				OnIndexingFailure();
+				if (!raised)
+					OnIndexingFailure();
 			} 
 		}
 	}

@@ -285,6 +285,14 @@ namespace Synopsis.IndexerCore {
 				Logging.errMsg("could not delete pointer rollback file, continue", e);
 			}
 
+			// The IE file's backup (see LocationMgrWriter) belongs to the run it was taken in; left
+			// in place, a later rollback would restore it over newer data.
+			try {
+				File.Delete(FileNames.getIeLocationfile(indexDir) + ".bak");
+			}catch(Exception e) {
+				Logging.warnMsg("could not delete backup of the IE location file", e);
+			}
+
 			return;
 		}
 
@@ -432,7 +440,7 @@ namespace Synopsis.IndexerCore {
 			ArrayList subsetList;
 			try {
 				subsetList = locationMgr.getEntriesSubset(thisIteration, 1, 0);
-				Logging.infoMsg("Subset Length: " + subsetList.Count, null);
+				Logging.infoMsg("Subset Length: " + (subsetList == null ? 0 : subsetList.Count), null);
 			}catch(Exception e) {
 				Logging.errMsg("could not get subset ",e);
 				return false;

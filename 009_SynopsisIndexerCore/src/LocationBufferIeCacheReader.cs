@@ -82,6 +82,7 @@ namespace Synopsis.IndexerCore
 				if (locLen!=getNumBytesRequired(numEntries))
 				{
 					initOK=false;
+					this.numEntries=0;
 					Logging.errMsg("length does not match num entries");
 					return;
 				}

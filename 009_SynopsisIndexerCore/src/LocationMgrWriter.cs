@@ -264,6 +264,7 @@ namespace Synopsis.IndexerCore
                     catch (Exception e)
                     {
                         Logging.errMsg("could not make backup of locfileIE", e);
+                        close();
                         return false;
                     }
 
@@ -278,6 +279,7 @@ namespace Synopsis.IndexerCore
                             Logging.errMsg("could not write data to locfileie", null);
                             fs.Close();
                             fs = null;
+                            close();
                             return false;
                         }
                         fs.Close();
@@ -286,6 +288,7 @@ namespace Synopsis.IndexerCore
                     catch (Exception e)
                     {
                         Logging.errMsg("could not persist locfileIE", e);
+                        close();
                         return false;
                     }
                     finally
@@ -362,7 +365,7 @@ namespace Synopsis.IndexerCore
         }
 
         /// <summary>
-        /// Write errors are only logged, so callers are not told that data was lost.
+        /// Write errors are logged and passed on, so callers do not go on as if the data were written.
         /// </summary>
         public void write(byte[] content, int from, int len)
         {
@@ -374,6 +377,7 @@ namespace Synopsis.IndexerCore
             {
                 Logging.errMsg("error writing buffer in LocationMgr" + from.ToString() +" " +
                     len.ToString() + " " + content.Length.ToString(), e);
+                throw;
             }
         }
 

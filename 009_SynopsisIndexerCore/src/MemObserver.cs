@@ -175,9 +175,13 @@ namespace Synopsis.IndexerCore
                 if (Directory.Exists(path))
                 {
                     ulong free, totalBytes, availableBytes;
-                    GetDiskFreeSpaceEx(path, out free, out totalBytes, out availableBytes);
-                    // Dividing by 1024*1024 gives whole MB. For example, 5 GB gives 5120.
-                    return (int)(availableBytes / (1024 * 1024));
+                    // A failed call (0) counts as a failed check.
+                    if (GetDiskFreeSpaceEx(path, out free, out totalBytes, out availableBytes) == 0)
+                    {
+                        return -1;
+                    }
+                    // The bytes available to the caller, in whole MB. For example, 5 GB gives 5120.
+                    return (int)(free / (1024 * 1024));
                 }
                 else
                 {

@@ -154,8 +154,8 @@ namespace Synopsis.IndexerCore
                         Logging.warnMsg("tried to index emails, but wrong user", null);
                         return false;
                     }
-                    // Unlike preCheckOk, a null osSerial here is treated as set and has to match.
-                    if (libConfig.osSerial != String.Empty &&  libConfig.osSerial != ConfigMgr.getOsSerial())
+                    // As in preCheckOk, an empty or missing osSerial allows any machine.
+                    if (libConfig.osSerial != null && libConfig.osSerial != String.Empty &&  libConfig.osSerial != ConfigMgr.getOsSerial())
                     {
                         Logging.warnMsg("user matched, but osserial not", null);
                         return false;
@@ -371,6 +371,8 @@ namespace Synopsis.IndexerCore
                 catch (Exception e)
                 {
                     Logging.errMsg("could not crawl subset ", e);
+                    mgr.indexCancel();
+                    mgr.cleanupTemp();
                     mgr = null;
                     return false;
                 }

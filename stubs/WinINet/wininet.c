@@ -5,10 +5,12 @@
  * - FindFirstUrlCacheEntryA / FindNextUrlCacheEntryA enumerate the IE cache. The cache is the
  *   folder named by the environment variable IE_CACHE: its index.txt holds one entry a line,
  *   "URL<TAB>file", the file relative to the folder or absolute. Unset or missing: an empty cache.
- *   Each entry gives its URL, its local file and LastSyncTime (the file's modification time).
+ *   Each entry gives its URL, its local file, LastSyncTime (the file's modification time) and
+ *   LastAccessTime (its access time).
  *   A call with no or too small a buffer reports the size it needs (ERROR_INSUFFICIENT_BUFFER);
  *   the end gives ERROR_NO_MORE_ITEMS. The error goes through errno, which Mono reads as the last
  *   error.
+ * - FindCloseUrlCache ends an enumeration.
  * - InternetGetConnectedState: connected through a LAN.
  */
 #include <errno.h>
@@ -111,6 +113,9 @@ static int nextEntry(CacheEnum *e, INTERNET_CACHE_ENTRY_INFOA *info, uint32_t *b
         uint64_t ticks = ((uint64_t)st.st_mtim.tv_sec + 11644473600ULL) * 10000000ULL + st.st_mtim.tv_nsec / 100;
         info->LastSyncTime.dwLowDateTime = (uint32_t)ticks;
         info->LastSyncTime.dwHighDateTime = (uint32_t)(ticks >> 32);
+        ticks = ((uint64_t)st.st_atim.tv_sec + 11644473600ULL) * 10000000ULL + st.st_atim.tv_nsec / 100;
+        info->LastAccessTime.dwLowDateTime = (uint32_t)ticks;
+        info->LastAccessTime.dwHighDateTime = (uint32_t)(ticks >> 32);
         info->dwSizeLow = (uint32_t)st.st_size;
         info->dwSizeHigh = (uint32_t)((uint64_t)st.st_size >> 32);
     }
@@ -137,6 +142,12 @@ int FindNextUrlCacheEntryA(CacheEnum *e, INTERNET_CACHE_ENTRY_INFOA *info, uint3
         errno = error;
         return 0;
     }
+    return 1;
+}
+
+int FindCloseUrlCache(CacheEnum *e)
+{
+    freeEnum(e);
     return 1;
 }
 
