@@ -74,9 +74,10 @@ namespace Synopsis.Tests
             // a later run stopped before it persisted: its marker and location rollback log are left and rolled back
             File.WriteAllText(FileNames.getInProcessApath(lib.Lib), "");
             File.WriteAllText(FileNames.getLocationRollback(lib.Lib), "");
-            File.WriteAllLines(Path.Combine(cache, "index.txt"), new[] { lines[1] });
+            File.WriteAllLines(Path.Combine(cache, "index.txt"), new[] { lines[1], lines[0] });
             Assert.DoesNotContain("ERR:", lib.Index("-fullindex", "-iecache"));
             Assert.Empty(lib.Find("lilies"));
+            Assert.Equal(new[] { "http://garden.example/tulips.html" }, lib.Find("tulips"));
         }
 
         [Theory]

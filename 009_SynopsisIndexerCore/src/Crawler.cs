@@ -466,7 +466,13 @@ namespace Synopsis.IndexerCore {
 			}
 			seen.Add(id, null);
 			uint locID;
-			if(!locationMgr.getIeCacheEntry(id, true, out locID) && !contentMgr.existsEntry(id)) {
+			bool known = locationMgr.getIeCacheEntry(id, true, out locID);
+			if(!known && contentMgr.existsEntry(id)) {
+				//dropped from the cache on an earlier run and back now: its url record and location again
+				appendUrl(id, url);
+				ensureLoc(id, toBytes(id));
+			}
+			else if(!known) {
 				int n;
 				FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 				try {
@@ -478,13 +484,7 @@ namespace Synopsis.IndexerCore {
 				if(!CrawlerUtils.hasHtmlTag(data, n)) {
 					return;
 				}
-				//Url record: [0] type, [1..4] length, [5..] url UTF-8
-				byte[] urlBytes = utf8.GetBytes(url);
-				byte[] rec = new byte[5 + urlBytes.Length];
-				rec[0] = (byte)LocationType.Url;
-				putInt(rec, 1, rec.Length);
-				urlBytes.CopyTo(rec, 5);
-				append(id, rec, rec.Length, LocationMgrBase.httpLocation);
+				appendUrl(id, url);
 				ConverterHtml conv = new ConverterHtml();
 				int len = Math.Min(Math.Max(conv.process(data, n, text), 0), text.Length - 1);
 				string title;
@@ -622,6 +622,16 @@ namespace Synopsis.IndexerCore {
 					contentMgr.removeLocation(id, loc);
 				}
 			}
+		}
+
+		//Url record: [0] type, [1..4] length, [5..] url UTF-8
+		private void appendUrl(uint id, string url) {
+			byte[] urlBytes = utf8.GetBytes(url);
+			byte[] rec = new byte[5 + urlBytes.Length];
+			rec[0] = (byte)LocationType.Url;
+			putInt(rec, 1, rec.Length);
+			urlBytes.CopyTo(rec, 5);
+			append(id, rec, rec.Length, LocationMgrBase.httpLocation);
 		}
 
 		private void append(uint id, byte[] rec, int len, byte bucket) {
