@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Synopsis.Globals;
 using Synopsis.IndexerCore;
 using UglyToad.PdfPig.Content;
@@ -108,6 +109,54 @@ namespace Synopsis.Tests
             int n = new ConverterPdf().process(Path.Combine(d, "a.pdf"), text);
             Assert.Contains("quiet harbour", System.Text.Encoding.UTF8.GetString(text, 0, n));
             Assert.Equal(0, new ConverterPdf().process(Path.Combine(d, "missing.pdf"), text));
+        }
+
+        [Fact]
+        public void Text_keeps_plus_signs_and_latin1_letters_and_mail_text_is_cut_between_whole_chars()
+        {
+            var text = new byte[100];
+            byte[] txt = Encoding.GetEncoding("iso-8859-1").GetBytes("c+d caf\u00e9");
+            Assert.Equal("c+d caf\u00e9 ", Encoding.UTF8.GetString(text, 0, new ConverterTxt().process(txt, txt.Length, text)));
+            var buf = new byte[0];
+            Assert.Equal(999999, ConverterMgr.convertEmail(new OutlookObject { body = new string('a', 999996) + "\U0001F600" }, ref buf));
+        }
+
+        [Fact]
+        public void Id3v23_frames_of_128_bytes_and_a_last_frame_at_the_tag_end_are_read()
+        {
+            byte[] mp3 = TestLibrary.Ascii("ID3").Concat(new byte[] { 3, 0, 0, 0, 0, 1, 98 })
+                .Concat(TestLibrary.Ascii("TXXX")).Concat(new byte[] { 0, 0, 0, 200, 0, 0, 0 }).Concat(TestLibrary.Ascii("kiwi".PadRight(199)))
+                .Concat(TestLibrary.Ascii("TIT2")).Concat(new byte[] { 0, 0, 0, 6, 0, 0, 0 }).Concat(TestLibrary.Ascii("mango")).Concat(new byte[300]).ToArray();
+            var text = new byte[1000];
+            string conv = Encoding.UTF8.GetString(text, 0, new ConverterMp3().process(mp3, mp3.Length, text));
+            Assert.Contains("kiwi", conv);
+            Assert.Contains("mango", conv);
+            string tags = null;
+            Assert.True(IDv3Extract.extractID3v2(mp3, 0, mp3.Length, ref tags));
+            Assert.Contains("kiwi", tags);
+            Assert.Contains("mango", tags);
+        }
+
+        [Fact]
+        public void Xls_strings_after_an_empty_one_and_after_runs_split_by_a_continue_record_are_read()
+        {
+            // "", "lemon" with two formatting runs of which the second lies in the CONTINUE record, "quince"
+            byte[] xls = TestLibrary.Ole(new byte[] { 0xFC, 0 }.Concat(TestLibrary.Le(25, 2)).Concat(TestLibrary.Le(3, 4)).Concat(TestLibrary.Le(3, 4))
+                .Concat(new byte[] { 0, 0, 0, 5, 0, 8, 2, 0 }).Concat(TestLibrary.Ascii("lemon")).Concat(new byte[4])
+                .Concat(new byte[] { 0x3C, 0, 13, 0, 0, 0, 0, 0, 6, 0, 0 }).Concat(TestLibrary.Ascii("quince")).ToArray());
+            var text = new byte[1000];
+            Assert.Equal("\rlemon\rquince\r", Encoding.UTF8.GetString(text, 0, new ConverterXls().process(xls, xls.Length, text)));
+        }
+
+        [Fact]
+        public void String_ids_hash_the_lowercase_form_even_when_it_needs_more_bytes()
+        {
+            string upper = new string('\u023A', 300);
+            var res = new byte[4];
+            new Hasher().getHashID32string(upper, res, 0);
+            uint id = new Hasher().getHashID32string(upper);
+            Assert.Equal(new Hasher().getHashID32string(upper.ToLowerInvariant()), id);
+            Assert.Equal(id, (uint)(res[0] << 24 | res[1] << 16 | res[2] << 8 | res[3]));
         }
     }
 }

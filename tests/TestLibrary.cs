@@ -78,9 +78,9 @@ namespace Synopsis.Tests
             return t;
         }
 
-        static byte[] Ascii(string s) { return Encoding.ASCII.GetBytes(s); }
-        static byte[] Le(int v, int n) { var b = new byte[n]; for (int i = 0; i < n; i++) b[i] = (byte)(v >> (8 * i)); return b; }
-        static byte[] Ole(byte[] body)
+        internal static byte[] Ascii(string s) { return Encoding.ASCII.GetBytes(s); }
+        internal static byte[] Le(int v, int n) { var b = new byte[n]; for (int i = 0; i < n; i++) b[i] = (byte)(v >> (8 * i)); return b; }
+        internal static byte[] Ole(byte[] body)
         {
             var b = new byte[256 + body.Length + 64];
             new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }.CopyTo(b, 0);

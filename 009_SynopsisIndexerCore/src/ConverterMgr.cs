@@ -101,9 +101,9 @@ namespace Synopsis.IndexerCore
                 return  0;
 
             // The cap counts UTF-16 chars, not bytes. Up to 1,000,000 chars can still become up to
-            // about 3,000,000 UTF-8 bytes.
+            // about 3,000,000 UTF-8 bytes. A surrogate pair on the cut is left out whole.
             if (wholeText.Length > maxTextLenEmail)
-                wholeText               =       wholeText.Substring (0, maxTextLenEmail);
+                wholeText               =       wholeText.Substring (0, char.IsHighSurrogate (wholeText [maxTextLenEmail - 1]) ? maxTextLenEmail - 1 : maxTextLenEmail);
 
             // The encoder writes no BOM and throws on invalid surrogates. A throw here is not
             // caught and goes up to the caller.

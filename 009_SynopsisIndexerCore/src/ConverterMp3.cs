@@ -133,6 +133,9 @@ namespace Synopsis.IndexerCore
                 // The size leaves out the 10-byte header, so that is added back. A tag reaching
                 // the end of the buffer is rejected.
                 int     endPos          =           startPos + 10 + tagsize;
+                // Frame sizes are syncsafe from ID3v2.4 on; earlier versions use all 8 bits of each
+                // byte.
+                int     sizeBits        =           (content[startPos + 3] < 4) ? 8 : 7;
 
                 // id3 v2 tag is invalid or too long
                 if (endPos >= start + length)
@@ -157,12 +160,13 @@ namespace Synopsis.IndexerCore
                                       (isValidTag (content[posInFile + 3] ))
                             )
                     {
-                        // A frame size byte with bit 7 set is not syncsafe. Parsing stops there
-                        // but keeps the text found so far.
+                        // A frame size byte with bit 7 set is not syncsafe in ID3v2.4, and a size
+                        // of 2 GB or more fits no tag. Parsing stops there but keeps the text found
+                        // so far.
                         if      ((     (content[posInFile  + 4] > 0x7f) ) ||
-                                 (     (content[posInFile  + 5] > 0x7f) ) ||
-                                 (     (content[posInFile  + 6] > 0x7f) ) ||
-                                 (     (content[posInFile  + 7] > 0x7f) )
+                                 (     (sizeBits == 7) && (content[posInFile  + 5] > 0x7f) ) ||
+                                 (     (sizeBits == 7) && (content[posInFile  + 6] > 0x7f) ) ||
+                                 (     (sizeBits == 7) && (content[posInFile  + 7] > 0x7f) )
                                  )
                         {                               
                             return      true;
@@ -172,15 +176,14 @@ namespace Synopsis.IndexerCore
 						// We add the first flag that shows the type of encoding as it is always
 						// available. Reasoning: At minimum we need ISO8959 semantic which does not
 						// waste a single byte or evaluation cycle
-                        curTagSize              =          (content[posInFile + 4] << 21);
-                        // Sizes are read as syncsafe for every tag version, as ID3v2.4 requires.
-                        curTagSize              +=         (content[posInFile + 5] << 14);
-                        curTagSize              +=         (content[posInFile + 6] << 7);
+                        curTagSize              =          (content[posInFile + 4] << (3 * sizeBits));
+                        curTagSize              +=         (content[posInFile + 5] << (2 * sizeBits));
+                        curTagSize              +=         (content[posInFile + 6] << sizeBits);
                         curTagSize              +=         (content[posInFile + 7]);
 
                         // A frame that does not fit inside the tag ends the walk, so nothing is
                         // read past endPos.
-                        if (posInFile + curTagSize + 10 >= endPos)
+                        if (curTagSize > endPos - posInFile - 10)
                         {
                             return  true;
                         }

@@ -108,8 +108,8 @@ namespace Synopsis.IndexerCore
         {
             try
             {
-                // The wrapper is assigned before LoadDLL runs. If loading fails, the wrapper stays
-                // non-null and later calls return true without trying again.
+                // The wrapper is assigned before LoadDLL runs. If loading fails, it is cleared
+                // again, so the next call tries once more.
                 if (p2tdllWrapper == null)
                 {
                     p2tdllWrapper   =   new Wrapper ();
@@ -118,6 +118,7 @@ namespace Synopsis.IndexerCore
                     else
                     {
                         Logging.errMsg ("could not init p2tdll", null);
+                        p2tdllWrapper   =   null;
                         return  false;
                     }
                 }
@@ -127,6 +128,7 @@ namespace Synopsis.IndexerCore
             catch (Exception excp)
             {
                 Logging.errMsg ("severe err in ensure init p2tdll", excp);
+                p2tdllWrapper   =   null;
                 return  false; 
             }
         }

@@ -27,7 +27,7 @@ namespace Synopsis.IndexerCore
                                     )
         { 
             // Picks the decoding from a BOM: UTF-16 LE, UTF-16 BE or UTF-8. Without a BOM it
-            // decodes as UTF-7, which leaves plain ASCII unchanged.
+            // decodes as ISO-8859-1, one char per byte as the other converters read 8-bit text.
             try
             {
                 byte []         encodedBuf  = null;
@@ -36,7 +36,7 @@ namespace Synopsis.IndexerCore
                 int             start       =   0;
 
                 // The BOM tests need len > 2 or len > 3, so content made of only a BOM gets no BOM
-                // handling and goes through the UTF-7 path.
+                // handling and goes through the ISO-8859-1 path.
                 if (len > 2 && content [0] == 0xff && content [1] == 0xfe )
                 {
                     encodedBuf              =   System.Text.Encoding.Convert
@@ -76,10 +76,10 @@ namespace Synopsis.IndexerCore
 
                 if (!encodeFound)
                 {
-                    // fallback to utf7
+                    // fallback to iso-8859-1
                     encodedBuf    =   System.Text.Encoding.Convert
                                   (
-                                      System.Text.Encoding.UTF7, 
+                                      System.Text.Encoding.GetEncoding ("iso-8859-1"), 
                                       System.Text.Encoding.UTF8, 
                                       content,
                                       0,

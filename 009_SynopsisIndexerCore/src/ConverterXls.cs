@@ -305,9 +305,9 @@ namespace Synopsis.IndexerCore
                             curpos                  +=  4;
                         }
 
-                        // convert the actual string into utf8                        
+                        // convert the actual string into utf8; an empty string passes once, to be counted
                         uint    textPos             =   0;
-                        while (textPos < curStructSize)
+                        do
                         {
                             // read characters until the string or the current record ends
                             while ((textPos < curStructSize) && (curpos < lastPos))
@@ -336,8 +336,9 @@ namespace Synopsis.IndexerCore
 
                             if (textPos == curStructSize)
                             {
-                                // skipping rich text block
-                                curpos      +=      richTextLen * 4;
+                                // skipping rich text block together with the farEast block, as both
+                                // continue in a CONTINUE record without a flags byte
+                                farEastBlockSize    +=      richTextLen * 4;
 
                                 // skipping farEast block
                                 if (farEastBlockSize > 0)
@@ -428,7 +429,7 @@ namespace Synopsis.IndexerCore
                                 Logging.warnMsg ("xls no continue record found while instring", null);
                                 return  false;
                             }
-                        }
+                        } while (textPos < curStructSize);
                     }
                     else
                     {

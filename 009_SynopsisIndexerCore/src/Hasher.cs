@@ -97,26 +97,28 @@ namespace Synopsis.IndexerCore {
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void getHashID32string(string content, byte[] res, int offsetRes) {
+            // Lowercased before hashing, so the result does not depend on case nor on the culture.
+            content = content.ToLowerInvariant();
             int numNeed = this.utf8Encoder.GetByteCount(content);
             if (this.stringBuffer == null) {
                 this.stringBuffer = new byte[Math.Max(numNeed, Hasher.minStringBufferSize)];
             } else if (numNeed > this.stringBuffer.Length) {
                 this.stringBuffer = new byte[numNeed];
             }
-            // Lowercased before hashing, so the result does not depend on case.
-            numNeed = this.utf8Encoder.GetBytes(content.ToLower(), 0, content.Length, this.stringBuffer, 0);
+            numNeed = this.utf8Encoder.GetBytes(content, 0, content.Length, this.stringBuffer, 0);
             this.getHashId32(this.stringBuffer, 0, numNeed, res, offsetRes);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public uint getHashID32string(string content) {
+            content = content.ToLowerInvariant();
             int numNeed = this.utf8Encoder.GetByteCount(content);
             if (this.stringBuffer == null) {
                 this.stringBuffer = new byte[Math.Max(numNeed, Hasher.minStringBufferSize)];
             } else if (numNeed > this.stringBuffer.Length) {
                 this.stringBuffer = new byte[numNeed];
             }
-            numNeed = this.utf8Encoder.GetBytes(content.ToLower(), 0, content.Length, this.stringBuffer, 0);
+            numNeed = this.utf8Encoder.GetBytes(content, 0, content.Length, this.stringBuffer, 0);
             return this.getHashId32(this.stringBuffer, 0, numNeed);
         }
 

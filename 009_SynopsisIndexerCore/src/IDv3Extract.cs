@@ -48,8 +48,7 @@ namespace Synopsis.IndexerCore
                             if (memBuffer [i] == 0)
                                 memBuffer [i] = 32;
                         }                        
-                        // The ASCII decoder turns bytes above 0x7F into '?'.
-                        tags                 =   System.Text.Encoding.ASCII.GetString (memBuffer, 0, (int) mem.Length); 
+                        tags                 =   System.Text.Encoding.GetEncoding ("iso-8859-1").GetString (memBuffer, 0, (int) mem.Length); 
                     }
                     else
                         tags                 =   string.Empty;
@@ -150,7 +149,7 @@ namespace Synopsis.IndexerCore
                                 memBuffer [i] = 32;
                         }
                         
-                        tags                  =   System.Text.Encoding.ASCII.GetString (memBuffer, 0, (int) mem.Length); 
+                        tags                  =   System.Text.Encoding.GetEncoding ("iso-8859-1").GetString (memBuffer, 0, (int) mem.Length); 
                     }
                     else
                         tags                  =   string.Empty;
@@ -223,6 +222,8 @@ namespace Synopsis.IndexerCore
 			tagsize							+=	(content [posInFile 	+ 9]);
 			// For example, size bytes 00 00 01 00 give 128, so the frames end at startPos + 138.
 			int 			endPos 			=	startPos + 10 + tagsize;
+			// Frame sizes are syncsafe from ID3v2.4 on; earlier versions use all 8 bits of each byte.
+			int				sizeBits		=	(content [startPos + 3] < 4) ? 8 : 7;
 			
 			// id3 v2 tag is invalid or too long
 			if (endPos >= start + length)
@@ -243,13 +244,12 @@ namespace Synopsis.IndexerCore
                          (isValidTag (content [posInFile + 3 ]))
                         )
                 {
-                    // all systems respect bit 7 of the size values to be default to zero
-                    // or at least that is what the ID3V2.4 specification told me to program on,
-                    // this way that all above values are less 0x80)
+                    // ID3v2.4 keeps bit 7 of the size values zero; in earlier versions only the
+                    // first byte must be below 0x80, as no tag holds a frame of 2 GB
                     if     ((     (content [posInFile  + 4] > 0x7f) ) ||
-                            (     (content [posInFile  + 5] > 0x7f) ) ||
-                            (     (content [posInFile  + 6] > 0x7f) ) ||
-                            (     (content [posInFile  + 7] > 0x7f) )
+                            (     (sizeBits == 7) && (content [posInFile  + 5] > 0x7f) ) ||
+                            (     (sizeBits == 7) && (content [posInFile  + 6] > 0x7f) ) ||
+                            (     (sizeBits == 7) && (content [posInFile  + 7] > 0x7f) )
                             )
                     {                               
                         return      true;
@@ -259,14 +259,14 @@ namespace Synopsis.IndexerCore
                     // We add the first flag that shows the type of encoding as it is always
                     // available. Reasoning: At minimum we need ISO8959 semantic which does not
                     // waste a single byte or evaluation cycle
-                    curTagSize              =          (content [posInFile + 4] << 21);
-                    curTagSize              +=         (content [posInFile + 5] << 14);
-                    curTagSize              +=         (content [posInFile + 6] << 7);
+                    curTagSize              =          (content [posInFile + 4] << (3 * sizeBits));
+                    curTagSize              +=         (content [posInFile + 5] << (2 * sizeBits));
+                    curTagSize              +=         (content [posInFile + 6] << sizeBits);
                     curTagSize              +=         (content [posInFile + 7]);
 
-                    // A frame that runs to or past the tag end stops the walk. The frames read
+                    // A frame that runs past the tag end stops the walk. The frames read
                     // before it are kept.
-                    if (posInFile + curTagSize + 10 >= endPos)
+                    if (curTagSize > endPos - posInFile - 10)
                     {
                         return  true;
                     }
