@@ -219,6 +219,11 @@ namespace Synopsis.IndexerCore
 				if (url != null && url != String.Empty)
 				{
 					UTF8Encoding uft8Encoder = new UTF8Encoding();
+					// a long address gets a larger buffer rather than losing the abstract
+					if (curAbstract.Length < 12 + headLen + abstractLen + uft8Encoder.GetByteCount(url))
+					{
+						Array.Resize(ref curAbstract, 12 + headLen + abstractLen + uft8Encoder.GetByteCount(url));
+					}
 					urlLen = uft8Encoder.GetBytes(url, 0,
 						url.Length, curAbstract, 12 + headLen + abstractLen);
 				}
@@ -375,10 +380,8 @@ namespace Synopsis.IndexerCore
 		{
 			try
 			{
-				// The pointer is recorded before anything is written, so a record that fails after
-				// this point still has its content id mapped to this offset, and the next record
-				// is appended there.
-				pointerTable.insertPointer(contentID, nextAppendPosition);
+				// The pointer is recorded once the whole record is written; a record that fails
+				// does not map its content id, and the next record is appended over it.
 				if (abstractStreamBuf.Position != (long)nextAppendPosition)
 				{
 					abstractStreamBuf.Seek((long)nextAppendPosition, SeekOrigin.Begin);
@@ -443,6 +446,7 @@ namespace Synopsis.IndexerCore
 					//directly write 
 					abstractStreamBuf.Write(content, startPos, length);
 				}
+				pointerTable.insertPointer(contentID, nextAppendPosition);
 				// nextAppendPosition is a uint offset; the stream is longer than it once the file
 				// passes 4 GB, and the cast drops the high bits.
 				nextAppendPosition = (uint)abstractStreamBuf.Position;

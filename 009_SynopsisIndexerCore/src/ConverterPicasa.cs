@@ -26,13 +26,13 @@ namespace Synopsis.IndexerCore
                                   byte []      text           
         )
         {
+            // The encoder throws on invalid surrogates or a full text buffer. The catch keeps the
+            // values written before.
+            int             posText =       0;
             try
             {
-                // The encoder throws on invalid surrogates. The catch turns that into 0 bytes for
-                // the whole file.
                 System.Text.UTF8Encoding enc =   new UTF8Encoding (false, true);
                 
-                int             posText =       0;
                 MemoryStream    stream  =       new MemoryStream (content, 0, len, false);
                 // Content is decoded as UTF-8 with BOM detection. Bytes that are not UTF-8 become
                 // U+FFFD.
@@ -45,8 +45,6 @@ namespace Synopsis.IndexerCore
                     // no value is skipped by the length test.
                     if (line.StartsWith ("name=") && (line.Length > 5))
                     {                       
-                        // There is no bounds check, so a value that overflows the text buffer
-                        // throws and the whole file yields 0.
                         posText +=    enc.GetBytes (line, 5, line.Length - 5, text, posText);
                         text [posText] =    (byte)    '\r';
                         posText++;                   
@@ -72,7 +70,7 @@ namespace Synopsis.IndexerCore
             catch (Exception excp)
             {
                 Logging.errMsg ("conversion picasa", excp);
-                return 0;
+                return posText;
             }
         }
     }

@@ -108,7 +108,7 @@ namespace Synopsis.IndexerCore {
                         Globals.TextUtils.getNextUtf8Char(text, ref curPos, startPos + length, ref charGot);
                     }
                     if (!Char.IsLetterOrDigit(charGot)) {
-                        return true;
+                        break;
                     }
                     // lowercase the first character
                     if (Char.IsUpper(charGot)) {
