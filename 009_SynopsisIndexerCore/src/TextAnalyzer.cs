@@ -63,7 +63,7 @@ namespace Synopsis.IndexerCore {
                             }
                             // Lowercased so that differently cased spellings of one address hash
                             // to the same document id.
-                            int len = ut8enc.GetBytes(match.Value.ToLower(), 0, match.Value.Length, emailAdrText, 0);
+                            int len = ut8enc.GetBytes(match.Value.ToLowerInvariant(), 0, match.Value.Length, emailAdrText, 0);
                             emailAdrText[len] = (byte)' ';//important - so we don't match a wrong 'word' due to parsing!
                             // The id is the hash of the lowercased address bytes, without the
                             // trailing space.
