@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Synopsis.Globals;
 using Synopsis.SearchCore;
@@ -111,6 +113,52 @@ namespace Synopsis.Tests
             var byDate = new SearchFilter();
             byDate.activateFilterDate(new DateTime(2000, 1, 1), new DateTime(2002, 1, 1));
             Assert.Equal(new[] { "old.txt" }, Names(Search("brown", false, false, byDate), (byte)ContentType.REGULAR_FILE));
+        }
+
+        [Fact]
+        public void Libraries_whose_loads_end_at_the_same_time_are_all_counted_as_loaded()
+        {
+            var agg = new SearchAggregator();
+            // not indexed yet: each load ends at once and frees its slot
+            var libs = new ArrayList();
+            for (int i = 0; i < 64; i++) libs.Add(new TestLibrary().Lib);
+            for (int round = 0; round < 100; round++)
+            {
+                agg.loadSearchMgrs(libs);
+                for (int i = 0; i < 100 && !agg.LibsLoaded; i++) Thread.Sleep(10);
+                Assert.True(agg.LibsLoaded, "round " + round);
+            }
+            agg.shutdown();
+        }
+
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] buf, int size);
+
+        static int OpenHandles(params string[] files)
+        {
+            var buf = new byte[4096];
+            return Directory.GetFileSystemEntries("/proc/self/fd").Count(fd => { int n = readlink(fd, buf, buf.Length); return n > 0 && files.Contains(Encoding.UTF8.GetString(buf, 0, n)); });
+        }
+
+        [Fact]
+        public void Reloading_a_library_indexed_again_closes_the_files_of_the_old_readers()
+        {
+            string[] files = { FileNames.getAbstractFile(ix.Lib.Lib), FileNames.getLocationFile(ix.Lib.Lib) };
+            uint id = Search("brown", false)[0].Id;
+            ix.Agg.closeTempStreams();
+            int before = OpenHandles(files);
+            var mgr = new SearchMgr(ix.Lib.Lib, 0);
+            Assert.Equal(int.MaxValue, mgr.init());
+            byte[] content = null, key;
+            GenericAddress adr, container;
+            Assert.True(mgr.readLocationInfo(id, out adr, out container, out key) && mgr.readAbstract(id, ref content, key) > 0);
+            Assert.Equal(before + 2, OpenHandles(files));
+            ix.Lib.Write("later.txt", "xenon");
+            ix.Lib.Index("-partialindex", "-files");
+            mgr.checkUpdate();
+            Assert.Equal(before, OpenHandles(files));
+            Assert.True(mgr.readAbstract(id, ref content, key) > 0);
+            mgr.Dispose();
         }
 
         [Fact]

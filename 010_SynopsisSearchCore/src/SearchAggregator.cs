@@ -107,19 +107,28 @@ namespace Synopsis.SearchCore
         public delegate int AsyncInit();
         /// <summary>
         /// Runs on a thread-pool thread. init returns Int32.MaxValue on success and the manager's
-        /// slot number on failure, and the failed manager is freed. The counters are changed
-        /// without a lock.
+        /// slot number on failure, and the failed manager is freed. The counters and slots are
+        /// changed under the lock on this aggregator.
         /// </summary>
         private void loadCallbackMethod(IAsyncResult ar)
         {
             AsyncInit del = (AsyncInit)ar.AsyncState;
             int mgrNo = del.EndInvoke(ar);
-            ++numMgrsDone;
-            if (mgrNo != Int32.MaxValue)
+            lock (this)
             {
-                searchMgrs[mgrNo].Dispose();
-                searchMgrs[mgrNo] = null;
-                --curNumSearchMgr;
+                ++numMgrsDone;
+                if (mgrNo != Int32.MaxValue)
+                {
+                    // A reload may have reset the table meanwhile; the slot is freed only while it
+                    // still holds the manager of this load.
+                    SearchMgr mgr = (SearchMgr)del.Target;
+                    mgr.Dispose();
+                    if (searchMgrs[mgrNo] == mgr)
+                    {
+                        searchMgrs[mgrNo] = null;
+                        --curNumSearchMgr;
+                    }
+                }
             }
         }
 
@@ -147,18 +156,21 @@ namespace Synopsis.SearchCore
         private bool loadSearchMgr(string libPath)
         {
             int mgrNo = 0;
-            if (allocateSearchMgrNum(ref mgrNo))
+            lock (this)
             {
-                // Counted before BeginInvoke, so LibsLoaded cannot turn true between starting this
-                // load and its callback.
-                numMgrsRequested++;
-                searchMgrs[mgrNo] = new SearchMgr(libPath, (byte)mgrNo);
-                AsyncInit init = searchMgrs[mgrNo].init;
-                // The delegate is passed as state so the callback can call EndInvoke on it.
-                init.BeginInvoke( new AsyncCallback(loadCallbackMethod), init);
+                if (allocateSearchMgrNum(ref mgrNo))
+                {
+                    // Counted before BeginInvoke, so LibsLoaded cannot turn true between starting this
+                    // load and its callback.
+                    numMgrsRequested++;
+                    searchMgrs[mgrNo] = new SearchMgr(libPath, (byte)mgrNo);
+                    AsyncInit init = searchMgrs[mgrNo].init;
+                    // The delegate is passed as state so the callback can call EndInvoke on it.
+                    init.BeginInvoke( new AsyncCallback(loadCallbackMethod), init);
+                }
+                else
+                    return false;
             }
-            else
-                return false;
             return true;
         }
 
@@ -342,48 +354,56 @@ namespace Synopsis.SearchCore
             lock (updatePoller)
             {
                 isInUpdate = true;
-
-                //the update is done synchronously due to maximum resource usage
-                if (ConfigMgr.userConfigChanged())
+                try
                 {
-                    //kill them all!
-                    Logging.infoMsg("user config change detected", null);
-                    // Every manager is disposed, while loads still running may call back and
-                    // change these slots and counters.
-                    for (int i = 0; i < maxNumSearchMgr; ++i)
+                    //the update is done synchronously due to maximum resource usage
+                    if (ConfigMgr.userConfigChanged())
                     {
-                        if (searchMgrs[i] != null)
-                            searchMgrs[i].Dispose();
-                        searchMgrs[i] = null;
-                    }
-
-                    curMaxSearchMgr = 0;
-                    curNumSearchMgr = 0;
-
-                    // The checkpoint is set after the reload, so this change is not detected again
-                    // on the next poll.
-                    ConfigMgr.forceUpdateUserConfig();
-                    ConfigMgr.setUserConfigCheckpoint();
-                    loadSearchMgrs(ConfigMgr.activeLibPaths());
-                }
-                else
-                {
-                    // Managers are checked for updates only every 6 polls, that is every 60 s at a
-                    // 10 s interval.
-                    ++curPoll;
-                    if (curPoll >= multiplePollUpdateSearchMgr)
-                    {
-                        Logging.infoMsg("poll propagated to update all search mgrs", null);
-                        curPoll = 0;
-                        for (int i = 0; i < maxNumSearchMgr; ++i)
+                        //kill them all!
+                        Logging.infoMsg("user config change detected", null);
+                        // Every manager is disposed; a load still running frees its slot only
+                        // while the slot holds its own manager.
+                        lock (this)
                         {
-                            if (searchMgrs[i] != null)
-                                searchMgrs[i].checkUpdate();
+                            for (int i = 0; i < maxNumSearchMgr; ++i)
+                            {
+                                if (searchMgrs[i] != null)
+                                    searchMgrs[i].Dispose();
+                                searchMgrs[i] = null;
+                            }
+
+                            curMaxSearchMgr = 0;
+                            curNumSearchMgr = 0;
+                        }
+
+                        // The checkpoint is set after the reload, so this change is not detected again
+                        // on the next poll.
+                        ConfigMgr.forceUpdateUserConfig();
+                        ConfigMgr.setUserConfigCheckpoint();
+                        loadSearchMgrs(ConfigMgr.activeLibPaths());
+                    }
+                    else
+                    {
+                        // Managers are checked for updates only every 6 polls, that is every 60 s at a
+                        // 10 s interval.
+                        ++curPoll;
+                        if (curPoll >= multiplePollUpdateSearchMgr)
+                        {
+                            Logging.infoMsg("poll propagated to update all search mgrs", null);
+                            curPoll = 0;
+                            for (int i = 0; i < maxNumSearchMgr; ++i)
+                            {
+                                if (searchMgrs[i] != null)
+                                    searchMgrs[i].checkUpdate();
+                            }
                         }
                     }
                 }
-                // Stays true if an exception escapes, so later polls return at once.
-                isInUpdate = false;
+                finally
+                {
+                    // Reset even if an exception escapes, so later polls update again.
+                    isInUpdate = false;
+                }
             }
         }
         #endregion

@@ -182,8 +182,8 @@ namespace Synopsis.SearchCore
 
 				if(success)
 				{
-					// Closes the old pointer table only after all new readers opened, then swaps
-					// them in.
+					// Closes the old readers only after all new readers opened, then swaps them
+					// in.
 					close();
 
 					pointer = newPointer;
@@ -850,7 +850,8 @@ namespace Synopsis.SearchCore
 
 
 		/// <summary>
-		/// Only the pointer table is closed here; the other stores are not closed.
+		/// Closes the pointer table and the abstract and location files; the content table is held
+		/// in memory only.
 		/// </summary>
 		private void close() {
 			isInitialized = false;
@@ -863,6 +864,9 @@ namespace Synopsis.SearchCore
 			
 			if(contentMgr != null)
 				contentMgr = null;
+
+			closeAbstract();
+			closeLocation();
 		}
 
         private static int[,] termDistWeight = new int[8, 10]{
