@@ -274,8 +274,8 @@ namespace Synopsis.DisplayCore
 		{
 			DateTime now = DateTime.Now;
 			DateTime tomorrow = now.AddDays(1);
-			// The today window is fixed when this object is built. filledSlots builds its range
-			// from the clock at the time it is called.
+			// The today window is fixed when this object is built; filledSlots drills into the
+			// same window that count used.
 			this.tickStart = new DateTime(now.Year,now.Month,now.Day,0,0,0).Ticks;
 			this.tickEnd = new DateTime(tomorrow.Year,tomorrow.Month,tomorrow.Day,0,0,0).Ticks;
 		}
@@ -314,8 +314,7 @@ namespace Synopsis.DisplayCore
 			ArrayList rett = new ArrayList();
 			if(this.consumed)
 			{
-				DateTime now = DateTime.Now;
-				DateTime begin = new DateTime(now.Year,now.Month,now.Day,0,0,0);
+				DateTime begin = new DateTime(this.tickStart);
 				rett.Add(new CmdDrillByDate(contentType,begin,begin.AddDays(1),ContentAccess.getString("today"),this.numEncounteredToday));
 			}
 			return rett;

@@ -62,13 +62,15 @@ namespace Synopsis.DisplayCore{
 		public IntPtr IEFromhWnd(IntPtr hWnd){
 			//no server?
 			
+			GhWnd = hWnd;
 			if (hWnd.Equals(IntPtr.Zero)==false && !IsIEServerWindow(hWnd))
 			{
+				GhWnd = IntPtr.Zero;
 				EnumChildProcedure ecp = new EnumChildProcedure(EnumChild)	;
 				EnumChildWindows(hWnd.ToInt32(),ecp ,hWnd.ToInt32());     
 			}
-			// If hWnd is zero or is already the server window, no search runs and the handle
-			// stored by an earlier search is returned.
+			// If hWnd is zero or is already the server window, no search runs and hWnd itself
+			// is returned.
 			return GhWnd;
 		}
 		private int EnumChild(IntPtr hWnd, IntPtr lParam)

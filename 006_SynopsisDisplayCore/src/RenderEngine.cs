@@ -316,8 +316,8 @@ namespace Synopsis.DisplayCore
 								aDescr.showFromArrayPos=aFromPos;
 							}
 								
-							// Counts items read in this pass only, not those before the offset.
-							int numItemsToFind=searchStats[actContentTypeOrder]-numItemsSeen;
+							// Items after those shown, not counting those before the offset.
+							int numItemsToFind=searchStats[actContentTypeOrder]-displayFromItemInternal[actContentTypeOrder]-numItemsSeen;
 							//close div
 							HtmlRendering.renderSectionEnd(writer,detailLevels[actContentTypeOrder],actContentTypeOrder,numItemsNotAvailable,numItemsToFind,
 														   ref commands);

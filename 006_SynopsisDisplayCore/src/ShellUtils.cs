@@ -35,6 +35,7 @@ namespace Synopsis.DisplayCore
 				ProcessStartInfo info = new ProcessStartInfo("rundll32.exe","shell32.dll,OpenAs_RunDLL "+path);
 				proc.StartInfo = info;
 				proc.Start();
+				proc.Close();
 				return true;
 			}
 			catch (Exception e) {
@@ -51,6 +52,7 @@ namespace Synopsis.DisplayCore
 				ProcessStartInfo info = new ProcessStartInfo("explorer.exe","/select,\""+path+"\"");
 				proc.StartInfo = info;
 				proc.Start();
+				proc.Close();
 				return true;
 			}
 			catch (Exception e) {
@@ -94,6 +96,7 @@ namespace Synopsis.DisplayCore
 					ProcessStartInfo info = new ProcessStartInfo(appPath,"\""+path+"\"");
 					proc.StartInfo = info;
 					proc.Start();
+					proc.Close();
 					return true;
 				}
 				catch (Exception e) {
@@ -273,6 +276,7 @@ namespace Synopsis.DisplayCore
 							appNames.Add(lw);
 					}
 				}
+				appListRel.Close();
 			}
 			
 			return appNames;
@@ -316,6 +320,7 @@ namespace Synopsis.DisplayCore
 						}
 					}
 				}
+				appListCurrUser.Close();
 			}
 			return appNames;
 		}
@@ -341,10 +346,13 @@ namespace Synopsis.DisplayCore
 
 				RegistryKey appCmd = appPar.OpenSubKey(@"command");
 				// get path
-				if (appCmd != null) 
+				if (appCmd != null) {
 					execpath = (string) appCmd.GetValue(null);
+					appCmd.Close();
+				}
 				else
 					execpath = string.Empty;
+				appPar.Close();
 					
 				// successful
 				return true;
@@ -409,18 +417,23 @@ namespace Synopsis.DisplayCore
 				string appInfo = @"Software\Classes\Applications\"+appName+@"\shell";
 				RegistryKey appParent = Registry.LocalMachine.OpenSubKey(appInfo);
 
-				if (appParent != null) 
+				if (appParent != null) {
 					appScreenName = (string) appParent.GetValue("FriendlyCache");
+					appParent.Close();
+				}
 
 				if ((appScreenName == null) || (appScreenName == string.Empty)) {
 					string appClassKey = @"Software\Classes\Applications\"+appName;
 
 					RegistryKey appClass = Registry.LocalMachine.OpenSubKey(appClassKey);
-					// This checks realApp but reads from appClass, which can be null here.
-					if (realApp != null) 
+					if (appClass != null) {
 						appScreenName = (string) appClass.GetValue("FriendlyAppName");
+						appClass.Close();
+					}
 				
 				}
+				if (realApp != null) 
+					realApp.Close();
 
 				// The fallback is the exe name without its extension.
 				if ((appScreenName == string.Empty)||(appScreenName == null))

@@ -557,10 +557,16 @@ namespace Synopsis.DisplayCore
             // The page is always written to one file, main.html, overwriting the previous page.
             StreamWriter sw = new StreamWriter(filename, false /* OVERWRITE */ , System.Text.Encoding.UTF8 /* UTF8 */ );
 
-            // do the actual rendering
-            RenderEngine.render(sw, renderSize, ref this.curModel.commands, this.curModel.layout, this.curModel.results, this.curModel.numResults, this.curModel.searchStats, this.curModel.wordList, aggregator, this.curModel.breadcrumbs, this.curModel.isNgramSearch, renderTimeSlots);
-            // The writer must be closed before navigation so the browser reads the complete file.
-            sw.Close();
+            try
+            {
+                // do the actual rendering
+                RenderEngine.render(sw, renderSize, ref this.curModel.commands, this.curModel.layout, this.curModel.results, this.curModel.numResults, this.curModel.searchStats, this.curModel.wordList, aggregator, this.curModel.breadcrumbs, this.curModel.isNgramSearch, renderTimeSlots);
+            }
+            finally
+            {
+                // The writer must be closed before navigation so the browser reads the complete file.
+                sw.Close();
+            }
 
            displayer.navigateToFile(filename);
 
@@ -656,7 +662,7 @@ namespace Synopsis.DisplayCore
 
 
                         // save email to temp file and copy it
-                        string filename2 = Path.GetFileNameWithoutExtension(Path.GetTempFileName()) + ".msg";
+                        string filename2 = Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + ".msg";
                         string tempPath = Path.Combine(Path.GetTempPath(), filename2);
                         // The file is copied only if the save succeeded.
                         if (this.outlookWrapper.saveAsObject((AddressEmail)adr, tempPath))
