@@ -143,18 +143,20 @@ namespace Synopsis.Tests
         [Fact]
         public void Reloading_a_library_indexed_again_closes_the_files_of_the_old_readers()
         {
-            string[] files = { FileNames.getAbstractFile(ix.Lib.Lib), FileNames.getLocationFile(ix.Lib.Lib) };
-            uint id = Search("brown", false)[0].Id;
-            ix.Agg.closeTempStreams();
+            var lib = new TestLibrary();
+            lib.Write("first.txt", "amber");
+            lib.Index("-fullindex", "-files");
+            string[] files = { FileNames.getAbstractFile(lib.Lib), FileNames.getLocationFile(lib.Lib) };
+            uint id = lib.FindIds("amber")[0];
             int before = OpenHandles(files);
-            var mgr = new SearchMgr(ix.Lib.Lib, 0);
+            var mgr = new SearchMgr(lib.Lib, 0);
             Assert.Equal(int.MaxValue, mgr.init());
             byte[] content = null, key;
             GenericAddress adr, container;
             Assert.True(mgr.readLocationInfo(id, out adr, out container, out key) && mgr.readAbstract(id, ref content, key) > 0);
             Assert.Equal(before + 2, OpenHandles(files));
-            ix.Lib.Write("later.txt", "xenon");
-            ix.Lib.Index("-partialindex", "-files");
+            lib.Write("later.txt", "xenon");
+            lib.Index("-partialindex", "-files");
             mgr.checkUpdate();
             Assert.Equal(before, OpenHandles(files));
             Assert.True(mgr.readAbstract(id, ref content, key) > 0);
