@@ -220,9 +220,10 @@ namespace Synopsis.IndexerCore
 				{
 					UTF8Encoding uft8Encoder = new UTF8Encoding();
 					// a long address gets a larger buffer rather than losing the abstract
-					if (curAbstract.Length < 12 + headLen + abstractLen + uft8Encoder.GetByteCount(url))
+					int need = 12 + headLen + abstractLen + uft8Encoder.GetByteCount(url);
+					if (curAbstract.Length < need)
 					{
-						Array.Resize(ref curAbstract, 12 + headLen + abstractLen + uft8Encoder.GetByteCount(url));
+						Array.Resize(ref curAbstract, need);
 					}
 					urlLen = uft8Encoder.GetBytes(url, 0,
 						url.Length, curAbstract, 12 + headLen + abstractLen);

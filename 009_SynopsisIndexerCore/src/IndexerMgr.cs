@@ -285,10 +285,10 @@ namespace Synopsis.IndexerCore {
 				Logging.errMsg("could not delete pointer rollback file, continue", e);
 			}
 
-			// The IE file's backup (see LocationMgrWriter) belongs to the run it was taken in; left
-			// in place, a later rollback would restore it over newer data.
+			// The IE file's backup belongs to the run it was taken in; left in place, a later
+			// rollback would restore it over newer data.
 			try {
-				File.Delete(FileNames.getIeLocationfile(indexDir) + ".bak");
+				File.Delete(LocationMgrWriter.getIeBackupFile(FileNames.getIeLocationfile(indexDir)));
 			}catch(Exception e) {
 				Logging.warnMsg("could not delete backup of the IE location file", e);
 			}

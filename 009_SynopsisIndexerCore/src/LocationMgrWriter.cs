@@ -36,10 +36,17 @@ namespace Synopsis.IndexerCore
             this.myLocType = locType;
 
             this.myLocFileIE = locFileIE;
-            // The backup sits next to the IE location file with ".bak" appended, e.g. "loc.ie"
-            // becomes "loc.ie.bak" in the same directory.
-            this.myLocFileIEbackup = Path.Combine(Path.GetDirectoryName(myLocFileIE),
-                Path.GetFileName(myLocFileIE) + ".bak");
+            this.myLocFileIEbackup = getIeBackupFile(myLocFileIE);
+        }
+
+        /// <summary>
+        /// The backup sits next to the IE location file with ".bak" appended, e.g. "loc.ie"
+        /// becomes "loc.ie.bak" in the same directory.
+        /// </summary>
+        public static string getIeBackupFile(string locFileIE)
+        {
+            return Path.Combine(Path.GetDirectoryName(locFileIE),
+                Path.GetFileName(locFileIE) + ".bak");
         }
 
         /// <summary>
