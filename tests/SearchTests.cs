@@ -18,7 +18,7 @@ namespace Synopsis.Tests
     /// </summary>
     public class SearchTests : IClassFixture<SearchTests.Indexed>
     {
-        public class Indexed
+        public class Indexed : IDisposable
         {
             public TestLibrary Lib = TestLibrary.WithAllKinds();
             public SearchAggregator Agg = new SearchAggregator();
@@ -33,6 +33,8 @@ namespace Synopsis.Tests
                 Agg.loadSearchMgrs(new ArrayList { Lib.Lib });
                 for (int i = 0; i < 100 && !Agg.LibsLoaded; i++) Thread.Sleep(50);
             }
+            // its update poll would otherwise go on reloading whatever user config later tests set
+            public void Dispose() { Agg.shutdown(); }
         }
 
         readonly Indexed ix;
@@ -148,6 +150,9 @@ namespace Synopsis.Tests
             lib.Index("-fullindex", "-files");
             string[] files = { FileNames.getAbstractFile(lib.Lib), FileNames.getLocationFile(lib.Lib) };
             uint id = lib.FindIds("amber")[0];
+            // the readers FindIds left open are closed by their finalizers, not later during the test
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             int before = OpenHandles(files);
             var mgr = new SearchMgr(lib.Lib, 0);
             Assert.Equal(int.MaxValue, mgr.init());
