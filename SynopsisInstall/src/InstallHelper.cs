@@ -255,8 +255,7 @@ namespace Synopsis.Install
                     {
                         using (result)
                         {
-                            string ret = (result[val]).ToString();
-                            return ret;
+                            return result[val].ToString();
                         }
                     }
                     return null;
