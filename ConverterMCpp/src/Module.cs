@@ -6,11 +6,11 @@ unsafe class Module
 
     [System.Security.SuppressUnmanagedCodeSecurity]
     [DllImport("kernel32")]
-    public static extern HINSTANCE__* LoadLibraryA(sbyte* p0);
+    public static extern HINSTANCE__* LoadLibraryA(sbyte* lpLibFileName);
 
     [System.Security.SuppressUnmanagedCodeSecurity]
     [DllImport("kernel32")]
-    public static extern int FreeLibrary(HINSTANCE__* p0);
+    public static extern int FreeLibrary(HINSTANCE__* hLibModule);
 
     /// Callback to get converted string.
     public static void ContentCallBackFunc(sbyte* i_szStr, int i_size)
