@@ -55,8 +55,7 @@ namespace Synopsis.Email
                 for(int i=0;i<idLen;i++)
                 {
                     // The high nibble comes first, so "A1" becomes 10*16 + 1 = 161.
-                    System.Byte b = (byte)(hexToByte(id[i*2])*16 + hexToByte(id[i*2+1]));
-                    buffer[startPos] = b;
+                    buffer[startPos] = (byte)(hexToByte(id[i*2])*16 + hexToByte(id[i*2+1]));
                     startPos += 1;
                 }
 
