@@ -33,7 +33,7 @@ namespace Synopsis.Testing
             // and closes the semaphore.
             try
             {
-                procCoordinator = new Synopsis.Globals.Semaphore("calrarex_es");
+                procCoordinator = new Synopsis.Globals.Semaphore(FileNames.interprocSemaphoreName);
                 try
                 {
                     // This waits at most 30000 ms. Any exception from take ends the run before the
