@@ -33,8 +33,8 @@ namespace Synopsis.SearchCore
 			curEntry = 0;
 			checkPos = 4;
 			// Eight priority buckets, one per value of the 3-bit prio field.
-			numEntryInPrio = new int[ 8 ];
-            startPosPrio = new int[ 8 ];
+			numEntryInPrio = new int[ Consts.numPrios ];
+            startPosPrio = new int[ Consts.numPrios ];
         }
 
         /// <summary>

@@ -869,7 +869,7 @@ namespace Synopsis.SearchCore
 			closeLocation();
 		}
 
-        private static int[,] termDistWeight = new int[8, 10]{
+        private static int[,] termDistWeight = new int[Consts.numPrios, Consts.numBuckets]{
              {  100 ,   71 ,   51 ,   36 ,   26 ,   19 ,   13 , 9 , 7 , 5  }, 
              {  140 ,  100 ,   71 ,   51 ,   36 ,   26 ,   19 ,   13,9,7 },
              {  196 ,  140 ,  100 ,   71 ,   51 ,   36 ,   26 ,  19,13,9 },
