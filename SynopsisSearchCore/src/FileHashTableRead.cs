@@ -112,8 +112,8 @@ namespace Synopsis.SearchCore
 		private int blockNumFromAddressNum( int addressNum ) {
 			// Entries are 3 bytes big-endian, so entry n starts at byte n * 3; this limits block
 			// numbers to 24 bits.
-			uint blockNum = ( ((uint)addressTable[addressNum * 3]) << 16 ) + ( ((uint)addressTable[addressNum * 3 + 1]) << 8 )
-				+ (uint)addressTable[addressNum * 3 + 2];
+			uint blockNum = ( ((uint)addressTable[addressNum * bytePerAddressEntry]) << 16 ) + ( ((uint)addressTable[addressNum * bytePerAddressEntry + 1]) << 8 )
+				+ (uint)addressTable[addressNum * bytePerAddressEntry + 2];
 			return (int)blockNum;
 		}
 
