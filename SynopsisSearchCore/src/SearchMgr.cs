@@ -822,11 +822,11 @@ namespace Synopsis.SearchCore
 
 			if(contentType == ContentTypes.file)
 			{
-				DateTime d;
-				int d1;
-				uint d2;
-				contentMgr.decodeFileEntry(date0,date1,date2,numLocations,hasAddtl,pointerAddtl,fileTypeMSB, out d, out d1, out d2);
-				if(!filter.isValidExtension(d1))
+				DateTime date;
+				int docExtension;
+				uint fileSize;
+				contentMgr.decodeFileEntry(date0,date1,date2,numLocations,hasAddtl,pointerAddtl,fileTypeMSB, out date, out docExtension, out fileSize);
+				if(!filter.isValidExtension(docExtension))
 					return false;
 			}
 
