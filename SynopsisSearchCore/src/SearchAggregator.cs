@@ -11,7 +11,7 @@ namespace Synopsis.SearchCore
 
         public bool doRemote = false;
         /// <summary>
-        /// These masks are not used in the shown code.
+        /// These masks are not used.
         /// </summary>
         private const ulong m1 = 0xf0000000000000ff;
         private const ulong m2 = 0x0ffffffff0000000;
