@@ -90,7 +90,7 @@ namespace Synopsis.IndexerCore {
                 int curPos = startPos;
                 int tmpPos, wordLen, tmpLen;
                 byte bit1h, bit2h;
-                int lastDot = -2147483648;
+                int lastDot = int.MinValue;
                 int wordID = 1;
                 char charGot;
                 byte[] docIdHash = new byte[5];
@@ -152,8 +152,8 @@ namespace Synopsis.IndexerCore {
                         // Plain documents clamp the word id to 15 bits, so every word after 32767
                         // shares the value 0x7FFF.
                         if (wordID > Int16.MaxValue) {
-                            bit1h = (byte)127;
-                            bit2h = (byte)255;
+                            bit1h = 127;
+                            bit2h = 255;
                         } else {
                             bit1h = (byte)(wordID >> 8);
                             bit2h = (byte)(wordID & 255);
@@ -163,7 +163,7 @@ namespace Synopsis.IndexerCore {
                         // 4096 and up become 0xFFF.
                         if (wordID >= 4096) {
                             bit1h = (byte)(15 + mask);
-                            bit2h = (byte)255;
+                            bit2h = 255;
                         } else {
                             bit1h = (byte)((wordID >> 8) + mask);
                             bit2h = (byte)(wordID & 255);
