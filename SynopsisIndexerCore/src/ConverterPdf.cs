@@ -44,7 +44,7 @@ namespace Synopsis.IndexerCore
                 {
                     // The library writes at most 5,000,000 bytes. The text buffer must be at least
                     // that big, since its real length is not passed.
-                    int     ret     =   p2tdllWrapper.ConvertPDF (fileName, text, 5000000);
+                    int     ret     =   p2tdllWrapper.ConvertPDF (fileName, text, Consts.maxSizeDoc);
                     if (ret >= 0)
                         return  ret;
                     else
