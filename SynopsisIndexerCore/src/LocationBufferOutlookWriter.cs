@@ -138,8 +138,6 @@ namespace Synopsis.IndexerCore
 			if (!initOk) return;
 			try 
 			{
-				int oldBufferLocationPos = bufferLocationPos;
-
 				// The stored length counts its own 4 bytes, so a reader can skip a whole record
 				// with it.
 				int bytesReq=4 + 4+1+lenMsgId+1; //  4(:=length)  4(synMsgId)+ 1(idLen) + lenMsgId(msgIds) + 1(numAttm)
@@ -203,8 +201,7 @@ namespace Synopsis.IndexerCore
 						bufferLocationPos+=10;
 						for (int j=0;j<oa.filenameArr.Length;++j)
 						{
-							// Each filename element is cut to one byte as it is stored.
-							bufferLocation[bufferLocationPos+j]=(byte)(oa.filenameArr[j]);
+							bufferLocation[bufferLocationPos+j]=oa.filenameArr[j];
 						}
 						bufferLocationPos+=oa.filenameArr.Length;
 					}
