@@ -88,7 +88,7 @@ namespace Synopsis.IndexerCore {
                 // including a trailing terminator byte.
                 int limit = startPos + length - 1; //compare faster than when using real limit => exit loop with trailing 0 char
                 int curPos = startPos;
-                int tmpPos, wordLen, tmpLen;
+                int tmpPos, wordLen, charPos;
                 byte bit1h, bit2h;
                 int lastDot = int.MinValue;
                 int wordID = 1;
@@ -122,31 +122,31 @@ namespace Synopsis.IndexerCore {
                     wordLen++;
                     bool limitReached = false;
                     int curEnd = 0;
-                    tmpLen = curPos;
+                    charPos = curPos;
                     Globals.TextUtils.getNextUtf8Char(text, ref curPos, startPos + length, ref charGot);
                     while (Char.IsLetterOrDigit(charGot) && curPos <= limit) {
                         //check that the max. wordLen is not exceeded!
                         if (!limitReached) {
                             if (wordLen < TextParser.maxWordLen) {
-                                bytesPerChar[wordLen] = (byte)(curPos - tmpLen);
+                                bytesPerChar[wordLen] = (byte)(curPos - charPos);
                                 wordLen++;
                             } else {
                                 // Past 20 chars the word is still read to its end, but only its
                                 // first 20 chars are hashed.
                                 limitReached = true;
-                                curEnd = tmpLen;
+                                curEnd = charPos;
                             }
                         }
                         if (Char.IsUpper(charGot)) {
-                            writeUtf8Char(text, tmpLen, Char.ToLower(charGot));
+                            writeUtf8Char(text, charPos, Char.ToLower(charGot));
                         }
-                        tmpLen = curPos;
+                        charPos = curPos;
                         Globals.TextUtils.getNextUtf8Char(text, ref curPos, startPos + length, ref charGot);
                     }
                     if (detectEmailAdr && charGot == '@' && atPositions.Count < maxEmailAddressPerDoc) {
-                        // tmpLen is the byte offset of the '@' that ends this word; at most 1000
+                        // charPos is the byte offset of the '@' that ends this word; at most 1000
                         // are kept per document.
-                        atPositions.Add(tmpLen);
+                        atPositions.Add(charPos);
                     }
                     if (!isFancy) {
                         // Plain documents clamp the word id to 15 bits, so every word after 32767
@@ -176,18 +176,18 @@ namespace Synopsis.IndexerCore {
                     if (limitReached) {
                         wordEnd = curEnd;
                     } else {
-                        wordEnd = tmpLen;
+                        wordEnd = charPos;
                     }
                     int wordBytes = wordEnd - tmpPos;
                     hasher.getHashId40Ngrams(text, tmpPos, wordBytes, docIdHash, coll, bit1h, bit2h, true);
                     if (includeSubGrams) {
                         //skip length == 1 as it doesn't have subgrams
-                        tmpLen = tmpPos;
+                        charPos = tmpPos;
                         // Hashes each suffix that starts at a later char, so a word of n chars
                         // adds n - 1 more n-gram passes.
                         for (int i = 0; i < wordLen - 1; i++) {
-                            tmpLen += bytesPerChar[i];
-                            hasher.getHashId40Ngrams(text, tmpLen, wordEnd - tmpLen, docIdHash, coll, bit1h, bit2h, false);
+                            charPos += bytesPerChar[i];
+                            hasher.getHashId40Ngrams(text, charPos, wordEnd - charPos, docIdHash, coll, bit1h, bit2h, false);
                         }
                     }
                     wordID++;
