@@ -218,9 +218,8 @@ namespace Synopsis.Wizards
 					disableAllDelegate();
 				}
 
-				// The name is the reverse of its meaning: true means every step succeeded, and
-				// each failure sets it to false.
-				bool wasError = true;
+				// true means every step succeeded; each failure sets it to false.
+				bool noError = true;
 				// A source counts as changed once its step was opened, even if nothing was edited,
 				// or when its enable flag flipped.
 				bool doFilesChanged = (this.initLocalFiles != null) || 
@@ -240,9 +239,9 @@ namespace Synopsis.Wizards
 
 				// either create delta config file or delete all entries
 				// now commit changes to file
+				ArrayList libsToCrawlIe;
 				ArrayList libsToDeleteIe;
 				ArrayList libsToAddIe;
-				ArrayList libsToUpdateIe;
 
 				if (doIeChanged)
 				{
@@ -252,29 +251,29 @@ namespace Synopsis.Wizards
 						initIe = WizFileUtils.getCurrentStateIe();
 
 					if (WizFileUtils.createDeltaConfigIe(initMetaState.doIe, curMetaState.doIe, this.initIe, this.curIe,
-						out libsToAddIe, out libsToDeleteIe, out libsToUpdateIe))
+						out libsToDeleteIe, out libsToCrawlIe, out libsToAddIe))
 					{
 						// then commit to our config file
-						if (WizFileUtils.commitDeltaConfigIe(libsToAddIe, libsToDeleteIe, libsToUpdateIe))
+						if (WizFileUtils.commitDeltaConfigIe(libsToDeleteIe, libsToCrawlIe, libsToAddIe))
 						{
 							Logging.infoMsg("commited ie lib", null);
 						}
 						else
 						{
 							Logging.warnMsg("could not commit ie", null);
-							wasError = false;
+							noError = false;
 						}
 					}
 					else
 					{
 						Logging.warnMsg("could not create delta config ie", null);
-						wasError = false;
+						noError = false;
 					}
 				}
 
+				ArrayList libsToCrawlEmail;
 				ArrayList libsToDeleteEmail;
 				ArrayList libsToAddEmail;
-				ArrayList libsToUpdateEmail;
 
 				// update the delta config file
 				if (doEmailChanged)
@@ -283,10 +282,10 @@ namespace Synopsis.Wizards
 						initEmails = WizFileUtils.getCurrentStateEmails();
 
 					if (WizFileUtils.createDeltaConfigEmail(initMetaState.doEmail, curMetaState.doEmail, this.initEmails, this.curEmails,
-						out libsToAddEmail, out libsToDeleteEmail, out libsToUpdateEmail))
+						out libsToDeleteEmail, out libsToCrawlEmail, out libsToAddEmail))
 					{
 						// then commit to our config file
-						if (WizFileUtils.commitDeltaConfigEmail(libsToAddEmail, libsToDeleteEmail, libsToUpdateEmail))
+						if (WizFileUtils.commitDeltaConfigEmail(libsToDeleteEmail, libsToCrawlEmail, libsToAddEmail))
 						{
 							Logging.infoMsg("commited email files", null);
 						}
@@ -294,19 +293,19 @@ namespace Synopsis.Wizards
 						{
 							Logging.warnMsg("could not commit emails", null);
 							// no return here we have to do files as well
-							wasError = false;
+							noError = false;
 						}
 					}
 					else
 					{
 						Logging.warnMsg("could not create delta config emails", null);
-						wasError = false;
+						noError = false;
 					}
 				}
 
-				ArrayList libsToDeleteNetwork;
-				ArrayList libsToAddNetwork;
-				ArrayList libsToUpdateNetwork;
+				ArrayList networkCrawlLater;
+				ArrayList networkCrawlNow;
+				ArrayList networkDoNotCrawl;
 
 				// update the network delta config file ...
 				if (doNetworkChanged)
@@ -315,30 +314,30 @@ namespace Synopsis.Wizards
 						initNetworkFiles = WizFileUtils.getCurrentStateNetworkFiles();
 
 					if (WizFileUtils.createDeltaConfigNetwork(initMetaState.doNetwork, curMetaState.doNetwork,
-						this.initNetworkFiles, this.curNetworkFiles, out libsToAddNetwork, out libsToDeleteNetwork, out libsToUpdateNetwork))
+						this.initNetworkFiles, this.curNetworkFiles, out networkCrawlNow, out networkCrawlLater, out networkDoNotCrawl))
 					{
 						// then commit to our config file
-						if (WizFileUtils.commitDeltaConfigNetwork(libsToAddNetwork, libsToDeleteNetwork, libsToUpdateNetwork))
+						if (WizFileUtils.commitDeltaConfigNetwork(networkCrawlNow, networkCrawlLater, networkDoNotCrawl))
 						{
 							Logging.infoMsg("commited network files", null);
 						}
 						else
 						{
 							Logging.warnMsg("could not commit network", null);
-							wasError = false;
+							noError = false;
 						}
 					}
 					else
 					{
 						Logging.warnMsg("could not create delta config", null);
-						wasError = false;
+						noError = false;
 					}
 				}
 
 				// update the delta config file ...
+				ArrayList libsToCrawl;
 				ArrayList libsToDelete;
 				ArrayList libsToAdd;
-				ArrayList libsToUpdate;
 
 				if (doFilesChanged)
 				{
@@ -347,16 +346,16 @@ namespace Synopsis.Wizards
 
 					if (WizFileUtils.createDeltaConfigFile(initMetaState.doFile, curMetaState.doFile, 
 						this.initLocalFiles, this.curLocalFiles,
-						out libsToAdd, out libsToDelete, out libsToUpdate))
+						out libsToDelete, out libsToCrawl, out libsToAdd))
 					{
 						// then commit to our config file
-						if (WizFileUtils.commitDeltaConfigFile(libsToAdd, libsToDelete, libsToUpdate))
+						if (WizFileUtils.commitDeltaConfigFile(libsToDelete, libsToCrawl, libsToAdd))
 						{
 							Logging.infoMsg("commited files successfully", null);
 						}
 						else
 						{
-							wasError = false;
+							noError = false;
 							Logging.warnMsg("files commit failed", null);
 						}
 					}
@@ -364,22 +363,22 @@ namespace Synopsis.Wizards
 					else
 					{
 						Logging.warnMsg("delta config file returned error", null);
-						wasError = false;
+						noError = false;
 					}
 				}
 
-				if (!wasError)
+				if (!noError)
 				{
 					// No is the default button. Answering Yes treats the partial result as success
 					// and goes on to activate the tasks and the schedule.
 					if (MessageBox.Show(ContentAccess.getString("setup_step_failed"), String.Empty, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2)
 						== DialogResult.Yes)
 					{
-						wasError = true;
+						noError = true;
 					}
 				}
 				
-				if (wasError)
+				if (noError)
 				{
 					WizFileUtils.commitActiveLibsTasks();
 				
