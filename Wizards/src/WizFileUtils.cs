@@ -495,33 +495,30 @@ namespace Synopsis.Wizards {
                     return false;
                 }
                 
-                // The names are reversed: destExcludeFolders holds the src folders and
-                // srcExcludeFolders the dest ones. The comparison is symmetric, so the result is
-                // the same.
-                ArrayList destExcludeFolders = srcEmails.excludeFolders;
-                if (destExcludeFolders == null) {
-                    destExcludeFolders = new ArrayList();
+                ArrayList srcExcludeFolders = srcEmails.excludeFolders;
+                if (srcExcludeFolders == null) {
+                    srcExcludeFolders = new ArrayList();
                 }
 
                 StringCollection sc = new StringCollection();
-                foreach (AddressFolder addr in destExcludeFolders) {
+                foreach (AddressFolder addr in srcExcludeFolders) {
                     if (!sc.Contains(addr.getUniqueId())) {
                         sc.Add(addr.getUniqueId());
                     }
                 }
 
-                bool changed = true;
-                ArrayList srcExcludeFolders = destEmails.excludeFolders;
-                if (srcExcludeFolders == null) {
-                    srcExcludeFolders = new ArrayList();
+                bool unchanged = true;
+                ArrayList destExcludeFolders = destEmails.excludeFolders;
+                if (destExcludeFolders == null) {
+                    destExcludeFolders = new ArrayList();
                 }
 
                 // Each dest ID removes one matching src ID. If any dest ID is missing, the loop
-                // stops with changed = false, which here means the sets differ.
-                foreach (AddressFolder addr in srcExcludeFolders) {
+                // stops with unchanged = false: the sets differ.
+                foreach (AddressFolder addr in destExcludeFolders) {
 
                     if (!sc.Contains(addr.getUniqueId())) {
-                        changed = false;
+                        unchanged = false;
                         break;
                     } else {
                         sc.Remove(addr.getUniqueId());
@@ -530,30 +527,30 @@ namespace Synopsis.Wizards {
 
 
                 // if still something which was not crawled remaining then does not match
-                if (changed) {
+                if (unchanged) {
                     // IDs left over mean src had folders that dest lacks. For example, src {A,B}
                     // against dest {A} leaves B, so the sets differ.
-                    changed = (sc.Count == 0);
+                    unchanged = (sc.Count == 0);
                 }
 
                 // With no e-mail library yet there is nothing to keep, so one is created even when
                 // both exclude sets are empty.
                 if (srcEmails.emailLibPaths == null || srcEmails.emailLibPaths.Count == 0) {
-                    changed = false;
+                    unchanged = false;
                 }
 
 
                 //--- create new lib at destPath
-                if (!changed) {
+                if (!unchanged) {
                     // libs must be deleted
                     if (srcEmails.emailLibPaths != null) {
                         libsToDelete.AddRange(srcEmails.emailLibPaths);
                     }
 
                     // craete new path
-                    String spottyPath = FileUtils.deriveFinalLibPath(ConfigMgr.defaultPathEmailLibrary(), "calrarex_mail_idx");
+                    String emailLibPath = FileUtils.deriveFinalLibPath(ConfigMgr.defaultPathEmailLibrary(), "calrarex_mail_idx");
                     try {
-                        Directory.CreateDirectory(spottyPath);
+                        Directory.CreateDirectory(emailLibPath);
                     } catch (Exception e) {
                         Logging.errMsg("could not create lib ", e);
                         MessageBox.Show(ContentAccess.getString("err_create_dir_mails"), String.Empty, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -561,8 +558,8 @@ namespace Synopsis.Wizards {
                     }
 
                     // The new library is built from dest's exclude folders, not src's.
-                    if (LibCreator.createLibConfig(spottyPath, false, false, null, true, destEmails.excludeFolders, false, isLocalPath(spottyPath), true, ContentAccess.getString("description_email_lib"))) {
-                        emailsCrawl.Add(spottyPath);
+                    if (LibCreator.createLibConfig(emailLibPath, false, false, null, true, destEmails.excludeFolders, false, isLocalPath(emailLibPath), true, ContentAccess.getString("description_email_lib"))) {
+                        emailsCrawl.Add(emailLibPath);
 
                         return true;
                     } else {
