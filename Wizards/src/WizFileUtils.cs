@@ -811,13 +811,13 @@ namespace Synopsis.Wizards {
 
             // kill hash, return arraylist
             ArrayList ret = new ArrayList();
-            foreach (FileLib fLib1 in hash.Values) {
-                FileLib fLib2;
+            foreach (FileLib driveLib in hash.Values) {
+                FileLib finalLib;
 
-                fLib2.libPath = FileUtils.deriveFinalLibPath(fLib1.libPath, "calrarex_idx");
-                fLib2.seedPaths = fLib1.seedPaths;
+                finalLib.libPath = FileUtils.deriveFinalLibPath(driveLib.libPath, "calrarex_idx");
+                finalLib.seedPaths = driveLib.seedPaths;
 
-                ret.Add(fLib2);
+                ret.Add(finalLib);
             }
 
             return ret;
