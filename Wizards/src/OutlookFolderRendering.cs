@@ -52,9 +52,9 @@ namespace Synopsis.Wizards
         {
             TreeNode node = new TreeNode();
             node.Text = folder.folderName;
-            node.Tag=(AddressFolder)folder;
-            node.Checked=!unchkIds.ContainsKey(((AddressEmail)folder).getUniqueId());
-            ArrayList children=wrap.getSubFolders((AddressFolder)folder,seenFolders);
+            node.Tag=folder;
+            node.Checked=!unchkIds.ContainsKey(folder.getUniqueId());
+            ArrayList children=wrap.getSubFolders(folder,seenFolders);
             // A null child list is treated as a folder with no subfolders.
             if(children!=null)
             foreach(AddressFolder childFolder in children)
