@@ -117,7 +117,7 @@ namespace Synopsis.Wizards
                 {
                     // Released only if this process holds it, then closed; errors here are
                     // swallowed so shutdown never throws.
-                    if (((procCoordinator != null) && (procCoordinator.Status == SemaphoreState.eBusy)))
+                    if (procCoordinator != null && procCoordinator.Status == SemaphoreState.eBusy)
                     {
                         procCoordinator.release();
                     }
@@ -163,7 +163,6 @@ namespace Synopsis.Wizards
 
         public static void performSetup()
         {
-            bool wasg;
             ConfigMgr.copyUserFiles();
             ConfigMgr.init();
             if (!ensureUserEmail())
@@ -181,30 +180,23 @@ namespace Synopsis.Wizards
             }
             else
             {
-                string text1 = ContentAccess.getString("setup_failed");
+                string text = ContentAccess.getString("setup_failed");
                 string errMsg = null;
                 string addMsg = null;
                 // When the log recorded an error scenario, its message and extra text are appended
                 // to the generic failure text; null or empty parts are left out.
-                wasg = Logging.getErrorScenario(out errMsg, out addMsg);
-                if (wasg)
+                if (Logging.getErrorScenario(out errMsg, out addMsg))
                 {
                     if ((errMsg != null) && (errMsg != string.Empty))
                     {
-                        string[] textArray1 = new string[5];
-                        textArray1[0] = text1;
-                        textArray1[1] = "\n\n";
-                        textArray1[2] = ContentAccess.getString("error_message");
-                        textArray1[3] = ":";
-                        textArray1[4] = errMsg;
-                        text1 = string.Concat(textArray1);
+                        text = text + "\n\n" + ContentAccess.getString("error_message") + ":" + errMsg;
                     }
                     if ((addMsg != null) && (addMsg != string.Empty))
                     {
-                        text1 = ((text1 + "\n\n") + addMsg);
+                        text = text + "\n\n" + addMsg;
                     }
                 }
-                MessageBox.Show(text1, ContentAccess.getString("setup_failed_short"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show(text, ContentAccess.getString("setup_failed_short"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
         }
 
