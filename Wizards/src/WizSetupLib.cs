@@ -18,7 +18,7 @@ namespace Synopsis.Wizards
         /// </summary>
         public bool runWizard()
         {
-            bool flag = false;
+            bool committed = false;
             WizController wizard = new WizController(true);
             wizard.setInitialStateVars();
             string reason = string.Empty;
@@ -204,12 +204,12 @@ namespace Synopsis.Wizards
                                 // again; a fatal one ends the wizard with false.
                                 if (wizard.commitChanges(null, out fatal))
                                 {
-                                    flag = true;
+                                    committed = true;
                                     curStep = WizStep.Done;
                                 }
                                 else if (fatal)
                                 {
-                                    flag = false;
+                                    committed = false;
                                     curStep = WizStep.Done;
                                 }
                                 else
@@ -226,7 +226,7 @@ namespace Synopsis.Wizards
                     }
                 }
             }
-            return flag;
+            return committed;
         }
 
         /// <summary>
