@@ -188,12 +188,12 @@ namespace Synopsis.IndexerCore
 		{
 			//this sets the initial values of the memtables.
 			loadHashTable(!procAsync);
-			setMemBlock(block1, unchecked((short)1), unchecked((short)0));
+			setMemBlock(block1, 1, 0);
 			writeHashBlock(block1,0);
 
 			// block1 is reused with the same header; only the header bytes are set, so the rest of
 			// the block keeps whatever the buffer held.
-			setMemBlock(block1, unchecked((short)1), unchecked((short)0));
+			setMemBlock(block1, 1, 0);
 			writeHashBlock(block1,1);
 		}
 
@@ -455,7 +455,7 @@ namespace Synopsis.IndexerCore
 
 			// The content is only written back if the key already exists in the block; a missing
 			// key is not inserted here.
-			bool found = updateContent(block1, id, content);
+			updateContent(block1, id, content);
 
 			writeHashBlock(block1,blockNum);
 		}
@@ -607,18 +607,18 @@ namespace Synopsis.IndexerCore
 				if ((block[j + offset] & mask) == 0)
 				{
 					// no - its block 0
-					for (int k=0; k<9; k++)
+					for (int k=0; k<bytesPerHashEntry; k++)
 					{
-						block_s0[4+entries[0]*9+k] = block[j+k];
+						block_s0[4+entries[0]*bytesPerHashEntry+k] = block[j+k];
 					}
 					entries[0]  +=1;
 				}
 				else
 				{
 					// yes - goes into second block
-					for (int k=0;k<9;k++)
+					for (int k=0;k<bytesPerHashEntry;k++)
 					{
-						block_s1[4+entries[1]*9+k] = block[j+k];
+						block_s1[4+entries[1]*bytesPerHashEntry+k] = block[j+k];
 					}
 
 					entries[1]  += 1;
