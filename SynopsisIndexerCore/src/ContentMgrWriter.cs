@@ -330,7 +330,7 @@ namespace Synopsis.IndexerCore
                 while (!insertNewEntry(this.blocks, blockNum, (byte)(contentID >> 24), (byte)(contentID >> 16 & 0xff), (byte)(contentID >> 8 & 0xff),
                         dateByte, monthByte, yearByte, contentType, (byte)(numLocations - 1), (newAddtlSize > 0), newAddtlContent, numAttach))
                 {
-                    this.splitBlock(blockNum, (uint)(contentID & mask));
+                    this.splitBlock(blockNum, contentID & mask);
                     blockNum = this.blockNumFromID(contentID);
                 }
             }
@@ -388,7 +388,7 @@ namespace Synopsis.IndexerCore
             while (!insertNewEntry(this.blocks, blockNum, (byte)(contentID >> 24), (byte)(contentID >> 16 & 0xff), (byte)(contentID >> 8 & 0xff),
                     dateByte, monthByte, yearByte, contentType, (byte)(numLocations + locs.Length / 4), true, newAddtlContent, numAttach))
             {
-                this.splitBlock(blockNum, (uint)(contentID & mask));
+                this.splitBlock(blockNum, contentID & mask);
                 blockNum = this.blockNumFromID(contentID);
             }
         }
@@ -492,7 +492,7 @@ namespace Synopsis.IndexerCore
                 (byte)((contentID >> 16) & 0xff), (byte)((contentID >> 8) & 0xff), dateByte, monthByte, yearByte,
                  contentType, numLocations, true, addtlContent, (byte)(filetype >> 4)))
             {
-                this.splitBlock(blockNum, (uint)(contentID & mask));
+                this.splitBlock(blockNum, contentID & mask);
                 blockNum = this.blockNumFromID(contentID);
             }
             return;
@@ -527,7 +527,7 @@ namespace Synopsis.IndexerCore
                 (byte)((contentID >> 16) & 0xff), (byte)((contentID >> 8) & 0xff), dateByte, monthByte, yearByte,
                  contentType, 1, true, addtlContent, 0))
             {
-                this.splitBlock(blockNum, (uint)(contentID & mask));
+                this.splitBlock(blockNum, contentID & mask);
                 blockNum = this.blockNumFromID(contentID);
             }
             return;
@@ -544,7 +544,7 @@ namespace Synopsis.IndexerCore
                 (byte)((contentID >> 16) & 0xff), (byte)((contentID >> 8) & 0xff), dateByte, monthByte, yearByte,
                  2, 0, false, null, 0))
             {
-                this.splitBlock(blockNum, (uint)(contentID & mask));
+                this.splitBlock(blockNum, contentID & mask);
                 // if block splits, we need to find the new block number
                 blockNum = this.blockNumFromID(contentID);
             }
@@ -564,7 +564,7 @@ namespace Synopsis.IndexerCore
                 (byte)((contentID >> 16) & 0xff), (byte)((contentID >> 8) & 0xff), dateByte, monthByte, yearByte,
                  0, numLocations, numLocations > 0, locations, 0))
             {
-                this.splitBlock(blockNum, (uint)(contentID & mask));
+                this.splitBlock(blockNum, contentID & mask);
                 // if block splits, we need to find the new block number
                 blockNum = this.blockNumFromID(contentID);
             }
@@ -582,9 +582,9 @@ namespace Synopsis.IndexerCore
         {
             // arbitrarily enlarge by 25% when resize
             int lastIndex = (int)(blocks.Length / 256 * 1.25f);
-            byte[] oldBlocks = new byte[lastIndex * 256];
-            Array.Copy(blocks, oldBlocks, blocks.Length);
-            blocks = oldBlocks;
+            byte[] newBlocks = new byte[lastIndex * 256];
+            Array.Copy(blocks, newBlocks, blocks.Length);
+            blocks = newBlocks;
         }
 
         /// <summary>
