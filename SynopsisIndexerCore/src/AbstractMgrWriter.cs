@@ -474,7 +474,7 @@ namespace Synopsis.IndexerCore
 			{
 				prevPos = startPos;
 				TextUtils.getNextUtf8Char(content, ref startPos,
-					(int)length, ref seenChar);
+					length, ref seenChar);
 				if (char.IsLetterOrDigit(seenChar))
 				{
 					ready2Start = true;
@@ -496,7 +496,7 @@ namespace Synopsis.IndexerCore
 				//store the position
 				endLastChar = startPos;
 				TextUtils.getNextUtf8Char(content, ref startPos,
-					(int)length, ref seenChar);
+					length, ref seenChar);
 			}
 
 			subtextLen = endLastChar - prevPos;
@@ -620,7 +620,7 @@ namespace Synopsis.IndexerCore
 				{
 					prevPos = startPos;
 					TextUtils.getNextUtf8Char(content, ref startPos,
-						(int)length, ref seenChar);
+						length, ref seenChar);
 					if (char.IsLetterOrDigit(seenChar))
 					{
 						ready2Start = true;
@@ -643,7 +643,7 @@ namespace Synopsis.IndexerCore
 					//store the position
 					endLastChar = startPos;
 					TextUtils.getNextUtf8Char(content, ref startPos,
-						(int)length, ref seenChar);
+						length, ref seenChar);
 				}
 
 				subtextLen = endLastChar - prevPos;
@@ -703,7 +703,7 @@ namespace Synopsis.IndexerCore
 			{
 				paraStart = prevPos;
 				TextUtils.getNextUtf8Char(content, ref prevPos,
-					(int)length, ref seenChar);
+					length, ref seenChar);
 				if (char.IsLetterOrDigit(seenChar))
 				{
 					ready2Exit = true;
@@ -723,7 +723,7 @@ namespace Synopsis.IndexerCore
 			{
 				prevPosLast = prevPos;
 				TextUtils.getNextUtf8Char(content, ref prevPos,
-					(int)length, ref seenChar);
+					length, ref seenChar);
 				//include IsControl as well
 				if (char.IsControl(seenChar))
 				{
@@ -743,7 +743,7 @@ namespace Synopsis.IndexerCore
 			}
 
 			//mark paraLen accordingly
-			paraLen = (int)(prevPosLast - paraStart);
+			paraLen = prevPosLast - paraStart;
 			return true;
 		}
 		#endregion
