@@ -213,7 +213,7 @@ namespace Synopsis.IndexerCore
             {
                 // FileMode.Create truncates any existing location file.
                 this.locStream = new FileStream(myLocFile, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-                this.locBuf = new BufferedStream(this.locStream, 65536);
+                this.locBuf = new BufferedStream(this.locStream, defaultBufferSizeLocation);
             }
             catch (Exception e)
             {
@@ -339,10 +339,10 @@ namespace Synopsis.IndexerCore
         /// </summary>
         public void insertPointer(uint baseID, uint pointer, byte bucket)
         {
-            // 268435455 is 2^28-1. Values out of range are logged and dropped rather than stored
+            // maskPointerLocation is 2^28-1. Values out of range are logged and dropped rather than stored
             // corrupted.
             if (bucket >= 16 ||
-                pointer > 268435455u)
+                pointer > maskPointerLocation)
             {
                 Logging.errMsg("severe err, bucket too large or pointer too large" + bucket.ToString()+" "+pointer.ToString(),null);
                 return;

@@ -610,8 +610,8 @@ namespace Synopsis.IndexerCore
         {
             // An alarm is raised when free space drops to 100 MB or less on the library drive or
             // the temp drive.
-            MemObserver.addWatchOrder(this.observerToken, this.myLib, 100);
-            MemObserver.addWatchOrder(this.observerToken, this.myTemp, 100);
+            MemObserver.addWatchOrder(this.observerToken, this.myLib, Consts.minimumHdFreeSpaceMbForIndex);
+            MemObserver.addWatchOrder(this.observerToken, this.myTemp, Consts.minimumHdFreeSpaceMbForIndex);
         }
 
         void removeWatch()
