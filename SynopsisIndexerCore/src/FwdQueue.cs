@@ -425,14 +425,14 @@ namespace Synopsis.IndexerCore
 		private int getNrHitsPos(int blockStart, int idNr)
 		{
 			// The hit-count slots start 42 bytes into the block, one byte per id.
-			return blockStart + 1 + 37 + 3 + 1 + idNr;
+			return blockStart + 1 + 40 + 1 + idNr;
 		}
 
 
 		//returns position of nrHitsAvailable. This value is initialized to the max hits in a block
 		private int getHitsLeftPos(int blockStart)
 		{
-			return blockStart + 1 + 37 + 3;
+			return blockStart + 1 + 40;
 		}
 
 		private int getIdPos(int blockStart, int idNr)
@@ -443,7 +443,7 @@ namespace Synopsis.IndexerCore
 		//hit list start position
 		private int getHitlistStartPos(int blockStart)
 		{
-			return blockStart + 1 + 37 + 3 + 1 + maxNumIdPerBlock;
+			return blockStart + 1 + 40 + 1 + maxNumIdPerBlock;
 		}
 
 		private int getHitlistStartPosIdnr(int blockStart, int idNr)
@@ -473,8 +473,7 @@ namespace Synopsis.IndexerCore
 		private byte getMaxHitsInBlock()
 		{
 			// (256 - 52) / 2 = 102 hits fit in one block.
-			int num = ((sizeBlock - 1 - 37 - 3 - 1 - maxNumIdPerBlock) / 2);
-			return (byte)num;
+			return (byte)((sizeBlock - 1 - 40 - 1 - maxNumIdPerBlock) / 2);
 		}
 
 
