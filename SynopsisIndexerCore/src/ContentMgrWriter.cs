@@ -798,7 +798,7 @@ namespace Synopsis.IndexerCore
             int blockAdr = blockNum * 256;
             // first byte is always zero
             buffer[blockAdr] = 0;
-            buffer[blockAdr + 1] = (byte)(depth);
+            buffer[blockAdr + 1] = depth;
             buffer[blockAdr + 2] = 179;
             buffer[blockAdr + 3] = 179;
         }
