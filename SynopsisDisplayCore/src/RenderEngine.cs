@@ -52,7 +52,7 @@ namespace Synopsis.DisplayCore
 				// Feeds at most 1000 dates of this type to the slotter, walking down from its
 				// start index. Example: from=50, numItems=20 reads 50..31. A single item produces
 				// no slots.
-				int start=System.Math.Min(numItems,1000);
+				int start=System.Math.Min(numItems,RenderUtils.numElemConsiderForSlots);
 				start=from-start+1;
 				for(int i=from;i>=start;i--)
 				{
@@ -81,7 +81,7 @@ namespace Synopsis.DisplayCore
 			try
 			{				
 				//create robust strings only once :) and reuse it....
-				byte[] str3=new byte[16384];
+				byte[] contentBuf=new byte[16384];
 			
 				//take the items we've got or we have to present information for
 				byte[] renderOrder=layout.renderOrder;
@@ -149,52 +149,52 @@ namespace Synopsis.DisplayCore
 							for (; counter_beyond>startPosContentTypeSorted[actContentTypeOrder]-Math.Min(displayFromItemInternal[actContentTypeOrder]+numItemsUserDestination+actUnsatItems,searchStats[actContentTypeOrder]);counter_beyond--)
 							{
 								numItemsSeen++;
-								// Bits 8–39 give geninfo, bits 0–5 subinfo, and bit 7 the
+								// Bits 8–39 give contentID, bits 0–5 searchMgrNum, and bit 7 the
 								// negative-mapping flag.
-								uint geninfo=(uint)((results[counter_beyond] & 1099511627520ul) >> 8);
-								byte subinfo=(byte) (results[counter_beyond] & 63ul);
+								uint contentID=(uint)((results[counter_beyond] & 1099511627520ul) >> 8);
+								byte searchMgrNum=(byte) (results[counter_beyond] & 63ul);
 								GenericAddress aKeyAddress=null;
-								GenericAddress geninfo2=null;
+								GenericAddress container=null;
 								bool isNegativeMapping=(results[counter_beyond] & 128ul)!=0;
 									
 								//read info for the item to be rendered in this iteration
 								DateTime date=new DateTime(0);
-								int size=0;
-								uint journal=0;
+								int docExtension=0;
+								uint fileSize=0;
 								int aAttach=0;
 								EmailObjectType aEmObjType=EmailObjectType.EMAIL_OBJECT_TYPE_UNKNOWN;
 									
 								if (ContentUtils.isFile(actContentTypeOrder))
 								{
-									if (agg.readInfoFile(geninfo,out date,out size,out journal,subinfo)==false)
+									if (agg.readInfoFile(contentID,out date,out docExtension,out fileSize,searchMgrNum)==false)
 									{
 										Logging.errMsg("could not read file info corr", null);
 									}
 								}
 								else if (actContentTypeOrder==(int)ContentType.FIREFOXHISTORY)
 								{
-									if (agg.readInfoSurfhistory(geninfo,out date,out journal,subinfo)==false)
+									if (agg.readInfoSurfhistory(contentID,out date,out fileSize,searchMgrNum)==false)
 									{
 										Logging.errMsg("could not read filename info corr",null);
 									}
 								}
 								else if (actContentTypeOrder==(int)ContentType.FILENAME_ONLY)
 								{
-									if (agg.readInfoFilename(geninfo,out date,subinfo)==false)
+									if (agg.readInfoFilename(contentID,out date,searchMgrNum)==false)
 									{
 										Logging.errMsg("could not read filename info corr",null);
 									}
 								}
 								else if (actContentTypeOrder==(int)ContentType.EMAIL_MESSAGE || actContentTypeOrder==(int)ContentType.EMAIL_FILE)
 								{
-									if (agg.readInfoEmail(geninfo,out date,out aEmObjType,out aAttach,subinfo)==false)
+									if (agg.readInfoEmail(contentID,out date,out aEmObjType,out aAttach,searchMgrNum)==false)
 									{
 										Logging.errMsg("could not read email info corr", null);
 									}
 								}
 								else if (actContentTypeOrder==(int)ContentType.EMAIL_ADR)
 								{
-									if (agg.readInfoEmailAdr(geninfo,out date,subinfo)==false)
+									if (agg.readInfoEmailAdr(contentID,out date,searchMgrNum)==false)
 									{
 										Logging.errMsg("could not read email adr info corr", null);
 									}
@@ -202,9 +202,9 @@ namespace Synopsis.DisplayCore
 
 								bool locationMissing=false;
 								bool showRestrictedAccess=false;
-								byte[] tm = null;
+								byte[] key = null;
 								if (ContentUtils.hasLocation(actContentTypeOrder) && actContentTypeOrder!=(int)ContentType.FIREFOXHISTORY &&
-									agg.readLocationInfo(geninfo,out aKeyAddress,out geninfo2,subinfo,out tm)==false)
+									agg.readLocationInfo(contentID,out aKeyAddress,out container,searchMgrNum,out key)==false)
 								{	
 									// Without location info, negatively mapped items are still
 									// shown as restricted. The others are skipped and counted, and
@@ -227,15 +227,15 @@ namespace Synopsis.DisplayCore
 								if (ContentUtils.hasThumbnail(actContentTypeOrder))
 								{
 									bool isReducedDetail=detailLevels[actContentTypeOrder]==DetailLevel.COMPRESSED || detailLevels[actContentTypeOrder]==DetailLevel.NORMAL;
-									if (agg.readThumbnailPath(geninfo,ref str3,out thumbnailPath,isReducedDetail,subinfo,tm)==false || thumbnailPath==null)
+									if (agg.readThumbnailPath(contentID,ref contentBuf,out thumbnailPath,isReducedDetail,searchMgrNum,key)==false || thumbnailPath==null)
 									{
 										thumbnailPath=String.Empty;
 									}
 								}
 								if (ContentUtils.hasAbstract(actContentTypeOrder) && showRestrictedAccess==false && locationMissing==false)
 								{
-									int abstrLength=agg.readAbstract(geninfo,ref str3,subinfo,tm);
-									if (AbstractMgrBase.decodeAbstract(ref str3,abstrLength,out abstrA,out abstrB,out abstrC,out abstrOrder,out abstrD)==false)
+									int abstrLength=agg.readAbstract(contentID,ref contentBuf,searchMgrNum,key);
+									if (AbstractMgrBase.decodeAbstract(ref contentBuf,abstrLength,out abstrA,out abstrB,out abstrC,out abstrOrder,out abstrD)==false)
 									{
 										abstrC=String.Empty;
 										abstrOrder=String.Empty;
@@ -259,12 +259,12 @@ namespace Synopsis.DisplayCore
 									{
 										case (int)ContentType.FILENAME_ONLY:
 										{
-											HtmlRendering.renderContentFileName(writer,aKeyAddress,geninfo2,date,wordList,detailLevels[actContentTypeOrder],isNgramSearch, ref commands);
+											HtmlRendering.renderContentFileName(writer,aKeyAddress,container,date,wordList,detailLevels[actContentTypeOrder],isNgramSearch, ref commands);
 											break;
 										}
 										case (int)ContentType.EMAIL_MESSAGE:
 										{
-											HtmlRendering.renderContentEmail(writer,aKeyAddress,geninfo2,abstrA,abstrB,abstrC,abstrOrder, 
+											HtmlRendering.renderContentEmail(writer,aKeyAddress,container,abstrA,abstrB,abstrC,abstrOrder, 
 																			date,aAttach,aEmObjType,detailLevels[actContentTypeOrder],
 																			wordList,isNgramSearch, ref commands);
 											break;
@@ -277,33 +277,33 @@ namespace Synopsis.DisplayCore
 										}
 										case (int)ContentType.PIC_FILE:
 										{
-											HtmlRendering.renderContentPic(writer,aKeyAddress,geninfo2,thumbnailPath,
+											HtmlRendering.renderContentPic(writer,aKeyAddress,container,thumbnailPath,
 																			wordList,detailLevels[actContentTypeOrder], ref commands);
 											break;
 										}
 										case (int)ContentType.PICASA_FILE:
 										{
-											HtmlRendering.renderContentPicasa(writer,aKeyAddress,geninfo2,abstrA,
+											HtmlRendering.renderContentPicasa(writer,aKeyAddress,container,abstrA,
 																			date,wordList,detailLevels[actContentTypeOrder],isNgramSearch, ref commands);
 											break;
 										}
 										case (int)ContentType.EMAIL_FILE:
 										{
-											HtmlRendering.renderContentEmail(writer,aKeyAddress,geninfo2,abstrA,abstrB,abstrC,abstrOrder, 
+											HtmlRendering.renderContentEmail(writer,aKeyAddress,container,abstrA,abstrB,abstrC,abstrOrder, 
 																			date,aAttach,aEmObjType,detailLevels[actContentTypeOrder],
 																			wordList,isNgramSearch, ref commands);
 											break;
 										}
 										case (int)ContentType.FIREFOXHISTORY:
 										{
-											HtmlRendering.renderContentSurfhistory(writer,abstrA,abstrB,abstrD,journal,
+											HtmlRendering.renderContentSurfhistory(writer,abstrA,abstrB,abstrD,fileSize,
 																			date,detailLevels[actContentTypeOrder],wordList,isNgramSearch, ref commands);
 											break;
 										}
 									}
 									if (ContentUtils.isFile(actContentTypeOrder))
 									{
-										HtmlRendering.renderContentFile(writer,aKeyAddress,geninfo2,abstrA,abstrB,journal,(FileType) size,date,isNegativeMapping,detailLevels[actContentTypeOrder],wordList,isNgramSearch, ref commands);
+										HtmlRendering.renderContentFile(writer,aKeyAddress,container,abstrA,abstrB,fileSize,(FileType) docExtension,date,isNegativeMapping,detailLevels[actContentTypeOrder],wordList,isNgramSearch, ref commands);
 									}
 								}
 							}//end display each item
