@@ -219,7 +219,7 @@ namespace Synopsis.DisplayCore
 			myWriter.WriteLine(@"<hr noshade color=""#A0A0A0"" size=""1"" style=""border-top-style: solid; padding-top: 1; padding-bottom: 1"">");
 	
 	        // normal tbl_section
-			if(contentType == 7)
+			if(contentType == (int)ContentType.PIC_FILE)
 			{
 				if(detailLevel != DetailLevel.Detail)
 				{
@@ -235,8 +235,8 @@ namespace Synopsis.DisplayCore
 		private static void renderDetailLevel(StreamWriter myWriter, int contentType, DetailLevel detailLevel, System.Collections.Hashtable cmds)
 		{
 			// Types 0 and 2 get no detail-level switcher.
-			if(contentType == 2 || 
-				contentType == 0)
+			if(contentType == (int)ContentType.EMAIL_ADR || 
+				contentType == (int)ContentType.FILENAME_ONLY)
 				return;
 
 			// determine what is the next detail
@@ -322,7 +322,7 @@ namespace Synopsis.DisplayCore
 			ref System.Collections.Hashtable cmds)
 		{
 			// Closes the table that renderSectionStart opened for type 7 outside Detail mode.
-			if(curType == 7)
+			if(curType == (int)ContentType.PIC_FILE)
 			{
 				if(detailLevel != DetailLevel.Detail)
 				{
