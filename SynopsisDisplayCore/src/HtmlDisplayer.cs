@@ -201,9 +201,9 @@ namespace Synopsis.DisplayCore
 			if(URL.EndsWith("main.html"))
 				return;
 
-			if(URL.StartsWith("intern://synopsiscmd/") && URL.Length > ("intern://synopsiscmd/").Length)
+			if(URL.StartsWith(HtmlRendering.encode_AppCommand) && URL.Length > HtmlRendering.encode_AppCommand.Length)
 			{
-				string guid = URL.Substring(("intern://synopsiscmd/").Length);
+				string guid = URL.Substring(HtmlRendering.encode_AppCommand.Length);
 				this.OnUICommand(guid);
 			}
 			Cancel = true;

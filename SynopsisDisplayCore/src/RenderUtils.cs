@@ -95,7 +95,7 @@ namespace Synopsis.DisplayCore
 			// Encoding runs after tagging, so tags are matched against raw text and only the final
 			// markers become HTML. The markers are looked up encoded, as Mono writes them as
 			// numeric entities.
-			return(WebUtility.HtmlEncode(baseText).Replace(WebUtility.HtmlEncode(surrStartTag.ToString()),"<span style=\"color:black;background-color:#ffff80\">").Replace(WebUtility.HtmlEncode(surrEndTag.ToString()),"</span>"));
+			return(WebUtility.HtmlEncode(baseText).Replace(WebUtility.HtmlEncode(surrStartTag.ToString()),HtmlRendering.html_highlightStartYellow).Replace(WebUtility.HtmlEncode(surrEndTag.ToString()),HtmlRendering.html_highlightEndYellow));
 		}
         
 
@@ -280,10 +280,10 @@ namespace Synopsis.DisplayCore
 				if ((scanRes < rno)
 					&&(highPos[scanRes] == scanText)) {
 
-					resB.Append("<span style=\"color:black;background-color:#ffff80\">"); 
+					resB.Append(HtmlRendering.html_highlightStartYellow); 
 					resB.Append(WebUtility.HtmlEncode(baseText.Substring(scanText, highWordLen[scanRes]))); 
 
-					resB.Append("</span>");
+					resB.Append(HtmlRendering.html_highlightEndYellow);
 					scanText +=highWordLen[scanRes];
 					
 					// skip duplicated terms
