@@ -291,9 +291,9 @@ namespace Synopsis.DisplayCore
 			// This is ok here for now because this method runs only once after the first
 			// time the control is shown.
 			//
-			if(((IntPtr)ieHwnd.oldWndProc).ToInt32() == 0)
+			if(ieHwnd.oldWndProc.ToInt32() == 0)
 			{
-				IntPtr pBrwsr = ieHwnd.IEFromhWnd(this.axWebBrowser1.Handle);;
+				IntPtr pBrwsr = ieHwnd.IEFromhWnd(this.axWebBrowser1.Handle);
 
 				//
 				// Keep the context menu and form to set as owner
