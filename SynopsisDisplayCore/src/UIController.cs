@@ -605,11 +605,11 @@ namespace Synopsis.DisplayCore
                         AddressEmailAttachment attAdr = (AddressEmailAttachment)adr;
                         // An attachment is first saved to the launch directory, because only a
                         // file on disk can be opened.
-                        String filePath2 = this.outlookWrapper.extractAttachment(attAdr, ConfigMgr.launchDir);
+                        String attachmentPath = this.outlookWrapper.extractAttachment(attAdr, ConfigMgr.launchDir);
 
                         // now launch extracted file
                         this.outlookWrapper.logoff();
-                        if (filePath2 != null) ShellUtils.launchFileAndSelectApp(filePath2);
+                        if (attachmentPath != null) ShellUtils.launchFileAndSelectApp(attachmentPath);
                         else Logging.errMsg("extractor did not return a path for file", null);
                         break;
                     case AddressType.addr_url:
@@ -662,8 +662,8 @@ namespace Synopsis.DisplayCore
 
 
                         // save email to temp file and copy it
-                        string filename2 = Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + ".msg";
-                        string tempPath = Path.Combine(Path.GetTempPath(), filename2);
+                        string tempFileName = Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + ".msg";
+                        string tempPath = Path.Combine(Path.GetTempPath(), tempFileName);
                         // The file is copied only if the save succeeded.
                         if (this.outlookWrapper.saveAsObject((AddressEmail)adr, tempPath))
                         {
@@ -677,11 +677,11 @@ namespace Synopsis.DisplayCore
 
                         // extract attachment
                         AddressEmailAttachment attAdr = (AddressEmailAttachment)adr;
-                        String filePath2 = this.outlookWrapper.extractAttachment(attAdr, ConfigMgr.launchDir);
+                        String attachmentPath = this.outlookWrapper.extractAttachment(attAdr, ConfigMgr.launchDir);
 
                         // now copy extracted file
                         this.outlookWrapper.logoff();
-                        if (filePath2 != null) ShellUtils.copyFileToClipboard(filePath2);
+                        if (attachmentPath != null) ShellUtils.copyFileToClipboard(attachmentPath);
                         else Logging.errMsg("extractor did not return a path for file", null);
                         break;
                     default:
@@ -769,8 +769,8 @@ namespace Synopsis.DisplayCore
                         if (this.outlookWrapper == null) this.outlookWrapper = new Synopsis.Email.OutlookWrapper();
 
                         // launch emailwindow
-                        AddressEmail addr2 = (AddressEmail)adr;
-                        this.outlookWrapper.launchObject(addr2);
+                        AddressEmail msgAdr = (AddressEmail)adr;
+                        this.outlookWrapper.launchObject(msgAdr);
 
                         this.outlookWrapper.logoff();
                         break;
@@ -781,11 +781,11 @@ namespace Synopsis.DisplayCore
 
                         // extract attachment
                         AddressEmailAttachment attAdr = (AddressEmailAttachment)adr;
-                        String filePath2 = this.outlookWrapper.extractAttachment(attAdr, ConfigMgr.launchDir);
+                        String attachmentPath = this.outlookWrapper.extractAttachment(attAdr, ConfigMgr.launchDir);
 
                         // now launch extracted file
                         this.outlookWrapper.logoff();
-                        if (filePath2 != null) ShellUtils.launchFileOrDir(filePath2, appPath);
+                        if (attachmentPath != null) ShellUtils.launchFileOrDir(attachmentPath, appPath);
                         else Logging.errMsg("extractor did not return a path for file", null);
                         break;
                     default:
