@@ -393,13 +393,13 @@ namespace Synopsis.DisplayCore
 				cmd = new CmdLaunchAddress(adr);
 				cmds.Add(guid, cmd);
 
-				string guid2 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchAddress cmd2 = new CmdLaunchAddress(container);
-				cmds.Add(guid2, cmd2);
+				string containerGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchAddress containerCmd = new CmdLaunchAddress(container);
+				cmds.Add(containerGuid, containerCmd);
 				
-				string guid3 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchContextMenu cmd3 = new CmdLaunchContextMenu(adr, container);
-				cmds.Add(guid3, cmd3);
+				string contextGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchContextMenu contextCmd = new CmdLaunchContextMenu(adr, container);
+				cmds.Add(contextGuid, contextCmd);
 
 				// A null or empty thumbnail path falls back to the generic preview icon.
 				if(thumbnailPath == string.Empty || thumbnailPath == null)
@@ -434,7 +434,7 @@ namespace Synopsis.DisplayCore
 					aWriter.WriteLine(html_head_col2);
 				}
 				
-				aWriter.WriteLine(getCmdStart(guid3, "synPath", 
+				aWriter.WriteLine(getCmdStart(contextGuid, "synPath", 
 					ContentAccess.getString("show_context") + " " +
 					folderName + " " + fileName));
                             
@@ -455,7 +455,7 @@ namespace Synopsis.DisplayCore
 
 				if(detailLevel != DetailLevel.Min)
 				{
-					aWriter.WriteLine(getCmdStart(guid2, "synPath"));
+					aWriter.WriteLine(getCmdStart(containerGuid, "synPath"));
 					if(container != null)
 						aWriter.WriteLine("  <img border=\"0\" src=\"" + getFolderLightPath(container.getAddressType()) + "\" >");
 					if(detailLevel == DetailLevel.Detail)
@@ -491,15 +491,15 @@ namespace Synopsis.DisplayCore
 				cmd = new CmdCreateNewMail(headline);
 				cmds.Add(guid, cmd);
 
-				string guid4 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchContextEmailAdr cmd4 = new CmdLaunchContextEmailAdr(headline);
-				cmds.Add(guid4, cmd4);
+				string contextGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchContextEmailAdr contextCmd = new CmdLaunchContextEmailAdr(headline);
+				cmds.Add(contextGuid, contextCmd);
 
 				aWriter.WriteLine(html_tablelayout);
 				aWriter.WriteLine("<tr>");
 				aWriter.WriteLine(html_head_col1);
 
-				aWriter.WriteLine(getCmdStart(guid4, "synPath", ContentAccess.getString("show_context")));
+				aWriter.WriteLine(getCmdStart(contextGuid, "synPath", ContentAccess.getString("show_context")));
 				aWriter.WriteLine(getImageNewMail());
 				aWriter.WriteLine(getDelimiterTag());
 				aWriter.WriteLine(getLinkLaunchEnd());
@@ -636,13 +636,13 @@ namespace Synopsis.DisplayCore
 				cmd = new CmdLaunchAddress(adr);
 				cmds.Add(guid, cmd);
 
-				string guid2 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchAddress cmd2 = new CmdLaunchAddress(container);
-				cmds.Add(guid2, cmd2);
+				string containerGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchAddress containerCmd = new CmdLaunchAddress(container);
+				cmds.Add(containerGuid, containerCmd);
 				
-				string guid3 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchContextMenu cmd3 = new CmdLaunchContextMenu(adr, container);
-				cmds.Add(guid3, cmd3);
+				string contextGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchContextMenu contextCmd = new CmdLaunchContextMenu(adr, container);
+				cmds.Add(contextGuid, contextCmd);
 
 				string fileName = RenderUtils.extractLocationString(adr);
 				string folderName = RenderUtils.extractLocationString(container);
@@ -652,7 +652,7 @@ namespace Synopsis.DisplayCore
 				aWriter.WriteLine(html_head_col1);
 
 				aWriter.WriteLine("<span class = \"synTop\">");
-				aWriter.WriteLine(getCmdStart(guid3, "synTop", ContentAccess.getString("show_context")));
+				aWriter.WriteLine(getCmdStart(contextGuid, "synTop", ContentAccess.getString("show_context")));
 				aWriter.WriteLine(getFileNameImage());
 				aWriter.WriteLine(getDelimiterTag());
 				aWriter.WriteLine(getLinkLaunchEnd());
@@ -675,7 +675,7 @@ namespace Synopsis.DisplayCore
 				{
 					aWriter.WriteLine(html_head_col2bLong);
 					aWriter.WriteLine("<span class = \"synPath\">");
-					aWriter.WriteLine(getCmdStart(guid2, "synPath", folderName));
+					aWriter.WriteLine(getCmdStart(containerGuid, "synPath", folderName));
 					aWriter.WriteLine(HtmlRendering.breakLine(Synopsis.Globals.StringUtils.cutStringMiddle(folderName, maxLenDirShort)));
 					aWriter.WriteLine(html_highlightEndYellow);
 					aWriter.WriteLine(getLinkLaunchEnd());
@@ -695,7 +695,7 @@ namespace Synopsis.DisplayCore
 					aWriter.WriteLine("</td>");
 					aWriter.WriteLine(html_head_col2);
 
-					aWriter.WriteLine(getCmdStart(guid2, "synPath"));
+					aWriter.WriteLine(getCmdStart(containerGuid, "synPath"));
 					aWriter.WriteLine(HtmlRendering.breakLine(folderName));
 					aWriter.WriteLine(getLinkLaunchEnd());
 
@@ -725,9 +725,9 @@ namespace Synopsis.DisplayCore
 		{
 			try
 			{
-				string guid3 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchAddress cmd3 = new CmdLaunchAddress(container);
-				cmds.Add(guid3, cmd3);
+				string containerGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchAddress containerCmd = new CmdLaunchAddress(container);
+				cmds.Add(containerGuid, containerCmd);
 
 				string folderName = RenderUtils.extractLocationString(container);
 
@@ -739,7 +739,7 @@ namespace Synopsis.DisplayCore
 
 				aWriter.WriteLine("<span class = \"synTop\">");
 				aWriter.WriteLine(RenderUtils.highlightWordsWithin(head, wordList));
-				aWriter.WriteLine(getCmdStart(guid3, "synPath"));
+				aWriter.WriteLine(getCmdStart(containerGuid, "synPath"));
 		
 				if(container != null)
 					aWriter.WriteLine("  <img border=\"0\" src=\"" + getFolderLightPath(container.getAddressType()) + "\" >");
@@ -777,13 +777,13 @@ namespace Synopsis.DisplayCore
 				cmd = new CmdLaunchAddress(adr);
 				cmds.Add(guid, cmd);
 
-				string guid2 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchAddress cmd2 = new CmdLaunchAddress(container);
-				cmds.Add(guid2, cmd2);
+				string containerGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchAddress containerCmd = new CmdLaunchAddress(container);
+				cmds.Add(containerGuid, containerCmd);
 
-				string guid3 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchContextMenu cmd3 = new CmdLaunchContextMenu(adr, container);
-				cmds.Add(guid3, cmd3);
+				string contextGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchContextMenu contextCmd = new CmdLaunchContextMenu(adr, container);
+				cmds.Add(contextGuid, contextCmd);
 
 				RenderUtils.extractLocationString(adr);
 				string dir  = RenderUtils.extractLocationString(container);
@@ -806,7 +806,7 @@ namespace Synopsis.DisplayCore
 				aWriter.WriteLine(html_head_col1);
 
 				aWriter.WriteLine("<span class = \"synTop\">");
-				aWriter.WriteLine(getCmdStart(guid3, "synTop", ContentAccess.getString("show_context")));
+				aWriter.WriteLine(getCmdStart(contextGuid, "synTop", ContentAccess.getString("show_context")));
 				aWriter.WriteLine(getEmailImageTag(emailType));
 				if(numAttachments > 0)
 					aWriter.WriteLine(getHasAttachmentTag(numAttachments));
@@ -918,7 +918,7 @@ namespace Synopsis.DisplayCore
 					aWriter.WriteLine("</td>");
 					aWriter.WriteLine(HtmlRendering.html_head_col2);
 
-					aWriter.WriteLine(getCmdStart(guid2, "synPath"));
+					aWriter.WriteLine(getCmdStart(containerGuid, "synPath"));
 						
 					if(container != null)
 						aWriter.WriteLine("  <img border=\"0\" src=\"" + getFolderLightPath(container.getAddressType()) + "\" >");
@@ -1096,13 +1096,13 @@ namespace Synopsis.DisplayCore
 				cmd = new CmdLaunchAddress(adr);
 				cmds.Add(guid, cmd);
 
-				string guid2 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchAddress cmd2 = new CmdLaunchAddress(container);
-				cmds.Add(guid2, cmd2);
+				string containerGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchAddress containerCmd = new CmdLaunchAddress(container);
+				cmds.Add(containerGuid, containerCmd);
 
-				string guid3 = Synopsis.Globals.MathUtils.generateGUID();
-				CmdLaunchContextMenu cmd3 = new CmdLaunchContextMenu(adr, container);
-				cmds.Add(guid3, cmd3);
+				string contextGuid = Synopsis.Globals.MathUtils.generateGUID();
+				CmdLaunchContextMenu contextCmd = new CmdLaunchContextMenu(adr, container);
+				cmds.Add(contextGuid, contextCmd);
 
 				string name = RenderUtils.extractLocationString(adr);
 				string dir  = RenderUtils.extractLocationString(container);
@@ -1111,7 +1111,7 @@ namespace Synopsis.DisplayCore
 				aWriter.WriteLine("<tr>");
 				aWriter.WriteLine(html_head_col1);
 				aWriter.WriteLine("<span class = \"synTop\">");
-				aWriter.WriteLine(getCmdStart(guid3, "synTop", ContentAccess.getString("show_context")));
+				aWriter.WriteLine(getCmdStart(contextGuid, "synTop", ContentAccess.getString("show_context")));
 
 				aWriter.WriteLine(getImageTag(fileType));
 				aWriter.WriteLine(getDelimiterTag());
@@ -1144,7 +1144,7 @@ namespace Synopsis.DisplayCore
 					}
 
 					aWriter.WriteLine("<span class = \"synPath\">");
-					aWriter.WriteLine(getCmdStart(guid2, "synPath", dir));
+					aWriter.WriteLine(getCmdStart(containerGuid, "synPath", dir));
 					aWriter.WriteLine(HtmlRendering.breakLine(Synopsis.Globals.StringUtils.cutStringMiddle(dir, maxLenDirShort)));
 					aWriter.WriteLine(getLinkLaunchEnd());
 					aWriter.WriteLine(html_highlightEndYellow);
@@ -1214,7 +1214,7 @@ namespace Synopsis.DisplayCore
 					aWriter.WriteLine(html_head_col1);
 					aWriter.WriteLine("</td>");
 					aWriter.WriteLine(HtmlRendering.html_head_col2);
-					aWriter.WriteLine(getCmdStart(guid2, "synPath"));
+					aWriter.WriteLine(getCmdStart(containerGuid, "synPath"));
 					
 					if(container != null)
 						aWriter.WriteLine("  <img border=\"0\" src=\"" + getFolderLightPath(container.getAddressType()) + "\" >");
