@@ -427,12 +427,12 @@ namespace Synopsis.DisplayCore
             // remember unmodified search terms
             string ogSearchterms = searchterms;
 
-            // extract filters/negation from search text
-            bool isNegation;
+            // extract filters/phrase flag from search text
+            bool isPhrase;
             SearchFilter filter;
-            // Filter words and negation are removed from searchterms here, so later steps see only
+            // Filter words are removed from searchterms here, so later steps see only
             // the plain terms.
-            Jcl.analyzeQuery(ref searchterms, isngram, out isNegation, out filter); // only searchterms should stay, negation and filter as out parameters
+            Jcl.analyzeQuery(ref searchterms, isngram, out isPhrase, out filter); // only searchterms should stay, phrase flag and filter as out parameters
             
             // set corresponding filter
             if (restrictDate)
@@ -474,11 +474,11 @@ namespace Synopsis.DisplayCore
             this.curModel.breadcrumbs = restrictContentType ? this.curModel.breadcrumbs.getClone() : new Breadcrumbs();
 
             if (isngram) this.curModel.breadcrumbs.Add(BreadcrumbEntry.getNgramSearchCrumb(this.curModel.modelID, operationList, filter));
-            else this.curModel.breadcrumbs.Add(BreadcrumbEntry.getWordSearchCrumb(this.curModel.modelID, operationList, isNegation, filter));
+            else this.curModel.breadcrumbs.Add(BreadcrumbEntry.getWordSearchCrumb(this.curModel.modelID, operationList, isPhrase, filter));
 
             // results and searchStats are filled in place through ref; numResults is the count
             // reported.
-            this.curModel.numResults = this.aggregator.search(seedId, filter, isNegation, ref this.curModel.results, ref this.curModel.searchStats);
+            this.curModel.numResults = this.aggregator.search(seedId, filter, isPhrase, ref this.curModel.results, ref this.curModel.searchStats);
             this.curModel.wordList = SearchUtils.convertToWordList(searchterms);
             this.curModel.entryPanelText = searchterms;
             // The table is emptied here and filled by the render engine with the commands of the
