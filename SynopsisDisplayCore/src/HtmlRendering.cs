@@ -556,9 +556,9 @@ namespace Synopsis.DisplayCore
 					if(i > 0)
 						aWriter.Write(" | ");
 					aWriter.WriteLine(cmd.DisplayString);
-					// 1000 appears to be a marker for a count that is not shown; the count in
-					// brackets is left out for it.
-					if(cmd.NumberItems != 1000)
+					// No more dates than numElemConsiderForSlots are counted, so a slot at that
+					// count may hold more; the count in brackets is left out for it.
+					if(cmd.NumberItems != RenderUtils.numElemConsiderForSlots)
 					{
 						aWriter.WriteLine("<span class = \"synPathLight\">");
 						aWriter.WriteLine("(" + cmd.NumberItems.ToString() + ") ");
