@@ -101,7 +101,7 @@ namespace Synopsis.Globals
             }
             // The global depth is derived from the table size: a 768-byte table holds 256 slots,
             // giving depth 8. It relies on the slot count being a power of two.
-            globalDepth=(int)Math.Round(Math.Log(addressTable.Length/3,2));
+            globalDepth=(int)Math.Round(Math.Log(addressTable.Length/bytesPerAddressEntry,2));
             mask=(uint)(addressTable.Length/bytesPerAddressEntry-1);
 
             try
@@ -241,7 +241,7 @@ namespace Synopsis.Globals
       }
       private void enlargeBlocks()
       {
-         int amountBlocks=(int)(blocks.Length/blockSize);
+         int amountBlocks=blocks.Length/blockSize;
          int newAmountBlocks=(int)(amountBlocks*(1+defaultAddtlSpace));  // additional space
          byte[] newbuffer=new byte[newAmountBlocks*blockSize];
          for(int i=0;i<blocks.Length;i++)
