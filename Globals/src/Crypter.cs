@@ -73,7 +73,7 @@ namespace Synopsis.Globals
         {
             try 
             {
-                if (key == null || key.Length != 32)
+                if (key == null || key.Length != EncryptionKeySize)
                 {
                     dataOut = null; dataOutLen = 0;
                     Logging.errMsg("key invalid", null); 
@@ -113,7 +113,7 @@ namespace Synopsis.Globals
         {
             try
             {
-                if (key == null || key.Length != 32)
+                if (key == null || key.Length != EncryptionKeySize)
                 {
                     dataOut = null; dataOutLen = 0;
                     Logging.errMsg("key invalid", null); 
