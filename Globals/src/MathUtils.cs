@@ -13,8 +13,7 @@ namespace Synopsis.Globals
 
 		public static string generateGUID()
 		{
-			Guid buildMarkerGuid=Guid.NewGuid();
-			return buildMarkerGuid.ToString();
+			return Guid.NewGuid().ToString();
 
 		}
 
@@ -59,7 +58,7 @@ namespace Synopsis.Globals
 				{
 					return MathUtils.minFileSystemBucket;
 				}
-				if (diff>10)
+				if (diff>MathUtils.maxFileSystemBucket)
 				{
 					return MathUtils.maxFileSystemBucket;
 				}
