@@ -155,8 +155,8 @@ namespace Synopsis.Globals
 			switch (type)
 			{
 				case LocationType.FileSystem:
-					fromMsb=0;
-					toMsb=10;
+					fromMsb=MathUtils.minFileSystemBucket;
+					toMsb=MathUtils.maxFileSystemBucket;
 					break;
 				case LocationType.OutlookEmail:
 					fromMsb=LocationMgrBase.emailLocation;
@@ -507,7 +507,7 @@ namespace Synopsis.Globals
 
                     int endname = filenameoffset + filenameloc;
                     // Names end at a carriage return (13) or at the end of the read data.
-                    while (endname < bytesRead && oldLocation[endname] != 13)
+                    while (endname < bytesRead && oldLocation[endname] != StringUtils.filenameEndChar)
                         endname++;
                     filename = oEncd.GetString(oldLocation, filenameoffset + filenameloc, endname - (filenameoffset + filenameloc));
 
@@ -561,10 +561,10 @@ namespace Synopsis.Globals
 				//read packet header to retrieve info about following data
 				locBuf.Seek(pointerLoc,SeekOrigin.Begin);
 				int bytesRead=locBuf.Read(bufferLocation,0,LocationMgrBase.blockSizeHD);
-				int packetLen = ((int)(bufferLocation[1] << 24)
-					+(int)(bufferLocation[2] << 16)
-					+(int)(bufferLocation[3] << 8)
-					+(int)(bufferLocation[4])
+				int packetLen = ((bufferLocation[1] << 24)
+					+(bufferLocation[2] << 16)
+					+(bufferLocation[3] << 8)
+					+bufferLocation[4]
 					);
 				// Without readMoreThanOneBlock, callers get only the first block while the return
 				// value still says the full length.
