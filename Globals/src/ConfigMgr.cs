@@ -123,7 +123,7 @@ namespace Synopsis.Globals
         /// </summary>
         public static bool forceUpdateUserConfig()
         {
-            UserConfig temp = (UserConfig)SerializerUtils.deserializeXml(ConfigMgr.filePathConfigUser(),new UserConfig().GetType());
+            UserConfig temp = (UserConfig)SerializerUtils.deserializeXml(ConfigMgr.filePathConfigUser(),typeof(UserConfig));
             if (temp == null)
             {
                 Logging.errMsg("could not load config user",null);

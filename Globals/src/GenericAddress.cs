@@ -223,8 +223,7 @@ namespace Synopsis.Globals
         /// </summary>
         public bool isInitialized()
         {
-            bool ret = ((myItemID != null)&&(myStoreID != null));
-            return ret;
+            return ((myItemID != null)&&(myStoreID != null));
         }
 
         public AddressFolder() : base()

@@ -343,7 +343,6 @@ namespace Synopsis.Globals
         {
             try
             {
-                uint mailID = ((uint)(bufferLocation[startpos+4]<<24)+(uint)(bufferLocation[startpos+5]<<16)+(uint)(bufferLocation[startpos+6]<<8)+bufferLocation[startpos+7]);
                 int itemIdLen=bufferLocation[startpos+8];
                 AddressEmail addrEmail = new AddressEmail();
                 addrEmail.profile = this.profile;

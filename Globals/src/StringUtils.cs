@@ -50,7 +50,7 @@ namespace Synopsis.Globals
       {
          // The trailing separator makes the Uri treat basePath as a directory, so the relative
          // path resolves inside it rather than replacing its last segment.
-         Uri baseUri = new Uri((string)(basePath + Path.DirectorySeparatorChar));
+         Uri baseUri = new Uri(basePath + Path.DirectorySeparatorChar);
          Uri newUri = new Uri(baseUri, relativePath, true);
          return removeDirSeparator(newUri.LocalPath);
       }
