@@ -134,7 +134,7 @@ namespace Synopsis.Globals
                         //get the full exception info of these errors
                         //
                         string msg = exCollector.getFullExceptionInfo();
-                        if (msg == string.Empty || msg == String.Empty)
+                        if (msg == string.Empty)
                         {
                             return;
                         }
