@@ -207,11 +207,11 @@ namespace Synopsis.Globals
         }
 
         /// <summary>
-        /// Despite its name, this returns the last path segment after the final separator, e.g.
+        /// Returns the last path segment after the final separator, e.g.
         /// "C:\a\b" gives "b". A path with no separator, or with a trailing one, gives an empty
         /// string.
         /// </summary>
-        public static string getParentDirName(string dir)
+        public static string getLastPathSegment(string dir)
         {
             try
             {
@@ -390,7 +390,7 @@ namespace Synopsis.Globals
         {
             // Meta text is the lower-cased parent folder name plus the file name without
             // extension, e.g. "C:\Photos\Trip\Beach.JPG" gives "trip beach".
-            string dirName = getParentDirName(Path.GetDirectoryName(origPath)).ToLower();
+            string dirName = getLastPathSegment(Path.GetDirectoryName(origPath)).ToLower();
             string fileName = Path.GetFileNameWithoutExtension(origPath).ToLower();
           
             string picMetaInfoFull = dirName + " " + fileName;
