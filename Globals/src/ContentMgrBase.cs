@@ -74,9 +74,10 @@ namespace Synopsis.Globals
       /// </summary>
       private static int getAddtlLen(int contentType,int numLocs)
       {
-         if(contentType==0)
+         if(contentType==(int)ContentType.FILENAME_ONLY)
             return numLocs*4;
-         if((contentType & 8)!=0 || contentType==1 || contentType==3 || contentType==4 || contentType==6 || contentType==7)
+         if((contentType & 8)!=0 || contentType==(int)ContentType.EMAIL_MESSAGE || contentType==(int)ContentType.EMAIL_FILE
+            || contentType==(int)ContentType.FIREFOXHISTORY || contentType==(int)ContentType.PICASA_FILE || contentType==(int)ContentType.PIC_FILE)
             return numLocs*4+2;
          return 0;
       }
