@@ -194,13 +194,13 @@ namespace Synopsis.Globals
       }
 
       /// <summary>
-      /// Decodes what readAbstract returned. Text: a. File text (IM): a headline, b subtitle.
-      /// E-mail: a headline, b subtitle, c sender, order recipients. Surf history: a headline,
-      /// b subtitle, d url. Unused strings are empty.
+      /// Decodes what readAbstract returned. Text: headline. File text (IM): headline, subtitle.
+      /// E-mail: headline, subtitle, sender, recipient. Surf history: headline, subtitle, url.
+      /// Unused strings are empty.
       /// </summary>
-      public static bool decodeAbstract(ref byte[] content,int len,out string a,out string b,out string c,out string order,out string d)
+      public static bool decodeAbstract(ref byte[] content,int len,out string headline,out string subtitle,out string sender,out string recipient,out string url)
       {
-         a=b=c=order=d=String.Empty;
+         headline=subtitle=sender=recipient=url=String.Empty;
          if(content==null || len<1)
             return false;
          try
@@ -208,24 +208,24 @@ namespace Synopsis.Globals
             switch((Constants.AbstractType)content[0])
             {
                case Constants.AbstractType.Text:
-                  a=decodeTexts(content,len,1)[0];
+                  headline=decodeTexts(content,len,1)[0];
                   return true;
                case Constants.AbstractType.IM:
                {
                   string[] t=decodeTexts(content,len,2);
-                  a=t[0]; b=t[1];
+                  headline=t[0]; subtitle=t[1];
                   return true;
                }
                case Constants.AbstractType.EmailItem:
                {
                   string[] t=decodeTexts(content,len,4);
-                  a=t[0]; b=t[1]; c=t[2]; order=t[3];
+                  headline=t[0]; subtitle=t[1]; sender=t[2]; recipient=t[3];
                   return true;
                }
                case Constants.AbstractType.SurfHistory:
                {
                   string[] t=decodeTexts(content,len,3);
-                  a=t[0]; b=t[1]; d=t[2];
+                  headline=t[0]; subtitle=t[1]; url=t[2];
                   return true;
                }
             }
