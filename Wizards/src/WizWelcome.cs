@@ -22,7 +22,7 @@ namespace Synopsis.Wizards
             try
             {
                 options = new ArgumentParser(args);
-                if (options.ContainsKey("prefs"))
+                if (options.ContainsKey(FileNames.cmd_Prefs))
                 {
                     Logging.infoMsg("Started wizard with prefs option", null);
                     performPrefsOption = true;
@@ -37,7 +37,7 @@ namespace Synopsis.Wizards
                         panel = FileUtils.PrefPanel.IE;
                     }
                 }
-                if (options.ContainsKey("admin"))
+                if (options.ContainsKey(FileNames.cmd_Admin))
                 {
                     Logging.infoMsg("Started wizard with admin option", null);
                     performAdminOption = true;
@@ -54,7 +54,7 @@ namespace Synopsis.Wizards
             {
                 try
                 {
-                    procCoordinator = new Semaphore("calrarex_es");
+                    procCoordinator = new Semaphore(FileNames.interprocSemaphoreName);
                     try
                     {
                         // Waits up to 10000 ms for another instance to release; on failure the
