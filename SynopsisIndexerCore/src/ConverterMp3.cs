@@ -270,7 +270,7 @@ namespace Synopsis.IndexerCore
             {
                 // A CR goes after a field only if at least one valid char was written. Fields made
                 // only of invalid chars or zeros get no separator.
-                bool        wroteCR     =   false;
+                bool        wroteText   =   false;
                 for (int j = start; j < start + len; j++)
                 {
                     // Invalid bytes are written as spaces, so neighbouring words stay apart
@@ -283,7 +283,7 @@ namespace Synopsis.IndexerCore
   
                     if (isValidChar (source [j]))
                     {
-                        wroteCR     =       true;
+                        wroteText   =       true;
                         insertChar  =       source [j];
                     }
                     // Each byte is taken as a Latin-1 code point and encoded as UTF-8, so bytes
@@ -295,7 +295,7 @@ namespace Synopsis.IndexerCore
                         return  false;
                 }
                 
-                if (wroteCR)
+                if (wroteText)
                 {
                     destPos     +=    TextUtils.writeUtf8Char (dest, destPos, codepointCR);
                     if (destPos + 4 >= dest.Length)

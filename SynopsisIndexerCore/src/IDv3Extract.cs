@@ -71,16 +71,16 @@ namespace Synopsis.IndexerCore
                                                 MemoryStream              res
                                 )
         {
-            bool            wroteCR             =   false;
+            bool            wroteText           =   false;
             // Copies up to maxChars raw bytes and stops at the first zero. Returns whether
             // anything was copied, which decides whether a CR follows.
-            for (int i = 0; (i < maxChars) && ((content [startPos + i] != 0)); i++)
+            for (int i = 0; (i < maxChars) && (content [startPos + i] != 0); i++)
             {
                 res.WriteByte (content [startPos + i]);
-                wroteCR                         =   true;
+                wroteText                       =   true;
             }
 
-            return  wroteCR;
+            return  wroteText;
         }
         
 		/// <summary>
