@@ -117,21 +117,21 @@ namespace Synopsis.IndexerCore
                 uint        endPos                  =   startPos + atomLen;
                 while (startPos < endPos)
                 {
-                    int     broughtBack;
+                    int     codepoint;
                     if (isUnicode)
                     {
                         // UTF-16 units are encoded one at a time, so surrogate pairs are not
                         // joined.
-                        broughtBack                     =   (int) ConverterUtils.get2ByteNum (content, startPos);
+                        codepoint                       =   (int) ConverterUtils.get2ByteNum (content, startPos);
                         startPos                        +=  2;
                     }
                     else
                     {
-                        broughtBack                     =   content [startPos];
+                        codepoint                       =   content [startPos];
                         startPos++;
                     }
                     
-                    destPos                             +=  (uint) TextUtils.writeUtf8Char (dest, (int) destPos, broughtBack);
+                    destPos                             +=  (uint) TextUtils.writeUtf8Char (dest, (int) destPos, codepoint);
                     if (destPos + 4 >= dest.Length)
                         return  false;
                     
@@ -172,17 +172,17 @@ namespace Synopsis.IndexerCore
                     // we need to reject MSOFFICE paragraph directories 0fa0 ("_PPT9"),0f9f,0f9e
                     // or others which are labelled a0 and don't belong to A000 range (i.e. 0F9E).
                     // we are looking for 3 zero bytes preceding from left
-                    int charsff =   0;
+                    int zeroBytes =   0;
                     // A real atom header has a 2-byte version/instance field before the type, and
                     // it is mostly zero. Three or more zeros in the 5 bytes before are needed to
                     // accept a match.
-                    if (source [pos - 1] == 0x00) charsff++;
-                    if (source [pos - 2] == 0x00) charsff++;
-                    if (source [pos - 3] == 0x00) charsff++;
-                    if (source [pos - 4] == 0x00) charsff++;
-                    if (source [pos - 5] == 0x00) charsff++;
+                    if (source [pos - 1] == 0x00) zeroBytes++;
+                    if (source [pos - 2] == 0x00) zeroBytes++;
+                    if (source [pos - 3] == 0x00) zeroBytes++;
+                    if (source [pos - 4] == 0x00) zeroBytes++;
+                    if (source [pos - 5] == 0x00) zeroBytes++;
                     
-                    if (charsff >= 3) // we need at least 3 of 5 from the left
+                    if (zeroBytes >= 3) // we need at least 3 of 5 from the left
                         return      true;
                     pos++;                    
                }

@@ -272,7 +272,7 @@ namespace Synopsis.IndexerCore
                     Read char if Flag==1, read uint16 otherwise
                     result: utf8 written to buffer
                     */
-                    uint    curStructSize   =   ConverterUtils.get2ByteNum (content, curpos);
+                    uint    numChars        =   ConverterUtils.get2ByteNum (content, curpos);
                     // The count is in characters, not bytes, so one record can hold it as 1- or
                     // 2-byte chars.
                     curpos                  +=  2;
@@ -310,20 +310,20 @@ namespace Synopsis.IndexerCore
                         do
                         {
                             // read characters until the string or the current record ends
-                            while ((textPos < curStructSize) && (curpos < lastPos))
+                            while ((textPos < numChars) && (curpos < lastPos))
                             {
-                                int     broughtBack     =   0;
+                                int     codepoint       =   0;
                                 if (unicode)
                                 {
-                                    broughtBack         =   (int) ConverterUtils.get2ByteNum (content, curpos);
+                                    codepoint           =   (int) ConverterUtils.get2ByteNum (content, curpos);
                                     curpos              +=  2;
                                 }
                                 else
                                 {
-                                    broughtBack         =   content [curpos];
+                                    codepoint           =   content [curpos];
                                     curpos              +=  1;
                                 }
-                                desPos                  +=  (uint) TextUtils.writeUtf8Char (dest, (int) desPos, broughtBack);
+                                desPos                  +=  (uint) TextUtils.writeUtf8Char (dest, (int) desPos, codepoint);
                                 // Reaching the buffer limit counts as success, so the text cut so
                                 // far is kept.
                                 if (desPos >= dest.Length - 4)
@@ -334,7 +334,7 @@ namespace Synopsis.IndexerCore
                                 textPos++;
                             }
 
-                            if (textPos == curStructSize)
+                            if (textPos == numChars)
                             {
                                 // skipping rich text block together with the farEast block, as both
                                 // continue in a CONTINUE record without a flags byte
@@ -429,7 +429,7 @@ namespace Synopsis.IndexerCore
                                 Logging.warnMsg ("xls no continue record found while instring", null);
                                 return  false;
                             }
-                        } while (textPos < curStructSize);
+                        } while (textPos < numChars);
                     }
                     else
                     {
