@@ -42,7 +42,7 @@ namespace Synopsis.IndexerCore {
             res[0] = (byte)(crc >> 24);
             res[1] = (byte)((crc >> 16) & 0xff); 
             res[3] = (byte)((crc >> 8) & 0xff);
-            res[4] = (byte)((crc) & 0xff);
+            res[4] = (byte)(crc & 0xff);
             if (len >= 4) {
                 crc = (uint)buffer[start + len - 1] << 24
                     | (uint)buffer[start + len - 2] << 16
@@ -87,7 +87,7 @@ namespace Synopsis.IndexerCore {
             res[offsetRes] = (byte)(crc >> 24);
             res[offsetRes + 1] = (byte)((crc >> 16) & 0xff);
             res[offsetRes + 2] = (byte)((crc >> 8) & 0xff);
-            res[offsetRes + 3] = (byte)((crc) & 0xff);
+            res[offsetRes + 3] = (byte)(crc & 0xff);
         }
 
         public uint getHashID32File(byte[] buffer, int fileLen) {
@@ -125,20 +125,20 @@ namespace Synopsis.IndexerCore {
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void getHashId40Ngrams(byte[] buffer, int start, int len, byte[] res, HitCollect coll, byte hit1, byte hit2, bool includeWordID) {
             uint crc = 0xffffffff;
-            uint crcWord;
-            int tmp;
-            bool countThis;
+            uint lastBytes;
+            int prefixLen;
+            bool midChar;
             int useBytesPerChar = 0;
             for (int i = start; i < start + len; i++) {
                 //put each hash into the history and also into the hitCollect
                 crc = (crc >> 8) ^ this.crc32Table[(buffer[i] ^ crc) & 0xff];
-                countThis = false;
-                // UTF-8 continuation bytes set countThis so that no hash is emitted in the middle
+                midChar = false;
+                // UTF-8 continuation bytes set midChar so that no hash is emitted in the middle
                 // of a multi-byte char.
                 if (buffer[i] >= 128) {
                     //leading stuff
                     if (buffer[i] >= 192) { //110x xxxx
-                        countThis = true;
+                        midChar = true;
                         useBytesPerChar = 0;
                         if (buffer[i] >= 224) {
                             useBytesPerChar = 1;
@@ -148,39 +148,39 @@ namespace Synopsis.IndexerCore {
                         }
                     } else if (useBytesPerChar > 0) { //10xx xxxx
                         useBytesPerChar--;
-                        countThis = true;
+                        midChar = true;
                     }
                 }
-                if (!countThis) {
-                    tmp = i - start + 1;
+                if (!midChar) {
+                    prefixLen = i - start + 1;
                     //length 1 are always single letters, the rest always not!
-                    if (tmp > 1 || tmp == len) {
+                    if (prefixLen > 1 || prefixLen == len) {
                         //copy hash to final buffer
                         res[0] = (byte)(crc >> 24);
                         res[1] = (byte)((crc >> 16) & 0xff);
                         res[3] = (byte)((crc >> 8) & 0xff);
-                        res[4] = (byte)((crc) & 0xff);
+                        res[4] = (byte)(crc & 0xff);
                         //get bytes to form byte containing MSB from knuth mult for hashing
-                        if (tmp >= 4) {
-                            crcWord = (uint)buffer[start + tmp - 1] << 24
-                                | (uint)buffer[start + tmp - 2] << 16
-                                | (uint)buffer[start + tmp - 3] << 8
-                                | (uint)buffer[start + tmp - 4];
-                        } else if (tmp == 3) {
-                            crcWord = (uint)buffer[start + 2] << 16
+                        if (prefixLen >= 4) {
+                            lastBytes = (uint)buffer[start + prefixLen - 1] << 24
+                                | (uint)buffer[start + prefixLen - 2] << 16
+                                | (uint)buffer[start + prefixLen - 3] << 8
+                                | (uint)buffer[start + prefixLen - 4];
+                        } else if (prefixLen == 3) {
+                            lastBytes = (uint)buffer[start + 2] << 16
                                 | (uint)buffer[start + 1] << 8
                                 | (uint)buffer[start];
-                        } else if (tmp == 2) {
-                            crcWord = (uint)buffer[start + 1] << 8
+                        } else if (prefixLen == 2) {
+                            lastBytes = (uint)buffer[start + 1] << 8
                                 | (uint)buffer[start];
-                        } else if (tmp == 1) {
-                            crcWord = (uint)buffer[start];
+                        } else if (prefixLen == 1) {
+                            lastBytes = (uint)buffer[start];
                         } else {
-                            crcWord = 0;
+                            lastBytes = 0;
                         }
-                        res[2] = (byte)((crcWord * hashmult) >> 24); //Golden Ratio
+                        res[2] = (byte)((lastBytes * hashmult) >> 24); //Golden Ratio
                         //do not store fractions of whole words in wordid ht (= less memory usage)
-                        if (tmp > 1) {//n-Gram
+                        if (prefixLen > 1) {//n-Gram
                             // The top bit marks a prefix n-gram hit; the whole-word hit clears it,
                             // so the two never share a key.
                             res[0] = (byte)(res[0] | 128);
@@ -188,7 +188,7 @@ namespace Synopsis.IndexerCore {
                             coll.addHit(res, 0, 0);
                         }
                         //the whole word gets the word id hit
-                        if (tmp == len) {
+                        if (prefixLen == len) {
                             if (includeWordID) {
                                 res[0] = (byte)(res[0] & 127);//clear bit that n-Gram indic. flag
                                 coll.addHit(res, hit1, hit2);
