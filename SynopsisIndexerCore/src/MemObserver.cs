@@ -86,7 +86,7 @@ namespace Synopsis.IndexerCore
                         // shift down after RemoveAt are still checked.
                         while (i < watchOrders.Count)
                         {
-                            WatchOrder wo = ((MemObserver.WatchOrder)watchOrders[i]);
+                            WatchOrder wo = (MemObserver.WatchOrder)watchOrders[i];
                             if (wo.token == token)
                             {
                                 watchOrders.RemoveAt(i);
@@ -174,9 +174,9 @@ namespace Synopsis.IndexerCore
             {
                 if (Directory.Exists(path))
                 {
-                    ulong free, totalBytes, availableBytes;
+                    ulong free, totalBytes, totalFreeBytes;
                     // A failed call (0) counts as a failed check.
-                    if (GetDiskFreeSpaceEx(path, out free, out totalBytes, out availableBytes) == 0)
+                    if (GetDiskFreeSpaceEx(path, out free, out totalBytes, out totalFreeBytes) == 0)
                     {
                         return -1;
                     }
