@@ -81,7 +81,7 @@ namespace Synopsis.IndexerCore {
                                 ArrayList atPositions;
                                 // len + 1 takes in the trailing space, which the parser treats as
                                 // its closing byte.
-                                parser.parse(emailAdrText, 0, len + 1, docID, true, 1, true, false, false, out atPositions);
+                                parser.parse(emailAdrText, 0, len + 1, docID, true, Consts.hitPrioEmailAdrInText, true, false, false, out atPositions);
                             }
                         }
                     }
