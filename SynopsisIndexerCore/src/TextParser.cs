@@ -65,7 +65,7 @@ namespace Synopsis.IndexerCore {
                 text[startPos] = (byte)(240 + (codepoint >> 18));
                 text[startPos + 1] = (byte)(128 + ((codepoint >> 12) & 63));
                 text[startPos + 2] = (byte)(128 + ((codepoint >> 6) & 63));
-                text[startPos + 3] = (byte)(128 + ((codepoint) & 63));
+                text[startPos + 3] = (byte)(128 + (codepoint & 63));
             }
             Logging.errMsg("Invalid codepoint encountered!" + codepoint, null);
         }
