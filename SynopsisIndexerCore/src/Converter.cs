@@ -163,7 +163,7 @@ namespace Synopsis.IndexerCore
                         pos++;
                     } // end while pos < pageEnd
                 } // end if unicode le
-                if ((!no_more))
+                if (!no_more)
                 {
                     no_more = true;
                     if (pos < length)
