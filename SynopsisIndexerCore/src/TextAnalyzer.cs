@@ -21,28 +21,28 @@ namespace Synopsis.IndexerCore {
         // 2. use regex on the strings to get email address (in parent string store position)
         // 3. write emailadr to db, abstracts & parse
         // positions = list of positions of @ character
-        public static void parseEmailAdr(uint parentID, byte[] baseText, int baseTextLen, ArrayList startPos, DateTime baseDate, ContentMgrWriter contentMgr, AbstractMgrWriter abstractMgr, Hasher hasher, TextParser parser) {
+        public static void parseEmailAdr(uint parentID, byte[] baseText, int baseTextLen, ArrayList positions, DateTime baseDate, ContentMgrWriter contentMgr, AbstractMgrWriter abstractMgr, Hasher hasher, TextParser parser) {
             // Keys are address hashes already handled in this call, so an address repeated in one
             // document is recorded and parsed only once.
             Hashtable history = new Hashtable();
             try {
                 UTF8Encoding ut8enc = new UTF8Encoding(false, true);
-                if (baseText == null || startPos == null || startPos.Count == 0){
+                if (baseText == null || positions == null || positions.Count == 0){
                     return;
                 }
                 //loop for each @ found
                 int deltaLeft, deltaRight, curPos;
-                for (int i = 0; i < startPos.Count; i++) {
+                for (int i = 0; i < positions.Count; i++) {
                     deltaLeft = 0;
                     deltaRight = 0;
-                    curPos = (int)startPos[i] - 1;
+                    curPos = (int)positions[i] - 1;
                     // Walks left from the '@' over ASCII bytes, stopping at a space, at an earlier
                     // '@', at the start of the text or after 50 chars.
                     while ((deltaLeft < maxDeltaLeft) && (curPos >= 0) && (baseText[curPos] < 128) && (baseText[curPos] != ' ') && (baseText[curPos] != '@')) {
                         deltaLeft++;
                         curPos--;
                     }
-                    curPos = (int)startPos[i] + 1;
+                    curPos = (int)positions[i] + 1;
                     // Walks right over ASCII bytes up to a space, the text end or 30 chars; the
                     // right side needs more than 3 chars to hold a dot and a suffix.
                     while ((deltaRight < maxDeltaRight) && (curPos < baseTextLen) && (baseText[curPos] < 128) && (baseText[curPos] != ' ')) {
@@ -53,7 +53,7 @@ namespace Synopsis.IndexerCore {
                     if (deltaLeft > 0 && deltaRight > 3) {
                         // The window runs from deltaLeft bytes before the '@' to deltaRight bytes
                         // after it; e.g. 5 left and 10 right give 16 bytes.
-                        string text = ut8enc.GetString(baseText, (int)startPos[i] - deltaLeft, deltaLeft + deltaRight + 1);
+                        string text = ut8enc.GetString(baseText, (int)positions[i] - deltaLeft, deltaLeft + deltaRight + 1);
                         if (emailRegex == null) {
                             emailRegex = new Regex("\\b[A-Z0-9._%-]+@[A-Z0-9._%-]+\\.[A-Z0-9._%-]{2,4}\\b", RegexOptions.IgnoreCase);
                         }
