@@ -329,9 +329,9 @@ namespace Synopsis.IndexerCore
 
 			int blockStart = blockNum*sizeBlock;
 
-			int idPos = insertId(id, blockStart);
+			int idNr = insertId(id, blockStart);
 			//good to go - write in the hit amounts
-			if (id[0] < 128) { insertHit(blockStart, idPos, hit1, hit2); }
+			if (id[0] < 128) { insertHit(blockStart, idNr, hit1, hit2); }
 
 
 		}
@@ -453,14 +453,14 @@ namespace Synopsis.IndexerCore
 			{
 				// Hit lists are packed back to back, each sized to the rounded-up allocation of
 				// the ids before it, at 2 bytes per hit.
-				countBytesSkip += (2 * totalHitsAlloc(hitsAllocatedAtPos(blockStart, i)));
+				countBytesSkip += 2 * totalHitsAlloc(hitsAllocatedAtPos(blockStart, i));
 			}
 			return getHitlistStartPos(blockStart) + countBytesSkip;
 		}
 
 		private int getHitlistInsertPosIdnr(int blockStart, int idNr)
 		{
-			return getHitlistStartPosIdnr(blockStart, idNr) + 2 * (hitsAllocatedAtPos(blockStart, idNr));
+			return getHitlistStartPosIdnr(blockStart, idNr) + 2 * hitsAllocatedAtPos(blockStart, idNr);
 		}
 
 		private int getHitlistLastPosIdnr(int blockStart, int idNr)
@@ -499,13 +499,13 @@ namespace Synopsis.IndexerCore
 
 				//the record of the nr of ids - index
 				int nrIdsPos = blockStart;
-				int nrHits = content[nrIdsPos];
+				int nrIds = content[nrIdsPos];
 
 				int startPosHits;
-				int insertPosHits;
+				int lastPosHits;
 				int posId;
 
-				for (int i = 0; i < nrHits; i++)
+				for (int i = 0; i < nrIds; i++)
 				{
 
 					//copy the 4 bytes of the id out of the block
@@ -518,8 +518,8 @@ namespace Synopsis.IndexerCore
 					startPosHits = getHitlistStartPosIdnr(blockStart, i);
 
 					// The end position passed is inclusive, the last byte of the list.
-					insertPosHits = getHitlistLastPosIdnr(blockStart, i);
-					masterQueue.addHits(tempID, masterDocID, content, startPosHits, insertPosHits);
+					lastPosHits = getHitlistLastPosIdnr(blockStart, i);
+					masterQueue.addHits(tempID, masterDocID, content, startPosHits, lastPosHits);
 				}
 
 			}

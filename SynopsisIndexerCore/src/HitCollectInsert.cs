@@ -13,8 +13,8 @@ namespace Synopsis.IndexerCore
 		/// </summary>
 		private int insertId(byte[] id, int blockStart)
 		{
-			int num = content[blockStart];
-			for (int i = 0; i < num; i++)
+			int numIds = content[blockStart];
+			for (int i = 0; i < numIds; i++)
 			{
 				int p = getIdPos(blockStart, i);
 				if (content[p] == id[0] && content[p + 1] == id[1] && content[p + 2] == id[2] && content[p + 3] == id[3])
@@ -22,15 +22,15 @@ namespace Synopsis.IndexerCore
 					return i;
 				}
 			}
-			if (num == maxNumIdPerBlock)
+			if (numIds == maxNumIdPerBlock)
 			{
 				freeBlock(blockStart);
-				num = 0;
+				numIds = 0;
 			}
-			Array.Copy(id, 0, content, getIdPos(blockStart, num), 4);
-			content[getNrHitsPos(blockStart, num)] = 0;
-			content[blockStart] = (byte)(num + 1);
-			return num;
+			Array.Copy(id, 0, content, getIdPos(blockStart, numIds), 4);
+			content[getNrHitsPos(blockStart, numIds)] = 0;
+			content[blockStart] = (byte)(numIds + 1);
+			return numIds;
 		}
 
 		/// <summary>
