@@ -229,7 +229,7 @@ namespace Synopsis.IndexerCore
 
 			// Global depth comes from the table size: a 24-byte table holds 8 entries, so the
 			// depth is log2(8) = 3.
-			globalDepth = (int)Math.Round(Math.Log((double)(addressTable.Length/3),2));
+			globalDepth = (int)Math.Round(Math.Log(addressTable.Length/bytePerAddressEntry,2));
 			//now we can loadthe hashtable:
 			loadHashTable(!procAsync);
 
@@ -319,12 +319,12 @@ namespace Synopsis.IndexerCore
 		private void persistAddressTable(bool isVersionA)
 		{
 			FileStream tableOut=null;
-			String rep = StringUtils.versionPath(pathAddressTable, isVersionA);
+			String pathToWrite = StringUtils.versionPath(pathAddressTable, isVersionA);
 			try
 			{
 				// OpenOrCreate does not truncate, so a shorter table would leave stale trailing
 				// bytes; the table only grows by doubling.
-				tableOut = new FileStream(rep,FileMode.OpenOrCreate,FileAccess.Write,FileShare.ReadWrite);
+				tableOut = new FileStream(pathToWrite,FileMode.OpenOrCreate,FileAccess.Write,FileShare.ReadWrite);
 				tableOut.Write(addressTable, 0, addressTable.Length);
 			}
 			catch (Exception e)
@@ -486,9 +486,9 @@ namespace Synopsis.IndexerCore
 				int low = addressNum & ((1 << locDepth) - 1);
 				for (int a = low | (1 << locDepth); a < (1 << globalDepth); a += 1 << (locDepth + 1))
 				{
-					addressTable[a * 3] = (byte)(newBlock >> 16);
-					addressTable[a * 3 + 1] = (byte)(newBlock >> 8);
-					addressTable[a * 3 + 2] = (byte)newBlock;
+					addressTable[a * bytePerAddressEntry] = (byte)(newBlock >> 16);
+					addressTable[a * bytePerAddressEntry + 1] = (byte)(newBlock >> 8);
+					addressTable[a * bytePerAddressEntry + 2] = (byte)newBlock;
 				}
 				addressNum = addressNumFromId(id);
 				blockNum = blockNumFromAddressNum(addressNum);
@@ -538,7 +538,7 @@ namespace Synopsis.IndexerCore
 		{
 			// The entry is read as a 24-bit big-endian number, for example bytes 00 01 02 give
 			// block 258.
-			uint blockNum = ((uint)(addressTable[(addressNum*3)]<<16)) + ((uint)(addressTable[(addressNum*3)+1]<<8))+ ((uint)(addressTable[(addressNum*3)+2]));
+			uint blockNum = ((uint)(addressTable[addressNum*bytePerAddressEntry]<<16)) + ((uint)(addressTable[addressNum*bytePerAddressEntry+1]<<8))+ (uint)addressTable[addressNum*bytePerAddressEntry+2];
 			return (int)blockNum;
 		}
 
@@ -559,7 +559,7 @@ namespace Synopsis.IndexerCore
 			ulong mask = (1ul << globalDepth) - 1ul;
 			
 			ulong idVal = ((ulong)idbuffer[offset] << 32) + ((ulong)idbuffer[offset + 1] << 24) + ((ulong)idbuffer[offset + 2] << 16)
-									+ ((ulong)idbuffer[offset + 3] << 8) + ((ulong)idbuffer[offset + 4]);
+									+ ((ulong)idbuffer[offset + 3] << 8) + idbuffer[offset + 4];
 
 			return (int)(idVal & mask);
 		}
@@ -570,17 +570,17 @@ namespace Synopsis.IndexerCore
 		private void doubleAddress()
 		{
 			int oldsize = addressTable.Length;
-			byte[] temp = new byte[oldsize*2];
+			byte[] newTable = new byte[oldsize*2];
 			int i;
 			for (i=0;i<oldsize;i++)
 			{
-				temp[i] = addressTable[i];
+				newTable[i] = addressTable[i];
 				// Doubling copies the table into both halves, so the new address i + oldsize
 				// points to the same block as address i until a split repoints it.
-				temp[i+oldsize] = addressTable[i];
+				newTable[i+oldsize] = addressTable[i];
 			}
 
-			addressTable = temp;
+			addressTable = newTable;
 			globalDepth+=1;
 		}
 
@@ -697,7 +697,7 @@ namespace Synopsis.IndexerCore
 			int nument = (block[2]<<8) + block[3];
 			// Appends after the last entry; the caller must check hasInsertSpace first or the
 			// write runs past the block end.
-			int cellpos = (nument*bytesPerHashEntry)+4;
+			int cellpos = nument*bytesPerHashEntry+4;
 			int j;
 			block[cellpos] = id[0];
 			block[cellpos+1] = id[1];
