@@ -181,7 +181,7 @@ namespace Synopsis.IndexerCore
 
         private int getAddtlContentLen(int contentType, int numLocs)
         {
-            if (contentType == 0)
+            if (contentType == (int)ContentType.FILENAME_ONLY)
             {
                 // Each location takes 4 bytes. Filenames (type 0) carry only locations. Types with
                 // the 8 bit set, types 4, 6, 7, 1 and 3 carry two more bytes after the locations,
@@ -190,12 +190,12 @@ namespace Synopsis.IndexerCore
                 return numLocs * 4;
             }
             else if (((contentType & 8) != 0) ||
-                (contentType == 4) ||
-                (contentType == 6) || (contentType == 7))
+                (contentType == (int)ContentType.FIREFOXHISTORY) ||
+                (contentType == (int)ContentType.PICASA_FILE) || (contentType == (int)ContentType.PIC_FILE))
             {
                 return numLocs * 4 + 2;
             }
-            else if (contentType == 1 || contentType == 3)
+            else if (contentType == (int)ContentType.EMAIL_MESSAGE || contentType == (int)ContentType.EMAIL_FILE)
             {
                 return numLocs * 4 + 2;
             }
@@ -216,7 +216,7 @@ namespace Synopsis.IndexerCore
             // The table entry is 3 bytes wide, so slot n starts at n * 3. The 24-bit block number
             // is read big-endian.
             return (addressTable[tableAdr] << 16) + (addressTable[tableAdr + 1] << 8)
-                    + (addressTable[tableAdr + 2]);
+                    + addressTable[tableAdr + 2];
         }
 
         public void updateDate(uint contentID, DateTime aDate)
@@ -436,24 +436,24 @@ namespace Synopsis.IndexerCore
         public void insertPicasa(uint contentID, DateTime date, byte numLocations, byte[] locations,
             uint fileSize)
         {
-            insertFileGeneric(contentID, date, numLocations, locations, 0, fileSize, 6);
+            insertFileGeneric(contentID, date, numLocations, locations, 0, fileSize, (byte)ContentType.PICASA_FILE);
         }
 
         public void insertPicture(uint contentID, DateTime date, byte numLocations, byte[] locations, uint fileSize)
         {
-            insertFileGeneric(contentID, date, numLocations, locations, 0, fileSize, 7);
+            insertFileGeneric(contentID, date, numLocations, locations, 0, fileSize, (byte)ContentType.PIC_FILE);
         }
 
         public void insertFile(uint contentID, DateTime date, byte numLocations, byte[] locations,
              byte filetype, uint fileSize)
         {
-            insertFileGeneric(contentID, date, numLocations, locations, filetype, fileSize, 8);
+            insertFileGeneric(contentID, date, numLocations, locations, filetype, fileSize, (byte)ContentType.REGULAR_FILE);
         }
 
         public void insertSurfhistory(uint contentID, DateTime date, byte numLocations, byte[] locations,
             uint fileSize)
         {
-            insertFileGeneric(contentID, date, numLocations, locations, 0, fileSize, 4);
+            insertFileGeneric(contentID, date, numLocations, locations, 0, fileSize, (byte)ContentType.FIREFOXHISTORY);
         }
 
         private void insertFileGeneric(uint contentID, DateTime date, byte numLocations, byte[] locations,
@@ -501,11 +501,11 @@ namespace Synopsis.IndexerCore
         public void insertEmail(uint contentID, DateTime date, uint location,
             byte emailtype, byte numAttachments)
         {
-            byte contentType = 1;
+            byte contentType = (byte)ContentType.EMAIL_MESSAGE;
             // E-mail type 1 is stored as content type 3; every other e-mail type is stored as 1.
             if (emailtype == 1)
             {
-                contentType = 3;
+                contentType = (byte)ContentType.EMAIL_FILE;
             }
             byte dateByte = 0, monthByte = 0, yearByte = 0;
             MathUtils.dateToByte(date, ref dateByte, ref monthByte, ref yearByte);
@@ -542,7 +542,7 @@ namespace Synopsis.IndexerCore
             // now insert the data
             while (!insertNewEntry(this.blocks, blockNum, (byte)((contentID >> 24) & 0xff),
                 (byte)((contentID >> 16) & 0xff), (byte)((contentID >> 8) & 0xff), dateByte, monthByte, yearByte,
-                 2, 0, false, null, 0))
+                 (byte)ContentType.EMAIL_ADR, 0, false, null, 0))
             {
                 this.splitBlock(blockNum, contentID & mask);
                 // if block splits, we need to find the new block number
@@ -562,7 +562,7 @@ namespace Synopsis.IndexerCore
             // the zero is for filetyp but actually we no longer store it for filenames
             while (!insertNewEntry(this.blocks, blockNum, (byte)((contentID >> 24) & 0xff),
                 (byte)((contentID >> 16) & 0xff), (byte)((contentID >> 8) & 0xff), dateByte, monthByte, yearByte,
-                 0, numLocations, numLocations > 0, locations, 0))
+                 (byte)ContentType.FILENAME_ONLY, numLocations, numLocations > 0, locations, 0))
             {
                 this.splitBlock(blockNum, contentID & mask);
                 // if block splits, we need to find the new block number
