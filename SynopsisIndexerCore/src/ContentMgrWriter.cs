@@ -272,21 +272,21 @@ namespace Synopsis.IndexerCore
             }
 
             bool locsFound = false;
-            int submitCount = 0;
-            while (submitCount < numLocations && !locsFound)
+            int locIndex = 0;
+            while (locIndex < numLocations && !locsFound)
             {
                 // A location is matched on exactly its 4 bytes; only locs[0..3] are compared, so a
                 // single location is removed per call.
-                if ((this.blocks[addtlContentStart + submitCount * 4 + 0] == locs[0])
-                      && (this.blocks[addtlContentStart + submitCount * 4 + 1] == locs[1])
-                      && (this.blocks[addtlContentStart + submitCount * 4 + 2] == locs[2])
-                      && (this.blocks[addtlContentStart + submitCount * 4 + 3] == locs[3]))
+                if ((this.blocks[addtlContentStart + locIndex * 4 + 0] == locs[0])
+                      && (this.blocks[addtlContentStart + locIndex * 4 + 1] == locs[1])
+                      && (this.blocks[addtlContentStart + locIndex * 4 + 2] == locs[2])
+                      && (this.blocks[addtlContentStart + locIndex * 4 + 3] == locs[3]))
                 {
                     locsFound = true;
                 }
                 else
                 {
-                    submitCount++;
+                    locIndex++;
                 }
             }
 
@@ -305,12 +305,12 @@ namespace Synopsis.IndexerCore
                     // including the 2 trailing bytes where the type has them. For example, 3
                     // locations of type 8, removing index 1: bytes 0-3 and 8-13 are kept, giving
                     // 10 bytes.
-                    for (int i = 0; i < submitCount * 4; i++)
+                    for (int i = 0; i < locIndex * 4; i++)
                     {
                         newAddtlContent[newAddtlIndex] = this.blocks[addtlContentStart + i];
                         newAddtlIndex++;
                     }
-                    for (int i = (submitCount + 1) * 4; i < oldAddtlSize; i++)
+                    for (int i = (locIndex + 1) * 4; i < oldAddtlSize; i++)
                     {
                         newAddtlContent[newAddtlIndex] = this.blocks[addtlContentStart + i];
                         newAddtlIndex++;
@@ -405,10 +405,10 @@ namespace Synopsis.IndexerCore
         /// <returns></returns>
         private bool getEntryStartpos(uint contentID, ref int checkPos, ref int blockAdr)
         {
-            int adrStart = blockNumFromID(contentID);
+            int blockNum = blockNumFromID(contentID);
 
             // Block number times the fixed block size of 256 bytes gives the block's byte offset.
-            blockAdr = adrStart * 256;
+            blockAdr = blockNum * 256;
 
             int i = 0;
             byte contentIDHigh = (byte)((contentID >> 24) & 0xff);
@@ -477,7 +477,7 @@ namespace Synopsis.IndexerCore
             MathUtils.sizeToByte(fileSize, ref fileSizeLow, ref fileSizeHigh);
             // The low nibble of filetype is packed into the high nibble of the low size byte. The
             // high nibble of filetype travels as the numAttach argument.
-            fileSizeLow += (byte)(((filetype & 0xf) << 4));
+            fileSizeLow += (byte)((filetype & 0xf) << 4);
             if (numLocations > 0)
             {
                 for (int i = 0; i < locations.Length; i++)
@@ -581,8 +581,8 @@ namespace Synopsis.IndexerCore
         private void enlargeBlocks()
         {
             // arbitrarily enlarge by 25% when resize
-            int lastIndex = (int)(blocks.Length / 256 * 1.25f);
-            byte[] newBlocks = new byte[lastIndex * 256];
+            int numBlocks = (int)(blocks.Length / 256 * 1.25f);
+            byte[] newBlocks = new byte[numBlocks * 256];
             Array.Copy(blocks, newBlocks, blocks.Length);
             blocks = newBlocks;
         }
@@ -655,25 +655,25 @@ namespace Synopsis.IndexerCore
             // For localDepth 12, shiftRightBytes is 3 - 1 = 2 and shiftIndex is 12 - 8 = 4, so
             // checkBit 0x10 in entry byte 2 is id bit 12. For localDepth 16 it is byte 1, bit 0,
             // which is id bit 16.
-            int shiftRightBytes = 3 - ((localDepth) / 8);
+            int shiftRightBytes = 3 - (localDepth / 8);
             int shiftIndex = localDepth - (3 - shiftRightBytes) * 8;
             byte checkBit = (byte)(1 << shiftIndex);
-            byte checkOffset = 0;
+            byte numAttach = 0;
             byte[] checkData = null;
             for (int i = 0; i < this.blocks[blockAdr]; i++)
             {
                 int checkPos = blockAdr + 4 + i * 7;
-                int offset = 0;
+                int contentType = 0;
 
-                checkOffset = 0;
+                numAttach = 0;
                 // The low nibble of entry byte 2 holds the content type. When its 8 bit is set,
                 // the type is taken as 8 and the low 3 bits are a separate value, which is passed
                 // on as the numAttach argument so the moved entry keeps it.
-                offset = this.blocks[checkPos + 2] & 0xf;
-                if ((offset & 8) != 0)
+                contentType = this.blocks[checkPos + 2] & 0xf;
+                if ((contentType & 8) != 0)
                 {
-                    checkOffset = (byte)(offset & 0x7);
-                    offset = 8;
+                    numAttach = (byte)(contentType & 0x7);
+                    contentType = 8;
                 }
                 // The high nibble of entry byte 3 is the location count, so a count can never
                 // exceed 15. The low nibble belongs to the date.
@@ -683,7 +683,7 @@ namespace Synopsis.IndexerCore
                 // offset is non-zero.
                 if (blocks[checkPos + 6] != 0)
                 {
-                    int checkLen = getAddtlContentLen(offset, checkNumlocs);
+                    int checkLen = getAddtlContentLen(contentType, checkNumlocs);
                     checkData = new byte[checkLen];
 
                     for (int j = 0; j < checkLen; j++)
@@ -698,14 +698,14 @@ namespace Synopsis.IndexerCore
                 {
                     insertNewEntry(newBlock, 0, this.blocks[checkPos], this.blocks[checkPos + 1], (byte)(this.blocks[checkPos + 2] & 0xf0),
                         (byte)(this.blocks[checkPos + 3] & 0xf), this.blocks[checkPos + 4], this.blocks[checkPos + 5],
-                            (byte)offset, (byte)checkNumlocs, this.blocks[checkPos + 6] != 0, checkData, checkOffset);
+                            (byte)contentType, (byte)checkNumlocs, this.blocks[checkPos + 6] != 0, checkData, numAttach);
                 }
                 else
                 {
                     this.insertNewEntry(this.blocks, (int)firstFreeBlock,
                         this.blocks[checkPos], this.blocks[checkPos + 1], (byte)(this.blocks[checkPos + 2] & 0xf0),
                         (byte)(this.blocks[checkPos + 3] & 0xf), this.blocks[checkPos + 4], this.blocks[checkPos + 5],
-                            (byte)offset, (byte)checkNumlocs, this.blocks[checkPos + 6] != 0, checkData, checkOffset);
+                            (byte)contentType, (byte)checkNumlocs, this.blocks[checkPos + 6] != 0, checkData, numAttach);
                 }
             }
 
@@ -726,7 +726,7 @@ namespace Synopsis.IndexerCore
             // blockNumFromID reads.
             byte msbBlockNumber = (byte)(firstFreeBlock >> 16);
             byte mbsBlockNumber = (byte)((firstFreeBlock >> 8) & 0xff);
-            byte lsbBlockNumber = (byte)((firstFreeBlock) & 0xff);
+            byte lsbBlockNumber = (byte)(firstFreeBlock & 0xff);
 
             int adrNumMax = (1 << globalDepth);
             while (sourceIndex < adrNumMax)
@@ -734,7 +734,7 @@ namespace Synopsis.IndexerCore
                 addressTable[sourceIndex * 3] = msbBlockNumber;
                 addressTable[sourceIndex * 3 + 1] = mbsBlockNumber;
                 addressTable[sourceIndex * 3 + 2] = lsbBlockNumber;
-                sourceIndex += (stride);
+                sourceIndex += stride;
             }
 
             // Incremented only after the table points at the new block. firstFreeBlock is the new
@@ -778,7 +778,7 @@ namespace Synopsis.IndexerCore
                 this.addressTable[i * 3 + 1] = (byte)((i >> 8) & 0xff);
                 this.addressTable[i * 3 + 2] = (byte)(i & 0xff);
 
-                initBlock(this.blocks, i, (byte)(this.globalDepth));
+                initBlock(this.blocks, i, (byte)this.globalDepth);
             }
 
             // note that the 'firstFreeBlock' is not really a block number, it is really
