@@ -44,10 +44,10 @@ namespace Synopsis.IndexerCore
 						65536);
 				abstractStreamBuf = bStream;
 				//write initial 4 bytes (current length)
-				bStream.WriteByte((byte)0);
-				bStream.WriteByte((byte)0);
-				bStream.WriteByte((byte)0);
-				bStream.WriteByte((byte)0);
+				bStream.WriteByte(0);
+				bStream.WriteByte(0);
+				bStream.WriteByte(0);
+				bStream.WriteByte(0);
 				// Records start right after the 4-byte header, so the first append position is 4.
 				nextAppendPosition = (uint)bStream.Position;
 			}
@@ -79,7 +79,7 @@ namespace Synopsis.IndexerCore
 					& 0xFF));
 				abstractStreamBuf.WriteByte((byte)((nextAppendPosition >> 8)
 					& 0xFF));
-				abstractStreamBuf.WriteByte((byte)((nextAppendPosition)
+				abstractStreamBuf.WriteByte((byte)(nextAppendPosition
 					& 0xFF));
 
 				abstractStreamBuf.Close();
@@ -121,8 +121,8 @@ namespace Synopsis.IndexerCore
 
 			int headlineLen = obj.headlineToArray(ref curAbstract, startStoreContentAt, thumbWidthPixelSmall);
 			startStoreContentAt += headlineLen;
-			int subtitltLen = obj.subtitleToArray(ref curAbstract, startStoreContentAt, 10000);
-			startStoreContentAt += subtitltLen;
+			int subtitleLen = obj.subtitleToArray(ref curAbstract, startStoreContentAt, 10000);
+			startStoreContentAt += subtitleLen;
 
 			int addtlText1Len = obj.addtlText1ToArray(ref curAbstract, startStoreContentAt, thumbWidthPixelSmall);
 			startStoreContentAt += addtlText1Len;
@@ -132,25 +132,25 @@ namespace Synopsis.IndexerCore
 			curAbstract[0] = (byte)(headlineLen >> 24);
 			curAbstract[1] = (byte)((headlineLen >> 16) & 0xFF);
 			curAbstract[2] = (byte)((headlineLen >> 8) & 0xFF);
-			curAbstract[3] = (byte)((headlineLen) & 0xFF);
+			curAbstract[3] = (byte)(headlineLen & 0xFF);
 
-			curAbstract[4] = (byte)(subtitltLen >> 24);
-			curAbstract[5] = (byte)((subtitltLen >> 16) & 0xFF);
-			curAbstract[6] = (byte)((subtitltLen >> 8) & 0xFF);
-			curAbstract[7] = (byte)((subtitltLen) & 0xFF);
+			curAbstract[4] = (byte)(subtitleLen >> 24);
+			curAbstract[5] = (byte)((subtitleLen >> 16) & 0xFF);
+			curAbstract[6] = (byte)((subtitleLen >> 8) & 0xFF);
+			curAbstract[7] = (byte)(subtitleLen & 0xFF);
 
 			curAbstract[8] = (byte)(addtlText1Len >> 24);
 			curAbstract[9] = (byte)((addtlText1Len >> 16) & 0xFF);
 			curAbstract[10] = (byte)((addtlText1Len >> 8) & 0xFF);
-			curAbstract[11] = (byte)((addtlText1Len) & 0xFF);
+			curAbstract[11] = (byte)(addtlText1Len & 0xFF);
 
 			curAbstract[12] = (byte)(addtlText2Len >> 24);
 			curAbstract[13] = (byte)((addtlText2Len >> 16) & 0xFF);
 			curAbstract[14] = (byte)((addtlText2Len >> 8) & 0xFF);
-			curAbstract[15] = (byte)((addtlText2Len) & 0xFF);
+			curAbstract[15] = (byte)(addtlText2Len & 0xFF);
 
 			return writeAbstract(contentID, (byte)Constants.AbstractType.EmailItem,
-				curAbstract, 0, headlineLen + subtitltLen + addtlText1Len +
+				curAbstract, 0, headlineLen + subtitleLen + addtlText1Len +
 					addtlText2Len + 4 * 4, null);
 
 		}
@@ -180,7 +180,7 @@ namespace Synopsis.IndexerCore
 			curAbstract[0] = (byte)(convertLength >> 24);
 			curAbstract[1] = (byte)((convertLength >> 16) & 0xFF);
 			curAbstract[2] = (byte)((convertLength >> 8) & 0xFF);
-			curAbstract[3] = (byte)((convertLength) & 0xFF);
+			curAbstract[3] = (byte)(convertLength & 0xFF);
 			return writeAbstract(contentID, (byte)Constants.AbstractType.Text,
 				curAbstract, 0, convertLength + 4, null);
 		}
@@ -232,18 +232,18 @@ namespace Synopsis.IndexerCore
 				curAbstract[0] = (byte)(headLen >> 24);
 				curAbstract[1] = (byte)((headLen >> 16) & 0xFF);
 				curAbstract[2] = (byte)((headLen >> 8) & 0xFF);
-				curAbstract[3] = (byte)((headLen) & 0xFF);
+				curAbstract[3] = (byte)(headLen & 0xFF);
 				curAbstract[4] = (byte)(abstractLen >> 24);
 				curAbstract[5] = (byte)((abstractLen >> 16) & 0xFF);
 				curAbstract[6] = (byte)((abstractLen >> 8) & 0xFF);
-				curAbstract[7] = (byte)((abstractLen) & 0xFF);
+				curAbstract[7] = (byte)(abstractLen & 0xFF);
 				curAbstract[8] = (byte)(urlLen >> 24);
 				curAbstract[9] = (byte)((urlLen >> 16) & 0xFF);
 				curAbstract[10] = (byte)((urlLen >> 8) & 0xFF);
-				curAbstract[11] = (byte)((urlLen) & 0xFF);
+				curAbstract[11] = (byte)(urlLen & 0xFF);
 
 				return writeAbstract(contentID, (byte)Constants.AbstractType.SurfHistory,
-					curAbstract, 0, (headLen + abstractLen + urlLen + 12), null);
+					curAbstract, 0, headLen + abstractLen + urlLen + 12, null);
 			}
 			catch (Exception ex)
 			{
@@ -270,11 +270,11 @@ namespace Synopsis.IndexerCore
 			curAbstract[0] = (byte)(paraLen >> 24);
 			curAbstract[1] = (byte)((paraLen >> 16) & 0xFF);
 			curAbstract[2] = (byte)((paraLen >> 8) & 0xFF);
-			curAbstract[3] = (byte)((paraLen) & 0xFF);
+			curAbstract[3] = (byte)(paraLen & 0xFF);
 			curAbstract[4] = (byte)(subtextLen >> 24);
 			curAbstract[5] = (byte)((subtextLen >> 16) & 0xFF);
 			curAbstract[6] = (byte)((subtextLen >> 8) & 0xFF);
-			curAbstract[7] = (byte)((subtextLen) & 0xFF);
+			curAbstract[7] = (byte)(subtextLen & 0xFF);
 			return writeAbstract(contentID, (byte)Constants.AbstractType.IM, curAbstract,
 				0, paraLen + subtextLen + 8, key);
 		}
@@ -294,10 +294,10 @@ namespace Synopsis.IndexerCore
 				mStream.Seek(abstractTotalLen, SeekOrigin.Begin);
 				//create 80 * 80 for small
 				int abstractLenSmall, abstractLenLarge;
-				Thumbnail MTumbnailer = new Thumbnail();
+				Thumbnail thumbnailer = new Thumbnail();
 				try
 				{
-					if (MTumbnailer.CreateThumb(sourcePath, mStream,
+					if (thumbnailer.CreateThumb(sourcePath, mStream,
 						thumbWidthPixelSmall, thumbWidthPixelSmall))
 					{
 						abstractLenSmall = (int)mStream.Position;
@@ -319,7 +319,7 @@ namespace Synopsis.IndexerCore
 				mStream.Seek(abstractLenSmall, SeekOrigin.Begin);
 				try
 				{
-					if (MTumbnailer.CreateThumb(sourcePath, mStream,
+					if (thumbnailer.CreateThumb(sourcePath, mStream,
 						thumbWidthPixelLarge, thumbWidthPixelLarge))
 					{
 						abstractLenLarge = (int)mStream.Position;
@@ -348,11 +348,11 @@ namespace Synopsis.IndexerCore
 				curAbstract[0] = (byte)(lenSmall >> 24);
 				curAbstract[1] = (byte)((lenSmall >> 16) & 0xFF);
 				curAbstract[2] = (byte)((lenSmall >> 8) & 0xFF);
-				curAbstract[3] = (byte)((lenSmall) & 0xFF);
+				curAbstract[3] = (byte)(lenSmall & 0xFF);
 				curAbstract[4] = (byte)(lenLarge >> 24);
 				curAbstract[5] = (byte)((lenLarge >> 16) & 0xFF);
 				curAbstract[6] = (byte)((lenLarge >> 8) & 0xFF);
-				curAbstract[7] = (byte)((lenLarge) & 0xFF);
+				curAbstract[7] = (byte)(lenLarge & 0xFF);
 				return writeAbstract(contentID, (byte)Constants.AbstractType.Image,
 					curAbstract, 0, lenSmall + lenLarge + 8, key);
 			}
@@ -383,9 +383,9 @@ namespace Synopsis.IndexerCore
 			{
 				// The pointer is recorded once the whole record is written; a record that fails
 				// does not map its content id, and the next record is appended over it.
-				if (abstractStreamBuf.Position != (long)nextAppendPosition)
+				if (abstractStreamBuf.Position != nextAppendPosition)
 				{
-					abstractStreamBuf.Seek((long)nextAppendPosition, SeekOrigin.Begin);
+					abstractStreamBuf.Seek(nextAppendPosition, SeekOrigin.Begin);
 				}
 				// Encryption only happens for Image or IM records with a key of exactly
 				// Crypter.EncryptionKeySize bytes; any other key, including null, falls through to
@@ -401,7 +401,7 @@ namespace Synopsis.IndexerCore
 					abstractStreamBuf.WriteByte((byte)(length >> 24));
 					abstractStreamBuf.WriteByte((byte)((length >> 16) & 0xFF));
 					abstractStreamBuf.WriteByte((byte)((length >> 8) & 0xFF));
-					abstractStreamBuf.WriteByte((byte)((length) & 0xFF));
+					abstractStreamBuf.WriteByte((byte)(length & 0xFF));
 					//write content
 					byte[] retunedEncryptedBuffer;
 					int encryptedLength;
@@ -415,7 +415,7 @@ namespace Synopsis.IndexerCore
 							(encryptedLength >> 16) & 0xFF));
 						abstractStreamBuf.WriteByte((byte)(
 							(encryptedLength >> 8) & 0xFF));
-						abstractStreamBuf.WriteByte((byte)((encryptedLength) & 0xFF));
+						abstractStreamBuf.WriteByte((byte)(encryptedLength & 0xFF));
 						//write actual bytes
 						abstractStreamBuf.Write(retunedEncryptedBuffer, 0, encryptedLength);
 						//generate key check sum
@@ -443,7 +443,7 @@ namespace Synopsis.IndexerCore
 					abstractStreamBuf.WriteByte((byte)(length >> 24));
 					abstractStreamBuf.WriteByte((byte)((length >> 16) & 0xFF));
 					abstractStreamBuf.WriteByte((byte)((length >> 8) & 0xFF));
-					abstractStreamBuf.WriteByte((byte)((length) & 0xFF));
+					abstractStreamBuf.WriteByte((byte)(length & 0xFF));
 					//directly write 
 					abstractStreamBuf.Write(content, startPos, length);
 				}
