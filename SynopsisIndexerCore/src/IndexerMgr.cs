@@ -188,11 +188,8 @@ namespace Synopsis.IndexerCore {
 		//for the version files
 		private bool getIsVersionA() {
 
-			FileInfo fA=null;
-			FileInfo fB=null;
-
-			fA = new FileInfo(FileNames.getVersionApath(indexDir));
-			fB = new FileInfo(FileNames.getVersionBpath(indexDir));
+			FileInfo fA = new FileInfo(FileNames.getVersionApath(indexDir));
+			FileInfo fB = new FileInfo(FileNames.getVersionBpath(indexDir));
 
 			if(fA.Exists && !fB.Exists) {
 				return true;
@@ -644,8 +641,7 @@ namespace Synopsis.IndexerCore {
 				for(int i=0;i<fwdFiles;i++) {
 					
 					//get the right file
-					System.String fwdFileNameActual=null;
-					fwdFileNameActual = FileNames.getFwdFilePath(tempDir,i);
+					System.String fwdFileNameActual = FileNames.getFwdFilePath(tempDir,i);
 			
 					if(File.Exists(fwdFileNameActual)) {
 						//file exists, so needs to be reversed
@@ -754,7 +750,7 @@ namespace Synopsis.IndexerCore {
 						if(pointerTable!=null) {
 							pointerTable.cleanup(Path.Combine(tempDir,"_pointer.bin"));
 						}
-						return (false);
+						return false;
 					}finally {
 						if(pointerTable!=null) {
 							pointerTable.cleanup(Path.Combine(tempDir,"_pointer.bin"));
@@ -794,7 +790,7 @@ namespace Synopsis.IndexerCore {
 			crawler._testloc();
 		}
 		public ArrayList _dumpAllFiles(String baseDir) {
-			return (crawler._getAllFiles(baseDir));
+			return crawler._getAllFiles(baseDir);
 		}
 	}
 }
