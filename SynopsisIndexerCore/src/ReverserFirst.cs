@@ -87,12 +87,12 @@ namespace Synopsis.IndexerCore
 		{
 			int end = fwd.Length - 4;
 			int[] recs = new int[(int)readBE4(fwd, end)];
-			int num = 0;
+			int numRecs = 0;
 			for (int p = 0; p < end; p += 10 + 2 * fwd[p + 9])
 			{
-				recs[num++] = p;
+				recs[numRecs++] = p;
 			}
-			Array.Sort(recs, 0, num, Comparer<int>.Create((a, b) => {
+			Array.Sort(recs, 0, numRecs, Comparer<int>.Create((a, b) => {
 				for (int j = 0; j < 9; j++)
 				{
 					if (fwd[a + j] != fwd[b + j])
@@ -112,17 +112,17 @@ namespace Synopsis.IndexerCore
 			try
 			{
 				int i = 0;
-				while (i < num)
+				while (i < numRecs)
 				{
 					int k0 = recs[i];
 					bool isNgram = fwd[k0] >= 128;
 					list.SetLength(0);
 					list.Write(ptr, 0, 4);
-					while (i < num && sameBytes(fwd, recs[i], k0, 5))
+					while (i < numRecs && sameBytes(fwd, recs[i], k0, 5))
 					{
 						int d0 = recs[i];
 						int nh = 0;
-						for (; i < num && sameBytes(fwd, recs[i], d0, 9); i++)
+						for (; i < numRecs && sameBytes(fwd, recs[i], d0, 9); i++)
 						{
 							int r = recs[i];
 							int c = fwd[r + 9];
