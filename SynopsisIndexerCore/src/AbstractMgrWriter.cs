@@ -108,7 +108,7 @@ namespace Synopsis.IndexerCore
 		//for email item
 		// 4 lengths (4 bytes each, network order): headline, subtitle,
 		// addtlText1, addtlText2, followed by the utf8 texts in that order
-		public bool writeAbstractFromEmailItem(UInt32 contentID, OutlookObject obj)
+		public bool writeAbstractFromEmailItem(UInt32 contentID, OutlookObject emailItem)
 		{
 			//write starting at length 4 bytes
 			int startStoreContentAt = 4*4;
@@ -119,14 +119,14 @@ namespace Synopsis.IndexerCore
 				curAbstract = new byte[12240];
 			}
 
-			int headlineLen = obj.headlineToArray(ref curAbstract, startStoreContentAt, thumbWidthPixelSmall);
+			int headlineLen = emailItem.headlineToArray(ref curAbstract, startStoreContentAt, thumbWidthPixelSmall);
 			startStoreContentAt += headlineLen;
-			int subtitleLen = obj.subtitleToArray(ref curAbstract, startStoreContentAt, 10000);
+			int subtitleLen = emailItem.subtitleToArray(ref curAbstract, startStoreContentAt, 10000);
 			startStoreContentAt += subtitleLen;
 
-			int addtlText1Len = obj.addtlText1ToArray(ref curAbstract, startStoreContentAt, thumbWidthPixelSmall);
+			int addtlText1Len = emailItem.addtlText1ToArray(ref curAbstract, startStoreContentAt, thumbWidthPixelSmall);
 			startStoreContentAt += addtlText1Len;
-			int addtlText2Len = obj.addtlText2ToArray(ref curAbstract, startStoreContentAt, 256);
+			int addtlText2Len = emailItem.addtlText2ToArray(ref curAbstract, startStoreContentAt, 256);
 			startStoreContentAt += addtlText2Len;
 
 			curAbstract[0] = (byte)(headlineLen >> 24);
