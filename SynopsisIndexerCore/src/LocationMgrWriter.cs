@@ -347,7 +347,7 @@ namespace Synopsis.IndexerCore
                 Logging.errMsg("severe err, bucket too large or pointer too large" + bucket.ToString()+" "+pointer.ToString(),null);
                 return;
             }
-            this.pointerTable.insertPointer(baseID, pointer + (((uint)bucket) << (32 - 4)));
+            this.pointerTable.insertPointer(baseID, pointer + ((uint)bucket << (32 - 4)));
         }
 
         public void setPosition(long pos)
