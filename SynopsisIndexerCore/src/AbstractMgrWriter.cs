@@ -290,53 +290,53 @@ namespace Synopsis.IndexerCore
 				//copy data to memory stream
 				MemoryStream mStream = new MemoryStream(curAbstract, 0, 50000, true, true);
 				// The first 8 bytes are kept for the small and large thumbnail lengths.
-				int abstractTotalLen = 8;
-				mStream.Seek(abstractTotalLen, SeekOrigin.Begin);
+				int headerLen = 8;
+				mStream.Seek(headerLen, SeekOrigin.Begin);
 				//create 80 * 80 for small
-				int abstractLenSmall, abstractLenLarge;
+				int endSmall, endLarge;
 				Thumbnail thumbnailer = new Thumbnail();
 				try
 				{
 					if (thumbnailer.CreateThumb(sourcePath, mStream,
 						thumbWidthPixelSmall, thumbWidthPixelSmall))
 					{
-						abstractLenSmall = (int)mStream.Position;
+						endSmall = (int)mStream.Position;
 					}
 					else
 					{
 						// If a thumbnail fails, its end is set to its start, which gives it a
 						// length of 0 while the next one still starts in the right place.
-						abstractLenSmall = abstractTotalLen;
+						endSmall = headerLen;
 					}
 				}
 				catch (Exception ce)
 				{
 					Logging.errMsg("could not create small pic", ce);
-					abstractLenSmall = abstractTotalLen;
+					endSmall = headerLen;
 				}
 
 				//create 150 * 150 for large
-				mStream.Seek(abstractLenSmall, SeekOrigin.Begin);
+				mStream.Seek(endSmall, SeekOrigin.Begin);
 				try
 				{
 					if (thumbnailer.CreateThumb(sourcePath, mStream,
 						thumbWidthPixelLarge, thumbWidthPixelLarge))
 					{
-						abstractLenLarge = (int)mStream.Position;
+						endLarge = (int)mStream.Position;
 					}
 					else
 					{
-						abstractLenLarge = abstractLenSmall;
+						endLarge = endSmall;
 					}
 				}
 				catch (Exception ce)
 				{
 					Logging.errMsg("could not create small pic", ce);
-					abstractLenLarge = abstractLenSmall;
+					endLarge = endSmall;
 				}
 
-				int lenSmall = abstractLenSmall - abstractTotalLen;
-				int lenLarge = abstractLenLarge - abstractLenSmall;
+				int lenSmall = endSmall - headerLen;
+				int lenLarge = endLarge - endSmall;
 				if (lenSmall < 0)
 				{
 					lenSmall = 0;
