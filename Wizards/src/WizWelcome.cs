@@ -26,13 +26,13 @@ namespace Synopsis.Wizards
                 {
                     Logging.infoMsg("Started wizard with prefs option", null);
                     performPrefsOption = true;
-                    // Panel names come from FileUtils.PrefPanelName; index 1 selects Messages and
-                    // index 2 selects IE, otherwise General is shown.
-                    if (options.ContainsKey(FileUtils.PrefPanelName[1]))
+                    // Panel names come from FileUtils.PrefPanelName, indexed by the PrefPanel
+                    // value; Messages or IE is selected when named, otherwise General is shown.
+                    if (options.ContainsKey(FileUtils.PrefPanelName[(int)FileUtils.PrefPanel.Messages]))
                     {
                         panel = FileUtils.PrefPanel.Messages;
                     }
-                    else if (options.ContainsKey(FileUtils.PrefPanelName[2]))
+                    else if (options.ContainsKey(FileUtils.PrefPanelName[(int)FileUtils.PrefPanel.IE]))
                     {
                         panel = FileUtils.PrefPanel.IE;
                     }
