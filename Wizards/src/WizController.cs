@@ -223,17 +223,17 @@ namespace Synopsis.Wizards
 				// A source counts as changed once its step was opened, even if nothing was edited,
 				// or when its enable flag flipped.
 				bool doFilesChanged = (this.initLocalFiles != null) || 
-					!(this.curMetaState.doFile == this.initMetaState.doFile);
+					this.curMetaState.doFile != this.initMetaState.doFile;
 				
 				bool doNetworkChanged = (this.initNetworkFiles != null) || 
-					!(this.curMetaState.doNetwork == this.initMetaState.doNetwork);
+					this.curMetaState.doNetwork != this.initMetaState.doNetwork;
 				
 				bool doEmailChanged = (this.initEmails != null ) || 
-					!(this.curMetaState.doEmail == this.initMetaState.doEmail);
+					this.curMetaState.doEmail != this.initMetaState.doEmail;
 				
 				// The IE cache has no edit step here, so only the enable flag decides whether it
 				// changed.
-				bool doIeChanged = !(this.curMetaState.doIe == this.initMetaState.doIe);
+				bool doIeChanged = this.curMetaState.doIe != this.initMetaState.doIe;
 				
 				WizFileUtils.prepareActiveLibsTasks(doFilesChanged, doNetworkChanged, doEmailChanged, doIeChanged);
 
