@@ -42,26 +42,26 @@ namespace Synopsis.Wizards
             try
             {
                 // first get paths and meta info on the current state
-                StateEmails statLocal = new StateEmails();
-                statLocal.emailLibPaths = ConfigMgr.activeLibPathsEmail();
-                // Before the dialog runs, statLocal holds the exclude folders as currently saved.
-                statLocal.excludeFolders = ConfigMgr.getExcludeEmailFolders(statLocal.emailLibPaths);
+                StateEmails stateEmails = new StateEmails();
+                stateEmails.emailLibPaths = ConfigMgr.activeLibPathsEmail();
+                // Before the dialog runs, stateEmails holds the exclude folders as currently saved.
+                stateEmails.excludeFolders = ConfigMgr.getExcludeEmailFolders(stateEmails.emailLibPaths);
 
-                CreateEmailLib dlgCreateEmail = new CreateEmailLib(statLocal, true);
+                CreateEmailLib dlgCreateEmail = new CreateEmailLib(stateEmails, true);
                 DialogResult dlgRes = dlgCreateEmail.ShowDialog();
 
                 if (dlgRes == DialogResult.OK)
                 {
                     // Collects the unique ids of the current exclusions. Duplicate ids are stored
                     // once.
-                    ArrayList excludeFolders = statLocal.excludeFolders;
-                    StringCollection excludeEmailAddresses = new StringCollection();
+                    ArrayList excludeFolders = stateEmails.excludeFolders;
+                    StringCollection excludeIds = new StringCollection();
 
                     // create id string list for comparison, easier for us
-                    foreach (AddressFolder emailLib in excludeFolders)
+                    foreach (AddressFolder folder in excludeFolders)
                     {
-                        if (!excludeEmailAddresses.Contains(emailLib.getUniqueId()))
-                            excludeEmailAddresses.Add(emailLib.getUniqueId());
+                        if (!excludeIds.Contains(folder.getUniqueId()))
+                            excludeIds.Add(folder.getUniqueId());
                     }
 
                     // all email address libs which were alreadey in the selection
@@ -69,22 +69,22 @@ namespace Synopsis.Wizards
                     bool onlyAdd = false;
                     // With no existing email library there is nothing to keep, so a new library is
                     // always created.
-                    if (statLocal.emailLibPaths.Count > 0)
+                    if (stateEmails.emailLibPaths.Count > 0)
                     {
                         onlyAdd = true;
                         ArrayList excludeFoldersNew = dlgCreateEmail.getCurrentState().excludeFolders;
                         // Each id from the edited exclusions must match an existing one, and
                         // matched ids are removed. An unknown id means the exclusions changed.
-                        foreach (AddressFolder emailLib in excludeFoldersNew)
+                        foreach (AddressFolder folder in excludeFoldersNew)
                         {
-                            if (!excludeEmailAddresses.Contains(emailLib.getUniqueId()))
+                            if (!excludeIds.Contains(folder.getUniqueId()))
                             {
                                 onlyAdd = false;
                                 break;
                             }
                             else
                             {
-                                excludeEmailAddresses.Remove(emailLib.getUniqueId());
+                                excludeIds.Remove(folder.getUniqueId());
                             }
                         }
 
@@ -92,20 +92,20 @@ namespace Synopsis.Wizards
                         {
                             // Ids left over mean an exclusion was removed. Example: saved {A,B}
                             // and edited {A} leaves B, so the library is rebuilt.
-                            onlyAdd = excludeEmailAddresses.Count == 0;
+                            onlyAdd = excludeIds.Count == 0;
                         }
                     }
 
                     if (onlyAdd)
                     {
                         // no changes in email folders, keep the current paths
-                        onlyAddPaths.AddRange(statLocal.emailLibPaths);
+                        onlyAddPaths.AddRange(stateEmails.emailLibPaths);
                     }
                     else
                     {
                         // there have been some changes in the excluded 
                         // email addresses delete the current paths and recreate
-                        libsToDelete.AddRange(statLocal.emailLibPaths);
+                        libsToDelete.AddRange(stateEmails.emailLibPaths);
 
                         string emailLibPath = deriveFinalLibPath(ConfigMgr.defaultPathEmailLibrary());
                         // first create the directory itself
