@@ -73,7 +73,3 @@ namespace Synopsis.Wizards
         }
     }
 }
-
-namespace NetworkWizards
-{
-}

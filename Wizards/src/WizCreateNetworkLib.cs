@@ -3,7 +3,6 @@ using System.Windows.Forms;
 
 using Synopsis.Globals;
 using Synopsis.Grep;
-using NetworkWizards;
 
 namespace Synopsis.Wizards
 {
