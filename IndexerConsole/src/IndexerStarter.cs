@@ -76,11 +76,11 @@ namespace Synopsis.Testing
                 // Together the three nested checks reject every combination except exactly one of
                 // files, emails or iecache. For example files alone passes the first test, and
                 // emails alone passes the second. None, two or all three reach the error.
-                if ((isFiles == false) || (isEmails) || (isIECache))
+                if ((isFiles == false) || isEmails || isIECache)
                 {
-                    if ((isFiles) || (isEmails == false) || (isIECache))
+                    if (isFiles || (isEmails == false) || isIECache)
                     {
-                        if ((isFiles) || (isEmails) || (isIECache == false))
+                        if (isFiles || isEmails || (isIECache == false))
                         {
                             Logging.errMsg("not exactly one type of content to parse specified",null);
                             return;
@@ -90,12 +90,12 @@ namespace Synopsis.Testing
 
                 // Emails and the IE cache only support the full crawl, so a partial request for
                 // them is rejected here, before the tasklist is read.
-                if ((isEmails) && (isFull == false))
+                if (isEmails && (isFull == false))
                 {
                     Logging.errMsg("can't crawl emails partially",null);
                     return;
                 }
-                if ((isIECache) && (isFull == false))
+                if (isIECache && (isFull == false))
                 {
                     Logging.errMsg("can't crawl ieCache partially", null);
                     return;
