@@ -50,7 +50,7 @@ namespace Synopsis.Email
                     buffer = newBuffer;
                 }
                     
-                buffer[startPos] = (byte)(idLen);
+                buffer[startPos] = (byte)idLen;
                 startPos += 1;
                 for(int i=0;i<idLen;i++)
                 {
@@ -113,7 +113,7 @@ namespace Synopsis.Email
                 else
                 {
                     // should be the mapi error MAPI_E_NOT_FOUND, indicating that the lastModified Property was not provided.
-                    if (((int)date) != EmailConsts.MAPI_E_NOT_FOUND)
+                    if ((int)date != EmailConsts.MAPI_E_NOT_FOUND)
                         Logging.errMsg("unknown Mapi Msg received:" + date.ToString(), null);
                 }
 
@@ -135,7 +135,7 @@ namespace Synopsis.Email
                         buffer = newBuffer;
                     }
 
-                    buffer[startPos] = (byte)(length);
+                    buffer[startPos] = (byte)length;
                     startPos += 1;
                     // The loop follows the array's own bounds so that arrays which don't start at
                     // 0 are copied fully.
