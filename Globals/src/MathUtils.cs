@@ -53,16 +53,16 @@ namespace Synopsis.Globals
 					Logging.warnMsg("attempt to get bucket when days <=0");
 					return MathUtils.minFileSystemBucket;
 				}
-				int diff = (int)(Math.Round(Math.Log(days,2)));
-				if (diff<0)
+				int bucket = (int)Math.Round(Math.Log(days,2));
+				if (bucket<0)
 				{
 					return MathUtils.minFileSystemBucket;
 				}
-				if (diff>MathUtils.maxFileSystemBucket)
+				if (bucket>MathUtils.maxFileSystemBucket)
 				{
 					return MathUtils.maxFileSystemBucket;
 				}
-				return (byte)diff;
+				return (byte)bucket;
 			}
 			catch (Exception ex)
 			{
@@ -111,17 +111,17 @@ namespace Synopsis.Globals
 		}
 		public static DateTime byteToDate(byte d0,byte d1,byte d2)
 		{
-			int tmp = (int)d0;
-			tmp = (tmp<<8)+d1;
-			tmp = (tmp<<8)+d2;
-			return new DateTime((tmp)*ticksPer10Min + ticksJan94);
+			int dat = d0;
+			dat = (dat<<8)+d1;
+			dat = (dat<<8)+d2;
+			return new DateTime(dat*ticksPer10Min + ticksJan94);
 		}
 
 		// byte0:  b7b6b5b4 b3b2b1b0
 		//         unit     <--   num >>8
 		public static uint byteToSize(byte s0,byte s1)
 		{
-			uint siz = (uint)s1;
+			uint siz = s1;
 			siz += (uint)(s0 &3)*256;
 			int unt = (s0&12)>>2;
 			switch(unt)
