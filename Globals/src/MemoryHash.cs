@@ -55,7 +55,7 @@ namespace Synopsis.Globals
       {
          uint tableSize=(uint)Math.Pow(2,defaultDepth);
          mask=tableSize-1;
-         uint amountBlocks = (uint)((float)tableSize * (1+defaultAddtlSpace));  // additional space
+         uint amountBlocks = (uint)(tableSize * (1+defaultAddtlSpace));  // additional space
          addressTable=new byte[tableSize*bytesPerAddressEntry];
          blocks=new byte[amountBlocks*blockSize];
          globalDepth=defaultDepth;
@@ -262,7 +262,7 @@ namespace Synopsis.Globals
             doubleAddress();
          // There is no spare block left, so the block storage grows by 25% before the split takes
          // a new one.
-         if((long)firstFreeBlock==(long)(blocks.Length/blockSize))
+         if(firstFreeBlock==blocks.Length/blockSize)
          {
             enlargeBlocks();
             GC.Collect();
