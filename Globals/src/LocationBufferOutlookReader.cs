@@ -47,7 +47,7 @@ namespace Synopsis.Globals
                     Logging.errMsg("invalid init in outlook buffer reader, content len");
                     return;
                 }
-                if (content[0]!=(byte)Synopsis.Globals.LocationType.OutlookEmail)
+                if (content[0]!=(byte)LocationType.OutlookEmail)
                 {
                     initOK=false;
                     Logging.errMsg("invalid init in outlook buffer reader, loc type");
@@ -152,7 +152,7 @@ namespace Synopsis.Globals
                 {
                     throw new ApplicationException("invalid msg format, location entry invalid");
                 }
-                uint msg = ((uint)(bufferLocation[pos+4]<<24)+(uint)(bufferLocation[pos+5]<<16)+(uint)(bufferLocation[pos+6]<<8)+bufferLocation[pos+7]);
+                uint msg = (uint)(bufferLocation[pos+4]<<24)+(uint)(bufferLocation[pos+5]<<16)+(uint)(bufferLocation[pos+6]<<8)+bufferLocation[pos+7];
                 itemArray.Add(msg);
                 // Entry layout after the 8-byte header: 1-byte item id length, item id, 1-byte
                 // attachment count, then attachments of 10 bytes plus filename each.
@@ -164,8 +164,8 @@ namespace Synopsis.Globals
                 pos++;
                 for (int i=0;i<numAttachments;i++)
                 {
-                    uint attachidext = ((uint)(bufferLocation[pos]<<24)+(uint)(bufferLocation[pos+1]<<16)+(uint)(bufferLocation[pos+2]<<8)+bufferLocation[pos+3]);
-                    uint attachid    = ((uint)(bufferLocation[pos+4]<<24)+(uint)(bufferLocation[pos+5]<<16)+(uint)(bufferLocation[pos+6]<<8)+bufferLocation[pos+7]);
+                    uint attachidext = (uint)(bufferLocation[pos]<<24)+(uint)(bufferLocation[pos+1]<<16)+(uint)(bufferLocation[pos+2]<<8)+bufferLocation[pos+3];
+                    uint attachid    = (uint)(bufferLocation[pos+4]<<24)+(uint)(bufferLocation[pos+5]<<16)+(uint)(bufferLocation[pos+6]<<8)+bufferLocation[pos+7];
                     // An attachment is 4-byte extension id, 4-byte id, 2-byte filename length,
                     // then the UTF-8 filename. For example, a 12-byte name makes the attachment 22
                     // bytes long.

@@ -139,7 +139,7 @@ namespace Synopsis.Globals
 		}
 
 		//returns the dirid of all locations whose pathentry is needed
-		public uint[] getEntriesAll(Synopsis.Globals.LocationType type)
+		public uint[] getEntriesAll(LocationType type)
 		{
 			byte fromMsb,toMsb;
 			this.getFromToMsb(type,out fromMsb,out toMsb);
@@ -150,7 +150,7 @@ namespace Synopsis.Globals
 		/// File-system locations span buckets 0 through 10 (see MathUtils.ticksToCrawlBucket); mail
 		/// and web pages use their single buckets; other types get the range 0 to 0.
 		/// </summary>
-		private void getFromToMsb(Synopsis.Globals.LocationType type,out byte fromMsb,out byte toMsb)
+		private void getFromToMsb(LocationType type,out byte fromMsb,out byte toMsb)
 		{
 			switch (type)
 			{
@@ -207,7 +207,7 @@ namespace Synopsis.Globals
 				{
 					return false;
 				}
-				LocationType locType=(Synopsis.Globals.LocationType)oldLocation[0];
+				LocationType locType=(LocationType)oldLocation[0];
 				switch(locType)
 				{
 					case LocationType.FileSystem:
@@ -247,7 +247,7 @@ namespace Synopsis.Globals
 				{
 					return false;
 				}
-				LocationType locType=(Synopsis.Globals.LocationType)oldLocation[0];
+				LocationType locType=(LocationType)oldLocation[0];
 				switch(locType)
 				{
 					case LocationType.FileSystem:
