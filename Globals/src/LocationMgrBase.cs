@@ -347,8 +347,8 @@ namespace Synopsis.Globals
                     // file shorter than the block still yields a key.
                     this.hashBuffer = new byte[Crypter.HashBlockSize];
                 }
-                int bytesRead2 = fs.Read(this.hashBuffer, 0, this.hashBuffer.Length);
-                key = Crypter.getEncryptionHash(this.hashBuffer, 0, bytesRead2);
+                int fileBytesRead = fs.Read(this.hashBuffer, 0, this.hashBuffer.Length);
+                key = Crypter.getEncryptionHash(this.hashBuffer, 0, fileBytesRead);
                 this.fileAvailable.Add(contentID, key);
                 return true;
             }
@@ -419,7 +419,7 @@ namespace Synopsis.Globals
 			}
 		}
 
-		private bool readUrlInfo(uint contentID,byte[] oldLocation,int bytesRead, out GenericAddress adr)
+		private bool readUrlInfo(uint locID,byte[] oldLocation,int bytesRead, out GenericAddress adr)
 		{
 			try
 			{
