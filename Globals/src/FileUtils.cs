@@ -144,7 +144,7 @@ namespace Synopsis.Globals
             string libIndexConfigPath = FileNames.getLibraryIndexConfig(libDir).ToLower();
             string libLockPath = FileNames.getLibLockPath(libDir).ToLower();
 
-            bool b = true;
+            bool allDeleted = true;
 
             try
             {
@@ -165,7 +165,7 @@ namespace Synopsis.Globals
                         {
                             Logging.errMsg("could not delete " + path, e);
                             // Keep deleting the remaining files and report the failure at the end.
-                            b = false;
+                            allDeleted = false;
                         }
                     }
                 }
@@ -176,7 +176,7 @@ namespace Synopsis.Globals
                 return false;
             }
 
-            return b;
+            return allDeleted;
         }
 
         #endregion
@@ -408,14 +408,14 @@ namespace Synopsis.Globals
         /// </summary>
         public static bool deleteDirectory(string path, int retryAttempts, int msWaitRetry)
         {
-            bool b = false;
+            bool deleted = false;
 
-            while (!b && retryAttempts >= 0)
+            while (!deleted && retryAttempts >= 0)
             {
                 try
                 {
                     Directory.Delete(path, true);
-                    b = true;
+                    deleted = true;
                 }
                 catch (Exception e)
                 {
@@ -426,7 +426,7 @@ namespace Synopsis.Globals
                 }
             }
 
-            return b;
+            return deleted;
         }
 
         public static long getDirSize(string path)
