@@ -146,7 +146,7 @@ namespace Synopsis.Globals
       }
       private static int hexCharToInt(char a)
       {
-         int aInt=(int)a;
+         int aInt=a;
          if(aInt>='0' && aInt<='9')
             return a-'0';
          else if(aInt>='a' && aInt<='f')
