@@ -55,7 +55,7 @@ namespace Synopsis.Globals
         /// </summary>
         public HashUtils()
         {
-            uint revDisPPoly = 0xedb88320;
+            uint reversedPolynomial = 0xedb88320;
             crc32Table = new uint[256];
 
             for (uint i = 0; i < 256; i++)
@@ -67,7 +67,7 @@ namespace Synopsis.Globals
                 {
                     if ((curValue & 1) == 1)
                     {
-                        curValue = (curValue >> 1) ^ revDisPPoly;
+                        curValue = (curValue >> 1) ^ reversedPolynomial;
                     }
                     else
                     {
