@@ -117,7 +117,7 @@ namespace Synopsis.Globals
          if(!findEntry(contentID,out pos,out blockAdr))
             return false;
          int type=blocks[pos+2] & 0x0f;
-         contentType=(byte)((type & 8)!=0 ? 8 : type);
+         contentType=(byte)((type & 8)!=0 ? (int)ContentType.REGULAR_FILE : type);
          numAttach=(byte)((type & 8)!=0 ? type & 7 : 0);
          numLocations=(byte)(blocks[pos+3]>>4);
          date0=(byte)(blocks[pos+3] & 0x0f);
@@ -139,7 +139,7 @@ namespace Synopsis.Globals
             return false;
          int offset=blocks[pos+6];
          int type=blocks[pos+2] & 0x0f;
-         int len=offset!=0 ? getAddtlLen((type & 8)!=0 ? 8 : type,blocks[pos+3]>>4) : 0;
+         int len=offset!=0 ? getAddtlLen((type & 8)!=0 ? (int)ContentType.REGULAR_FILE : type,blocks[pos+3]>>4) : 0;
          int end=blocks[blockAdr+3];
          if(len>0)
          {
