@@ -335,7 +335,7 @@ namespace Synopsis.Globals
             int k,l,m;
             uint bufEntry;
             uint entry;
-            byte key;
+            byte bucket;
             for(k=0;k<addressTable.Length/bytesPerAddressEntry;k++)
             {
                l=(addressTable[k*bytesPerAddressEntry]<<16)+(addressTable[k*bytesPerAddressEntry+1]<<8)+addressTable[k*bytesPerAddressEntry+2];
@@ -344,8 +344,8 @@ namespace Synopsis.Globals
                   for(m=0;m<blocks[l*blockSize];m++)
                   {
                      bufEntry=(uint)(l*blockSize+2+m*entrySize);
-                     key=(byte)(blocks[bufEntry+3]>>4);
-                     if(key>=fromMsb && key<=toMsb)
+                     bucket=(byte)(blocks[bufEntry+3]>>4);
+                     if(bucket>=fromMsb && bucket<=toMsb)
                         sum++;
                   }
                   blocks[l*blockSize+255]=1;
@@ -362,8 +362,8 @@ namespace Synopsis.Globals
                   for(m=0;m<blocks[l*blockSize];m++)
                   {
                      bufEntry=(uint)(l*blockSize+2+m*entrySize);
-                     key=(byte)(blocks[bufEntry+3]>>4);
-                     if(key>=fromMsb && key<=toMsb)
+                     bucket=(byte)(blocks[bufEntry+3]>>4);
+                     if(bucket>=fromMsb && bucket<=toMsb)
                      {
                         // The low ID byte is not stored in the entry. It is rebuilt from the slot
                         // index, which only works while a block's entries share the slot's low 8
