@@ -112,9 +112,9 @@ namespace Synopsis.DisplayCore
 				return false;
 
 			int offset = this.getOffset(date);
-			if(isOccupied[offset]==(byte)0)
+			if(isOccupied[offset]==0)
 			{
-				isOccupied[offset]=(byte)1;
+				isOccupied[offset]=1;
 				// With a limit of 5, the sixth distinct month sets overflow. After that nothing
 				// more is marked, and filledSlots returns nothing.
 				if(this.numSlotsOccupied < this.maxSlots)
@@ -137,7 +137,7 @@ namespace Synopsis.DisplayCore
 					for(int mon=12;mon>=1;mon--)
 					{
 						int offset = (yr-SlotterUtils.yrStart)*12 + (mon-1);
-						if(isOccupied[offset] != (byte)0)
+						if(isOccupied[offset] != 0)
 						{
 							DateTime start = new DateTime(yr,mon,1,0,0,0);
 							rett.Add( new CmdDrillByDate(contentType,
@@ -219,9 +219,9 @@ namespace Synopsis.DisplayCore
 				return false;
 
 			int offset = this.getOffset(date);
-			if(isOccupied[offset]==(byte)0)
+			if(isOccupied[offset]==0)
 			{
-				isOccupied[offset]=(byte)1;
+				isOccupied[offset]=1;
 				if(this.numSlotsOccupied < this.maxSlots)
 					numSlotsOccupied++;
 				else
@@ -243,7 +243,7 @@ namespace Synopsis.DisplayCore
 					for(int q=4;q>=1;q--)
 					{
 						int offset = (yr-SlotterUtils.yrStart)*4 + (q-1);
-						if(isOccupied[offset] != (byte)0)
+						if(isOccupied[offset] != 0)
 						{
 							// Quarter q starts in month (q-1)*3+1, so Q3 starts in July.
 							DateTime start = new DateTime(yr,(q-1)*3+1,1,0,0,0);
@@ -367,9 +367,9 @@ namespace Synopsis.DisplayCore
 		public override bool hasConsumed(DateTime date)
 		{
 			int slot = this.convertDateToSlot(date);
-			if(isOccupied[slot]==(byte)0)
+			if(isOccupied[slot]==0)
 			{
-				isOccupied[slot] = (byte)1;
+				isOccupied[slot] = 1;
 				this.numSlotsOccupied++;
 			}
 			return true;
@@ -384,11 +384,11 @@ namespace Synopsis.DisplayCore
 				// 29 is the last slot only while the range spans 30 years. It must follow yrStart
 				// and yrEnd.
 				for(int i=30-1;i>=0;i--)
-					if(isOccupied[i] != (byte)0)
+					if(isOccupied[i] != 0)
 					{
 						int y = i+SlotterUtils.yrStart;
 						DateTime begin = new DateTime(y,1,1,0,0,0);
-						rett.Add(new CmdDrillByDate(contentType,begin,begin.AddYears(1),(y).ToString(),slotNumOccurrence[i]));
+						rett.Add(new CmdDrillByDate(contentType,begin,begin.AddYears(1),y.ToString(),slotNumOccurrence[i]));
 					}
 			}
 
