@@ -59,13 +59,13 @@ namespace Synopsis.DisplayCore
 		public ArrayList allRes(byte contentType)
 		{
 			ArrayList rett = new ArrayList();
-			bool hasFilledYearCell = false;
+			bool coveredAll = false;
 			// Stops after the first slotter that covers every date. If months did not overflow,
 			// quarters and years are not added. Today never covers all, and years always do.
-			for(int i=0;i<this.numSlotters && !hasFilledYearCell;i++)
+			for(int i=0;i<this.numSlotters && !coveredAll;i++)
 			{
 				rett.AddRange(slotters[i].filledSlots(contentType));
-				hasFilledYearCell = slotters[i].hasCoveredAll();
+				coveredAll = slotters[i].hasCoveredAll();
 			}
 			return rett;
 		}
