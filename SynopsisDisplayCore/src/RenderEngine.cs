@@ -222,7 +222,7 @@ namespace Synopsis.DisplayCore
 									aKeyAddress=null;
 								}
 
-								String abstrA=String.Empty,abstrB=String.Empty,abstrC=String.Empty,abstrOrder=String.Empty,abstrD=String.Empty;
+								String headline=String.Empty,subtitle=String.Empty,sender=String.Empty,recipient=String.Empty,url=String.Empty;
 								String thumbnailPath=String.Empty;
 								if (ContentUtils.hasThumbnail(actContentTypeOrder))
 								{
@@ -235,20 +235,20 @@ namespace Synopsis.DisplayCore
 								if (ContentUtils.hasAbstract(actContentTypeOrder) && showRestrictedAccess==false && locationMissing==false)
 								{
 									int abstrLength=agg.readAbstract(contentID,ref contentBuf,searchMgrNum,key);
-									if (AbstractMgrBase.decodeAbstract(ref contentBuf,abstrLength,out abstrA,out abstrB,out abstrC,out abstrOrder,out abstrD)==false)
+									if (AbstractMgrBase.decodeAbstract(ref contentBuf,abstrLength,out headline,out subtitle,out sender,out recipient,out url)==false)
 									{
-										abstrC=String.Empty;
-										abstrOrder=String.Empty;
-										abstrA=String.Empty;
-										abstrB=String.Empty;
+										sender=String.Empty;
+										recipient=String.Empty;
+										headline=String.Empty;
+										subtitle=String.Empty;
 									}
 								}
 								else if (ContentUtils.hasAbstract(actContentTypeOrder))
 								{
 									if (showRestrictedAccess==true)
 									{
-										abstrA=ContentAccess.getString("restrictedAccessHead");
-										abstrB=ContentAccess.getString("restrictedAccessSub");
+										headline=ContentAccess.getString("restrictedAccessHead");
+										subtitle=ContentAccess.getString("restrictedAccessSub");
 									}
 								}
 									
@@ -264,14 +264,14 @@ namespace Synopsis.DisplayCore
 										}
 										case (int)ContentType.EMAIL_MESSAGE:
 										{
-											HtmlRendering.renderContentEmail(writer,aKeyAddress,container,abstrA,abstrB,abstrC,abstrOrder, 
+											HtmlRendering.renderContentEmail(writer,aKeyAddress,container,headline,subtitle,sender,recipient, 
 																			date,aAttach,aEmObjType,detailLevels[actContentTypeOrder],
 																			wordList,isNgramSearch, ref commands);
 											break;
 										}
 										case (int)ContentType.EMAIL_ADR:
 										{
-											HtmlRendering.renderContentEmailAdr(writer,abstrA,date,
+											HtmlRendering.renderContentEmailAdr(writer,headline,date,
 																				wordList,detailLevels[actContentTypeOrder],isNgramSearch, ref commands);
 											break;
 										}
@@ -283,27 +283,27 @@ namespace Synopsis.DisplayCore
 										}
 										case (int)ContentType.PICASA_FILE:
 										{
-											HtmlRendering.renderContentPicasa(writer,aKeyAddress,container,abstrA,
+											HtmlRendering.renderContentPicasa(writer,aKeyAddress,container,headline,
 																			date,wordList,detailLevels[actContentTypeOrder],isNgramSearch, ref commands);
 											break;
 										}
 										case (int)ContentType.EMAIL_FILE:
 										{
-											HtmlRendering.renderContentEmail(writer,aKeyAddress,container,abstrA,abstrB,abstrC,abstrOrder, 
+											HtmlRendering.renderContentEmail(writer,aKeyAddress,container,headline,subtitle,sender,recipient, 
 																			date,aAttach,aEmObjType,detailLevels[actContentTypeOrder],
 																			wordList,isNgramSearch, ref commands);
 											break;
 										}
 										case (int)ContentType.FIREFOXHISTORY:
 										{
-											HtmlRendering.renderContentSurfhistory(writer,abstrA,abstrB,abstrD,fileSize,
+											HtmlRendering.renderContentSurfhistory(writer,headline,subtitle,url,fileSize,
 																			date,detailLevels[actContentTypeOrder],wordList,isNgramSearch, ref commands);
 											break;
 										}
 									}
 									if (ContentUtils.isFile(actContentTypeOrder))
 									{
-										HtmlRendering.renderContentFile(writer,aKeyAddress,container,abstrA,abstrB,fileSize,(FileType) docExtension,date,isNegativeMapping,detailLevels[actContentTypeOrder],wordList,isNgramSearch, ref commands);
+										HtmlRendering.renderContentFile(writer,aKeyAddress,container,headline,subtitle,fileSize,(FileType) docExtension,date,isNegativeMapping,detailLevels[actContentTypeOrder],wordList,isNgramSearch, ref commands);
 									}
 								}
 							}//end display each item
