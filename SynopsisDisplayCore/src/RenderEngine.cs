@@ -150,12 +150,12 @@ namespace Synopsis.DisplayCore
 							{
 								numItemsSeen++;
 								// Bits 8–39 give contentID, bits 0–5 searchMgrNum, and bit 7 the
-								// negative-mapping flag.
+								// flag SearchMgr sets for an item with several locations.
 								uint contentID=(uint)((results[counter_beyond] & 1099511627520ul) >> 8);
 								byte searchMgrNum=(byte) (results[counter_beyond] & 63ul);
 								GenericAddress aKeyAddress=null;
 								GenericAddress container=null;
-								bool isNegativeMapping=(results[counter_beyond] & 128ul)!=0;
+								bool hasMoreLocs=(results[counter_beyond] & 128ul)!=0;
 									
 								//read info for the item to be rendered in this iteration
 								DateTime date=new DateTime(0);
@@ -206,10 +206,10 @@ namespace Synopsis.DisplayCore
 								if (ContentUtils.hasLocation(actContentTypeOrder) && actContentTypeOrder!=(int)ContentType.FIREFOXHISTORY &&
 									agg.readLocationInfo(contentID,out aKeyAddress,out container,searchMgrNum,out key)==false)
 								{	
-									// Without location info, negatively mapped items are still
+									// Without location info, items with several locations are still
 									// shown as restricted. The others are skipped and counted, and
 									// the loop fetches a replacement.
-									if (isNegativeMapping==true)
+									if (hasMoreLocs==true)
 									{
 										showRestrictedAccess=true;
 									}
@@ -303,7 +303,7 @@ namespace Synopsis.DisplayCore
 									}
 									if (ContentUtils.isFile(actContentTypeOrder))
 									{
-										HtmlRendering.renderContentFile(writer,aKeyAddress,container,headline,subtitle,fileSize,(FileType) docExtension,date,isNegativeMapping,detailLevels[actContentTypeOrder],wordList,isNgramSearch, ref commands);
+										HtmlRendering.renderContentFile(writer,aKeyAddress,container,headline,subtitle,fileSize,(FileType) docExtension,date,hasMoreLocs,detailLevels[actContentTypeOrder],wordList,isNgramSearch, ref commands);
 									}
 								}
 							}//end display each item
