@@ -60,8 +60,8 @@ namespace Synopsis.DisplayCore
 					DateTime actDate=MathUtils.longToDate((long)(results[i] >> 40) & 1048575L);
 					mgr.processDate(actDate);
 				}
-				ArrayList ti=mgr.allRes(contentType);
-				if (ti!=null && ti.Count>1) HtmlRendering.renderContentTimeSlots(aWriter,ti,ref commands);
+				ArrayList timeSlots=mgr.allRes(contentType);
+				if (timeSlots!=null && timeSlots.Count>1) HtmlRendering.renderContentTimeSlots(aWriter,timeSlots,ref commands);
 			}
 		}
 		public static void render(StreamWriter writer,
