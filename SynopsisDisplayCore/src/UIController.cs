@@ -458,12 +458,12 @@ namespace Synopsis.DisplayCore
             this.curModel.originalEntryPanelText = ogSearchterms;
 
             // parse search terms
-            ArrayList operationList; // contains parse operations
+            ArrayList searchWords; // the words kept for the search
             byte[] seedId;
 
             // if we restrict to filter extension, we need to get the right content type of this restriction
-            if (filter != null && filter.isFilterExtension) seedId = SearchUtils.parseSearchText(searchterms, isngram, out operationList, filter.getRestrictId());
-            else seedId = SearchUtils.parseSearchText(searchterms, isngram, out operationList, null);
+            if (filter != null && filter.isFilterExtension) seedId = SearchUtils.parseSearchText(searchterms, isngram, out searchWords, filter.getRestrictId());
+            else seedId = SearchUtils.parseSearchText(searchterms, isngram, out searchWords, null);
 
             // set a new model
             this.curModel.filterByDate = restrictDate;
@@ -473,8 +473,8 @@ namespace Synopsis.DisplayCore
             // one content type) adds its entry to the trail of the page it came from.
             this.curModel.breadcrumbs = restrictContentType ? this.curModel.breadcrumbs.getClone() : new Breadcrumbs();
 
-            if (isngram) this.curModel.breadcrumbs.Add(BreadcrumbEntry.getNgramSearchCrumb(this.curModel.modelID, operationList, filter));
-            else this.curModel.breadcrumbs.Add(BreadcrumbEntry.getWordSearchCrumb(this.curModel.modelID, operationList, isPhrase, filter));
+            if (isngram) this.curModel.breadcrumbs.Add(BreadcrumbEntry.getNgramSearchCrumb(this.curModel.modelID, searchWords, filter));
+            else this.curModel.breadcrumbs.Add(BreadcrumbEntry.getWordSearchCrumb(this.curModel.modelID, searchWords, isPhrase, filter));
 
             // results and searchStats are filled in place through ref; numResults is the count
             // reported.
