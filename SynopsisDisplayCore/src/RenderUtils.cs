@@ -52,17 +52,17 @@ namespace Synopsis.DisplayCore
 				return String.Empty;
 
 			switch(adr.getAddressType()){
-				case (AddressType.FILE_SYSTEM):
+				case AddressType.FILE_SYSTEM:
 					return ((AddressFileSystem)adr).filename;
-				case (AddressType.DIRECTORY):
+				case AddressType.DIRECTORY:
 					return ((AddressFileDir)adr).dir;
-				case (AddressType.EMAIL_ATTACHMENT):
+				case AddressType.EMAIL_ATTACHMENT:
 					return ((AddressEmailAttachment)adr).filename;
-				case (AddressType.EMAIL):
+				case AddressType.EMAIL:
 					return ContentAccess.getString("in_email");
-				case (AddressType.FOLDER):
+				case AddressType.FOLDER:
 					return ((AddressFolder)adr).folderName;
-				case (AddressType.URL):
+				case AddressType.URL:
 					return ((AddressUrl)adr).url;
 				default:
 					return String.Empty;

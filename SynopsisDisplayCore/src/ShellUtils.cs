@@ -308,7 +308,7 @@ namespace Synopsis.DisplayCore
 
 				foreach (string appNameVal in appNamesArr) {
 					if (String.Compare(appNameVal,"MRUList",true) != 0) {
-						string appName = ((string) appListCurrUser.GetValue(appNameVal));
+						string appName = (string) appListCurrUser.GetValue(appNameVal);
 				
 						if ((appName != null) && (appName != String.Empty)) {
 							// got an app, check whether an open string exists
