@@ -125,8 +125,7 @@ namespace Synopsis.SearchCore
 		/// <returns>returns true if id was found, false otherwise</returns>
 		public bool getEntry( byte[] id, byte[] content ) {
 			try {
-				int addressNum;
-				addressNum = addressNumFromId( id );
+				int addressNum = addressNumFromId( id );
 				int blockNum = blockNumFromAddressNum( addressNum );
 				if( !loadHashTable() ) {
 					return false;

@@ -245,10 +245,8 @@ namespace Synopsis.SearchCore
 		private bool getIsVersionA(out DateTime lastWrite)
 		{
 			bool isA;
-			FileInfo fileA = null;
-			FileInfo fileB = null;
-			fileA = new FileInfo(FileNames.getVersionApath(libPath));
-			fileB = new FileInfo(FileNames.getVersionBpath(libPath));
+			FileInfo fileA = new FileInfo(FileNames.getVersionApath(libPath));
+			FileInfo fileB = new FileInfo(FileNames.getVersionBpath(libPath));
 			
 
 			
